@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Threading;
+using Zaltavex.ExchangeMigratorDefs.Log;
+
+namespace Zaltavex.ExchangeMigratorLib.Services
+{
+    public class FileLog : IDisposable
+    {
+        #region Methods
+        private bool m_isDisposed;
+        private string m_directory;
+        private string m_fileName;
+        private string m_fullPath;
+        private StreamWriter m_logFile;
+        private bool m_closed;
+
+        public string TargetDirectory { get { return m_directory; } }
+
+        public FileLog(string directory, string fileName)
+        {
+            m_directory = directory;
+            Initialize(m_fileName = fileName);
+        }
+
+
+        public void WriteLog(string message)
+        {
+            string tmpString = string.Format("[{0}][#{1}] {2}",
+                              LogNamesRepository.GetTimeStamp(),
+                              Thread.CurrentThread.Name,
+                              message);
+
+            m_logFile.WriteLine(tmpString);
+            m_logFile.Flush();
+        }
+
+        public void WriteLog(string publisher, string counter, string message)
+        {
+            WriteLog(string.Format("[{0}] <{1}> {2}", counter, publisher, message));
+        }
+
+        public void Close()
+        {
+            if (!m_closed)
+            {
+                m_logFile.Close();
+                m_closed = true;
+            }
+        }
+
+        private void Initialize(string fileName)
+        {
+            Directory.CreateDirectory(m_directory);
+            m_logFile = File.CreateText(m_fullPath = string.Format(@"{0}\{1}", m_directory, fileName));
+        }
+        #endregion
+
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (!m_isDisposed)
+            {
+                if (disposing)
+                {
+                    if (m_logFile != null)
+                    {
+                        m_logFile.Close();
+                        m_logFile.Dispose();
+                        m_logFile = null;
+                    }
+                }
+                m_isDisposed = true;
+            }
+        }
+    }
+}

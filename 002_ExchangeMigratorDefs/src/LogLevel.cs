@@ -1,0 +1,11 @@
+namespace Zaltavex.ExchangeMigratorLib.Enums
+{
+    public enum LogLevel
+    {
+        DebugPriority,
+        LowPriority,
+        NormalPriority,
+        HighPriority,
+        Error
+    }
+}

@@ -1,0 +1,10 @@
+using System.Xml.Serialization;
+
+namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
+{
+	public class UserQuery : ItemQuery
+	{
+		[XmlElement(ElementName = "domainstr")]
+		public string Domain { get; set; }
+	}
+}

@@ -1,0 +1,48 @@
+using Zaltavex.ExchangeMigratorDefs.Interfaces;
+using Zaltavex.ExchangeMigratorDefs.Utils;
+using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
+using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
+using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers.Base;
+
+namespace Zaltavex.ExchangeMigratorLib.Items.Objects
+{
+    public class IpmStickyNote : IpmGroupwareItemBase
+    {
+        #region Constructor
+
+        public IpmStickyNote(IpfStoreableFolderBase parentFolder, IItem item, string oid)
+            : base(parentFolder, item, oid, "IpmStickyNote")
+        {
+        }
+        #endregion
+
+        #region IpmItemBase members
+
+        public override void Load(bool load)
+        {
+            DoLoad<IVersitItem, ItemWrapper>(load, (wrapperType) => new ItemWrapper(wrapperType, "StickyNoteWrapper"));
+        }
+
+        #endregion
+
+        #region IpmGroupwareItemBase members
+
+        public override string GetVersit()
+        {
+            return DoGetVersit((iwGroupware, gid, m_oid) 
+                => iwGroupware.GetVCalendarVersit(gid, m_oid));
+        }
+
+        public override bool SaveItem(MigrationContext context)
+        {
+            return DoSaveItem<ItemWrapper>(context
+                , (groupwareCom, item, fid) =>
+                {
+                    m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, false);
+                }
+                , "note.ics");
+        }
+        #endregion
+
+    }
+}

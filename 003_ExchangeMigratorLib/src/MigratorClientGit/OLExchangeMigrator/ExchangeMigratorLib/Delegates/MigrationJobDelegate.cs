@@ -1,0 +1,4 @@
+namespace Zaltavex.ExchangeMigratorLib.Delegates
+{
+	public delegate void MigrationJobDelegate(string message);
+}

@@ -1,0 +1,214 @@
+using Azure.Identity;
+using Zaltavex.ExchangeMigratorDefs.Items;
+using Zaltavex.ExchangeMigratorDefs.Items.Base;
+using Zaltavex.ZaltavexUtils.Log;
+using Zaltavex.ZaltavexUtils.Log.Logger;
+using Microsoft.Graph;
+using Microsoft.Graph.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Zaltavex.ExchangeMigratorLib.GraphService
+{
+    public class GraphAccess
+    {
+        private readonly ClientSecretCredential m_authProvider;
+        private GraphServiceClient m_client;
+        private Helper m_log = new Helper("GraphClient");
+
+        public GraphAccess(string clientId, string clientSecret, string tenant)
+        {
+            m_authProvider = new ClientSecretCredential(tenant, clientId, clientSecret);
+            m_client = new GraphServiceClient(m_authProvider);
+        }
+
+        public GraphAccess(ClientSecretCredential authProvider)
+        {
+            m_authProvider = authProvider;
+            m_client = new GraphServiceClient(m_authProvider);
+        }
+
+        public List<MigratedItem> GetUserAccounts()
+        {
+            m_log.WriteLog(LogLevel.DEBUG, "Getting user accounts");
+            return GetUserAccountsImpl(null);
+        }
+
+        public List<MigratedItem> GetUserAccounts(string filter)
+        {
+            m_log.WriteLog(LogLevel.DEBUG, "Getting user accounts with filter: " + filter);
+            return GetUserAccountsImpl(filter);
+        }
+
+        public List<MigratedItem> GetDistributionGroups()
+        {
+            m_log.WriteLog(LogLevel.DEBUG, "Getting group accounts");
+            return GetDistributionGroupsImpl(null);
+        }
+
+        public List<MigratedItem> GetDistributionGroups(string filter)
+        {
+            m_log.WriteLog(LogLevel.DEBUG, "Getting group accounts with filter: " + filter);
+            return GetDistributionGroupsImpl(filter);
+        }
+
+        public List<MigratedDomain> GetDomains()
+        {
+            m_log.WriteLog(LogLevel.INFOMSG, "Getting list of domains");
+            List<MigratedDomain> domains = new List<MigratedDomain>();
+            Task getDomaisTask = GetAllDomainsAsync(new Func<Domain, bool>((Domain domain) => {
+                m_log.WriteLog(LogLevel.INFO, "Domain " + domain.Id + " found");
+                domains.Add(new MigratedDomain(domain.Id, "", new Dictionary<string, string>()));
+                return true;
+            }));
+            getDomaisTask.Wait();
+            if (!getDomaisTask.IsCompleted)
+            { 
+                throw new Exception("Failed to get domains list");
+            }
+
+            return domains;
+        }
+
+        public static void VerifyConnection(string clientId, string clientSecret, string tenant)
+        {
+            GraphAccess GraphObject = new GraphAccess(clientId, clientSecret, tenant);
+            Task connectionTask = GraphObject.VerifyConnectionAsync();
+            connectionTask.Wait();
+            if(!connectionTask.IsCompleted)
+            {
+                throw new Exception("Failed to test graph connection");
+            }
+        }
+
+        public List<MigratedItem> GetUserAccountsImpl(string filter)
+        {
+            List<MigratedItem> accounts = new List<MigratedItem>();
+
+            Task getUsersTask = GetUsersAsync(new Func<User, bool>((User user) => {
+                if(string.IsNullOrEmpty(user.Mail))
+                {
+                    m_log.WriteLog(LogLevel.INFOMSG, "Skipping entry " + user.Id + "(" + user.UserPrincipalName + ") it has no mail property");
+                    return true;
+                }
+
+                List<string> emails = new List<string>();
+                emails.Add(user.Mail);
+                if (user.OtherMails != null)
+                {
+                    foreach (var mail in user.OtherMails)
+                    {
+                        emails.Add(mail);
+                    }
+                }
+
+                m_log.WriteLog(LogLevel.DEBUG, "Entry " + user.Id + "(" + user.UserPrincipalName + ")");
+
+                MigratedItem account = new MigratedUser(user.Id, user.UserPrincipalName, null, emails, user.DisplayName, string.Empty,
+                                       new Dictionary<string, string>())
+                { AuthMode = 0, AuthModeValue = string.Empty };
+
+                accounts.Add(account);
+
+                return true; 
+            }), filter);
+
+            getUsersTask.Wait();
+
+            if (!getUsersTask.IsCompleted)
+            {
+                throw new Exception("Failed to get users list");
+            }
+
+            return accounts;
+        }
+
+        public List<MigratedItem> GetDistributionGroupsImpl(string filter)
+        {
+            List<MigratedItem> groups = new List<MigratedItem>();
+
+            Task getGroupTask = GetGroupsAsync(new Func<Group, bool>((Group group) =>
+            {
+                if (group.MailEnabled.GetValueOrDefault())
+                {
+                    string groupName = group.Mail;
+                    if (!group.GroupTypes.Contains("Unified"))
+                    {
+                        groups.Add(new MigratedMailingList(group.Id, groupName, groupName, null, new Dictionary<string, string>()));
+                    }
+                }
+                return true;
+            }), filter);
+
+            getGroupTask.Wait();
+
+            if (!getGroupTask.IsCompleted)
+            {
+                throw new Exception("Failed to get groups list");
+            }
+
+            return groups;
+        }
+
+        private async Task VerifyConnectionAsync()
+        {
+            await m_client.Domains.GetAsync((config) =>
+            {
+                config.QueryParameters.Select = new string[] { "id" };
+                config.QueryParameters.Top = 2;
+            });
+        }
+
+        private async Task GetAllDomainsAsync(Func<Domain,bool> collector)
+        {
+            DomainCollectionResponse domains = await m_client.Domains.GetAsync((config) =>
+            {
+                config.QueryParameters.Select = new string[] { "id" };
+            });
+            var pageIterator = Microsoft.Graph.PageIterator<Domain, DomainCollectionResponse>
+                .CreatePageIterator(
+                    m_client,
+                    domains,
+                    collector
+                );
+            await pageIterator.IterateAsync();
+        }
+
+        private async Task GetUsersAsync(Func<User,bool> collector, string filter)
+        {
+            UserCollectionResponse users = await m_client.Users.GetAsync((config) =>
+            {
+                config.Headers.Add("ConsistencyLevel", "eventual");
+                config.QueryParameters.Filter = filter;
+                config.QueryParameters.Count = true;
+            });
+            var pageIterator = Microsoft.Graph.PageIterator<User, UserCollectionResponse>
+                .CreatePageIterator(
+                    m_client,
+                    users,
+                    collector
+                );
+            await pageIterator.IterateAsync();
+        }
+
+        private async Task GetGroupsAsync(Func<Group,bool> collector, string filter)
+        {
+
+            GroupCollectionResponse groups = await m_client.Groups.GetAsync((config) =>
+            {
+                config.Headers.Add("ConsistencyLevel", "eventual");
+                config.QueryParameters.Filter = filter;
+                config.QueryParameters.Count = true;
+            });
+            var pageIterator = Microsoft.Graph.PageIterator<Group, GroupCollectionResponse>
+                .CreatePageIterator(
+                    m_client,
+                    groups,
+                    collector
+                );
+            await pageIterator.IterateAsync();
+        }
+    }
+}
