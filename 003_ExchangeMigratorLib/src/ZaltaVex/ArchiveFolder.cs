@@ -3,7 +3,7 @@ using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.IMAP;
 using Zaltavex.ExchangeMigratorLib.Utils;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using RcpClientWrapperImport;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Zaltavex.ExchangeMigratorDefs.Log
+namespace Zaltavex.ZaltavexUtils.Log
 {
     /// <summary>
     /// Allows to automatically generate of new names of logs
@@ -67,13 +67,26 @@ namespace Zaltavex.ExchangeMigratorDefs.Log
                 int increment = 0;
                 do
                 {
-                    m_directoryName = string.Format(@"{3}\{0:MMddyyyy}@{1:hhmmss}#{2}", time, time, increment, initialDirectory);
+                    m_directoryName = Path.Combine(initialDirectory, string.Format(@"{0:MMddyyyy}@{1:hhmmss}#{2}", time, time, increment));
                     ++increment;
                 } while (Directory.Exists(m_directoryName) && increment < 100);
 
                 m_directoryGenerated = !Directory.Exists(m_directoryName);
             }
             return m_directoryName;
+        }
+
+        /// <summary>
+        /// returns log directory name, and creates the directory when asked to
+        /// </summary>
+        public static string GetDirectoryName(string initialDirectory, bool create)
+        {
+            string directoryName = GetDirectoryName(initialDirectory);
+            if (create)
+            {
+                Directory.CreateDirectory(directoryName);
+            }
+            return directoryName;
         }
 
         /// <summary>

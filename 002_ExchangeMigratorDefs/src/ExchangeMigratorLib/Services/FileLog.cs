@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using Zaltavex.ExchangeMigratorDefs.Log;
+using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.Services
 {
@@ -14,8 +14,20 @@ namespace Zaltavex.ExchangeMigratorLib.Services
         private string m_fullPath;
         private StreamWriter m_logFile;
         private bool m_closed;
+        private DateTime m_openedOn;
+        private int m_rotated;
 
         public string TargetDirectory { get { return m_directory; } }
+
+        /// <summary>
+        /// Starts a new file when the day changes
+        /// </summary>
+        public bool Rotate { get; set; }
+
+        /// <summary>
+        /// Starts a new file when the file reaches this many bytes (0: never)
+        /// </summary>
+        public long RotateBySize { get; set; }
 
         public FileLog(string directory, string fileName)
         {
@@ -33,6 +45,12 @@ namespace Zaltavex.ExchangeMigratorLib.Services
 
             m_logFile.WriteLine(tmpString);
             m_logFile.Flush();
+            if ((Rotate && DateTime.Today != m_openedOn) || (RotateBySize > 0 && m_logFile.BaseStream.Length >= RotateBySize))
+            {
+                m_logFile.Close();
+                File.Move(m_fullPath, string.Format("{0}.{1}", m_fullPath, ++m_rotated));
+                Initialize(m_fileName);
+            }
         }
 
         public void WriteLog(string publisher, string counter, string message)
@@ -52,7 +70,8 @@ namespace Zaltavex.ExchangeMigratorLib.Services
         private void Initialize(string fileName)
         {
             Directory.CreateDirectory(m_directory);
-            m_logFile = File.CreateText(m_fullPath = string.Format(@"{0}\{1}", m_directory, fileName));
+            m_logFile = File.CreateText(m_fullPath = Path.Combine(m_directory, fileName));
+            m_openedOn = DateTime.Today;
         }
         #endregion
 

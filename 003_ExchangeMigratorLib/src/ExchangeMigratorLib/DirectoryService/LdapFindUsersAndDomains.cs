@@ -3,7 +3,7 @@ using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.Collections.Generic;
 

@@ -34,7 +34,7 @@ using Zaltavex.ExchangeMigratorLib.Services.Base;
 using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Newtonsoft.Json;
 using RcpClientWrapperImport;
 

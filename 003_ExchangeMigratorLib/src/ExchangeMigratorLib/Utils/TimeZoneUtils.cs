@@ -1,6 +1,6 @@
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using MailClient.Schedule.TimeZone;
 using System;
 using System.Runtime.InteropServices;

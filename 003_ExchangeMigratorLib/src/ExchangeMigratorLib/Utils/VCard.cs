@@ -1,4 +1,4 @@
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.Collections.Generic;
 

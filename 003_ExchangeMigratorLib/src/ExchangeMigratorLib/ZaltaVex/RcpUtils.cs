@@ -2,7 +2,7 @@ using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorJournal.Enums;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using RcpClientWrapperImport;
 using System;
 using System.IO;

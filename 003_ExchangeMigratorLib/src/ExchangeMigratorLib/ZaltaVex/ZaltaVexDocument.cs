@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using RcpClientWrapperImport;
 using Zaltavex.ZaltavexUtils.Log;
 using System.IO;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System.Security.Cryptography;
 
 namespace Zaltavex.ExchangeMigratorLib.ZaltaVex

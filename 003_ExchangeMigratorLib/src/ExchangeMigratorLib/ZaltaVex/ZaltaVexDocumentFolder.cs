@@ -7,7 +7,7 @@ using Zaltavex.ExchangeMigratorDefs.Items.Stats;
 using Zaltavex.ExchangeMigratorDefs.Folders;
 using Zaltavex.ExchangeMigratorLib.Com;
 using System.Collections.Generic;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 using RcpClientWrapperImport;
 using System.Linq;

@@ -3,7 +3,7 @@ using Zaltavex.ExchangeMigratorDefs.Mailbox;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Com;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System.Collections.Generic;
 
 namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {

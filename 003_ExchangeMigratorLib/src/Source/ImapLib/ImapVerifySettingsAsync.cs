@@ -1,5 +1,5 @@
 using Zaltavex.ExchangeMigratorJournal.Settings;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 
 namespace Zaltavex.ExchangeMigratorLib.IMAP
 {

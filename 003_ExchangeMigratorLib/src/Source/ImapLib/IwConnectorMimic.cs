@@ -1,7 +1,7 @@
 using ImapX.Parsing;
 using System;
 using System.Text.RegularExpressions;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.IMAP.Commands

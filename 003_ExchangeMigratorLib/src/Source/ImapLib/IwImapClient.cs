@@ -11,7 +11,7 @@ using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorLib.IMAP.Commands;
 using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
 using ImapX.Enums;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using System.Security.Authentication;
 using System.Threading;

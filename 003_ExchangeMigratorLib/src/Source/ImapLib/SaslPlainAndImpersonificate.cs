@@ -2,7 +2,7 @@ using ImapX.Authentication;
 using System;
 using System.Text;
 using System.Text.RegularExpressions;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.IMAP.Commands

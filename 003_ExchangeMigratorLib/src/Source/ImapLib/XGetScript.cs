@@ -1,7 +1,7 @@
 using ImapX.Parsing;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 using System;
 

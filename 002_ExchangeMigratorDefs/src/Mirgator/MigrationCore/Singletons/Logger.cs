@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Zaltavex.ExchangeMigratorDefs.Log;
-using Zaltavex.ExchangeMigratorLib.Enums;
+using System.Threading;
 using Zaltavex.ExchangeMigratorLib.Services;
 
 
-namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
+namespace Zaltavex.ZaltavexUtils.Log
 {
     public class Logger
     {
@@ -16,6 +15,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
         private LogLevel m_logLevel = LogLevel.DebugPriority;
         private readonly object m_locker = new object();
         private string m_fullPath;
+        private List<string> m_memoryLog;
+        private bool m_memoryLogOpened;
+        private static readonly string[] s_levelNames = { "TRACE", "DEBUG", "INFO", "NORMAL", "WARNING", "ERROR", "FATAL" };
         #region Instance creation
         private Logger()
         {
@@ -37,12 +39,61 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
             m_logLevel = level;
         }
 
+        /// <summary>
+        /// Nothing is written while false
+        /// </summary>
+        public bool Enabled { get; set; } = true;
+
+        /// <summary>
+        /// Starts a new file when the day changes
+        /// </summary>
+        public bool Rotate { get; set; }
+
+        /// <summary>
+        /// Starts a new file when the file reaches this many bytes (0: never)
+        /// </summary>
+        public long RotateBySize { get; set; }
+
+        public bool LogThreadId { get; set; }
+
+        public bool TrimMessage { get; set; }
+
+        /// <summary>
+        /// Writes the level name before each message
+        /// </summary>
+        public bool LogPriority { get; set; }
+
+        /// <summary>
+        /// Keeps the messages in memory until the file log is created; they are written into it then
+        /// </summary>
+        public void CreateMemoryLog()
+        {
+            lock (Locker)
+            {
+                m_memoryLog = new List<string>();
+            }
+        }
+
+        public void Open()
+        {
+            lock (Locker)
+            {
+                m_memoryLogOpened = m_memoryLog != null;
+            }
+        }
+
 
         public void CreateLog(string fullPath, string fileName)
         {
             lock (Locker)
             {
-                m_log = new FileLog(m_fullPath = fullPath, fileName);
+                m_log = new FileLog(m_fullPath = fullPath, fileName) { Rotate = Rotate, RotateBySize = RotateBySize };
+                if (m_memoryLog != null)
+                {
+                    m_memoryLog.ForEach(m_log.WriteLog);
+                    m_memoryLog = null;
+                    m_memoryLogOpened = false;
+                }
             }
         }
 
@@ -66,22 +117,13 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
 
         public void WriteLog(LogLevel level, string publisher, string counter, string message)
         {
-            if (level >= m_logLevel)
-            {
-                lock (Locker)
-                {
-                    if (m_log != null)
-                    {
-                        m_log.WriteLog(publisher, counter, message);
-                    }
-                }
-            }
+            WriteLog(level, string.Format("[{0}] <{1}> {2}", counter, publisher, TrimMessage ? message?.Trim() : message));
         }
 
 
         public void WriteByteLog(string fileName, byte[] array)
         {
-            string path = string.Format(@"{0}\{1}", m_fullPath, fileName);
+            string path = Path.Combine(m_fullPath, fileName);
 
             using (Stream stream = File.Create(path))
             {
@@ -95,13 +137,25 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
 
         public void WriteLog(LogLevel level, string message)
         {
-            if (level >= m_logLevel)
+            if (Enabled && level >= m_logLevel)
             {
+                if (LogThreadId)
+                {
+                    message = string.Format("({0}) {1}", Thread.CurrentThread.ManagedThreadId, message);
+                }
+                if (LogPriority)
+                {
+                    message = string.Format("{0} {1}", s_levelNames[(int)level], message);
+                }
                 lock (Locker)
                 {
                     if (m_log != null)
                     {
                         m_log.WriteLog(message);
+                    }
+                    else if (m_memoryLogOpened)
+                    {
+                        m_memoryLog.Add(message);
                     }
                 }
             }
@@ -109,7 +163,13 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
 
         public void Close()
         {
-            m_log.Close();
+            lock (Locker)
+            {
+                m_log?.Close();
+                m_log = null;
+                m_memoryLog = null;
+                m_memoryLogOpened = false;
+            }
         }
 
         public class Helper

@@ -1,7 +1,7 @@
 using Zaltavex.ExchangeMigratorLib.Enums;
 using Zaltavex.ExchangeMigratorLib.Exceptions;
 using Zaltavex.ExchangeMigratorLib.Migrations.Base;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.Collections.Generic;
 

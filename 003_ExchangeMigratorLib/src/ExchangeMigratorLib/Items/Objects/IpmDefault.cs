@@ -4,7 +4,7 @@ using Zaltavex.ExchangeMigratorLib.Enums;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorLib.Versit;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects

@@ -3,7 +3,7 @@ using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.IO;
 using Zaltavex.ExchangeMigratorLib.Versit;

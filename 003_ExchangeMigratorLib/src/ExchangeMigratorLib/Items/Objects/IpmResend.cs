@@ -5,7 +5,7 @@ using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorLib.Modules.Migration;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects

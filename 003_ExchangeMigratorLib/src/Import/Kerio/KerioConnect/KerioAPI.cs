@@ -3,7 +3,7 @@ using Zaltavex.ExchangeMigratorJournal.Database;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.HTTP;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;

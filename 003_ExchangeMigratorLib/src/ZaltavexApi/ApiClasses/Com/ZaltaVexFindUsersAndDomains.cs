@@ -8,7 +8,7 @@ using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Groupware;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using RcpClientWrapperImport;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@ using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Common;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.Collections.Generic;
 

@@ -5,7 +5,7 @@ using Zaltavex.ExchangeMigratorLib.Exceptions;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Migrations.Base;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorLib.Modules.Migration;
 using Zaltavex.ExchangeMigratorLib.Versit;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;

@@ -2,7 +2,7 @@ using Ews = Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Migrations.Base;
-using Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorLib.Versit;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
 

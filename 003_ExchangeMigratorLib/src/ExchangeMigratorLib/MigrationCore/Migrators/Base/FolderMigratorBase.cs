@@ -19,7 +19,7 @@ using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 
 namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
 {

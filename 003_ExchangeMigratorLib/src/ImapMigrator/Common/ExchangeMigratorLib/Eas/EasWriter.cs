@@ -5,7 +5,7 @@ using System.Text;
 using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ZaltaVexUtils.Protocols;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Exchange.WebServices.Data;
 
 namespace Zaltavex.ExchangeMigratorLib.Eas

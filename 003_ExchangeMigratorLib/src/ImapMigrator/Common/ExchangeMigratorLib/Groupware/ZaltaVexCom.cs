@@ -10,7 +10,7 @@ using Zaltavex.ExchangeMigratorLib.HTTP;
 using Zaltavex.ExchangeMigratorLib.Eas;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 
 namespace Zaltavex.ExchangeMigratorLib.Groupware
 {

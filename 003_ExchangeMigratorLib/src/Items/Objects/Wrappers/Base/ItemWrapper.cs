@@ -1,5 +1,5 @@
 using System;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorJournal.Settings;

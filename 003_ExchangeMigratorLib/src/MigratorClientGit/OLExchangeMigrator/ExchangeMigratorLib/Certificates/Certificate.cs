@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Zaltavex.ExchangeMigratorDefs.Utils;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.Certificates

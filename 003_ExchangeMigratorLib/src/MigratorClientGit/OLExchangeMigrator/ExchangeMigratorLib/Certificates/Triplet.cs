@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorLib.Certificates.Triplets;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.Certificates

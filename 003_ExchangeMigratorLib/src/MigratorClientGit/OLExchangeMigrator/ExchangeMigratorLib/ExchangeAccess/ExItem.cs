@@ -4,7 +4,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorJournal.Settings;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ZaltavexUtils.Log;
 
 namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess

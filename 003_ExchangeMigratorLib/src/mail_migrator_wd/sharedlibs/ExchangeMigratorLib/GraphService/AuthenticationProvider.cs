@@ -1,5 +1,5 @@
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Identity.Client;
 using System;
 using System.Net.Http.Headers;

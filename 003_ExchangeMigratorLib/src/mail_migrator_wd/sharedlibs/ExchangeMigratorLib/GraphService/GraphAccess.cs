@@ -2,7 +2,7 @@ using Azure.Identity;
 using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
 using System;

@@ -5,7 +5,7 @@ using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Azure.Identity;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 

@@ -6,7 +6,7 @@ using Zaltavex.ExchangeMigratorLib.Utils;
 using Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using static Zaltavex.ExchangeMigratorLib.Utils.VObject;
 
 namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess

@@ -20,7 +20,7 @@ using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
 using Zaltavex.ExchangeMigratorLib.MigrationCore.Base;
 using Zaltavex.ExchangeMigratorLib.MigrationCore.ZaltaVex;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Zaltavex.ExchangeMigratorJournal.Core;
 using Newtonsoft.Json;
 

@@ -1,5 +1,5 @@
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Exchange.WebServices.Data;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System.IO;
 using Zaltavex.ZaltavexUtils.Log;
-using Zaltavex.ZaltavexUtils.Log.Logger;
+using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
