@@ -1,6 +1,9 @@
 using System;
+using System.IO;
 using Zaltavex.ExchangeMigratorConsole.Core.ApplicationInternals;
 using Zaltavex.ExchangeMigratorConsole.Localization;
+using Zaltavex.ExchangeMigratorJournal.Core;
+using Zaltavex.ExchangeMigratorJournal.Settings;
 
 namespace Zaltavex.ExchangeMigratorConsole
 {
@@ -27,6 +30,16 @@ namespace Zaltavex.ExchangeMigratorConsole
                 {
                     Console.Error.WriteLine(TextTranslator.Instance.Translate("Usage"));
                     exitCode = 2;
+                }
+                else
+                {
+                    // Step 2: the settings file, then the journal in the folder it names (relative to the settings file).
+                    MigratorSettings.Load(args[0]);
+                    string journal = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), MigratorSettings.Instance.JournalPath);
+                    JournalOperator.Instance.Open(journal);
+                    core.DoLog("Settings read from " + Path.GetFullPath(args[0]) + ", journal opened in " + journal);
+                    Console.WriteLine("Settings: " + Path.GetFullPath(args[0]));
+                    Console.WriteLine("Journal: " + journal);
                 }
             }
             catch (Exception ex)

@@ -67,7 +67,7 @@ namespace Zaltavex.ExchangeMigratorDefs.Items.Base
         {
             get 
             {
-                string[] parts = m_smtpAddress.Split(new char[] { '@' });
+                string[] parts = TargetAddress.Split(new char[] { '@' });
                 string name = string.Empty;
                 if (parts.Length > 0)
                 {
@@ -82,7 +82,7 @@ namespace Zaltavex.ExchangeMigratorDefs.Items.Base
         /// </summary>
         public virtual string TargetDomain
         {
-            get { string[] parts = m_smtpAddress.Split(new char[] { '@' });
+            get { string[] parts = TargetAddress.Split(new char[] { '@' });
                 string domain = string.Empty;
                 if (parts.Length > 1)
                 {

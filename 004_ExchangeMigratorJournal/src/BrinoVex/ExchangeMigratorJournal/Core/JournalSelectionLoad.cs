@@ -14,7 +14,7 @@ namespace Zaltavex.ExchangeMigratorJournal.Core {
             m_domainName = domainName;
         }
 
-        protected override void DoAsyncOperation() {
+        protected override void DoOperation() {
             m_selection = JournalOperator.Instance.LoadSelection(m_domainName);
         }
     }

@@ -11,7 +11,7 @@ namespace Zaltavex.ExchangeMigratorJournal.Core {
             m_domainName = domainName;
         }
 
-        protected override void DoAsyncOperation() {
+        protected override void DoOperation() {
             JournalOperator.Instance.SaveSelection(m_domainName, m_selection);
         }
     }
