@@ -25,6 +25,8 @@ namespace StandInServer
             m_requestedPorts = new[] { zaltaVexImapPort, kerioImapPort, httpPort };
             ZaltaVex = new MailStore(Path.Combine(DataDir, "zaltavex"), Flavour.ZaltaVex);
             Kerio = new MailStore(Path.Combine(DataDir, "kerio"), Flavour.Kerio);
+            StandInServer.Http.ZaltaVexTarget.Register(this);
+            StandInServer.Http.KerioAdminHandler.Register(this);
         }
 
         public string DataDir { get; }
