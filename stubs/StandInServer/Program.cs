@@ -1,5 +1,5 @@
 // Stand-in for the ZaltaVex server and Kerio Connect: own code written from the callers in this repository; not the
-// vendor's code. Start: mono StandInServer.exe --data DIR [--zaltavex-imap PORT] [--kerio-imap PORT] [--http PORT] [--verbose]
+// vendor's code. Start: mono StandInServer.exe --data DIR [--zaltavex-imap PORT] [--kerio-imap PORT] [--http PORT] [--https PORT --cert PFX] [--verbose]
 using System;
 using System.Threading;
 
@@ -10,7 +10,8 @@ namespace StandInServer
         private static int Main(string[] args)
         {
             string data = null;
-            int zaltaVex = 0, kerio = 0, http = 0;
+            string cert = null;
+            int zaltaVex = 0, kerio = 0, http = 0, https = 0;
             bool verbose = false;
             try
             {
@@ -22,6 +23,8 @@ namespace StandInServer
                         case "--zaltavex-imap": zaltaVex = int.Parse(args[++i]); break;
                         case "--kerio-imap": kerio = int.Parse(args[++i]); break;
                         case "--http": http = int.Parse(args[++i]); break;
+                        case "--https": https = int.Parse(args[++i]); break;
+                        case "--cert": cert = args[++i]; break;
                         case "--verbose": verbose = true; break;
                         default: throw new ArgumentException(args[i]);
                     }
@@ -33,7 +36,7 @@ namespace StandInServer
             }
             catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
             {
-                Console.Error.WriteLine("Usage: StandInServer.exe --data DIR [--zaltavex-imap PORT] [--kerio-imap PORT] [--http PORT] [--verbose]  (port 0 or none: a free port)");
+                Console.Error.WriteLine("Usage: StandInServer.exe --data DIR [--zaltavex-imap PORT] [--kerio-imap PORT] [--http PORT] [--https PORT --cert PFX] [--verbose]  (port 0 or none: a free port)");
                 return 2;
             }
 
@@ -48,6 +51,10 @@ namespace StandInServer
                 Console.WriteLine("zaltavex-imap 127.0.0.1:" + server.ZaltaVexImapPort);
                 Console.WriteLine("kerio-imap 127.0.0.1:" + server.KerioImapPort);
                 Console.WriteLine("http 127.0.0.1:" + server.HttpPort);
+                if (cert != null)
+                {
+                    Console.WriteLine("https 127.0.0.1:" + Http.GraphHandler.ListenHttps(server, https, cert));
+                }
                 Console.Out.Flush();
                 Thread.Sleep(Timeout.Infinite); // until killed or Ctrl+C
             }

@@ -27,6 +27,7 @@ namespace StandInServer
             Kerio = new MailStore(Path.Combine(DataDir, "kerio"), Flavour.Kerio);
             StandInServer.Http.ZaltaVexTarget.Register(this);
             StandInServer.Http.KerioAdminHandler.Register(this);
+            StandInServer.Http.GraphHandler.Register(this);
         }
 
         public string DataDir { get; }
