@@ -59,7 +59,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             {
                 if (WeddingAnniversary.HasValue)
                 {
-                    wr.AddElementWithDefaultPrefix("Anniversary", Zaltavex.ZaltaVexUtils.Protocols.ProtocolUtils.GetEasDateZulu(WeddingAnniversary.Value));
+                    wr.AddElementWithDefaultPrefix("Anniversary", Zaltavex.ExchangeMigratorLib.Protocols.ProtocolUtils.GetEasDateZulu(WeddingAnniversary.Value));
                 }
             }
 
@@ -68,7 +68,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             {
                 if (Birthday.HasValue)
                 {
-                    wr.AddElementWithDefaultPrefix("Birthday", Zaltavex.ZaltaVexUtils.Protocols.ProtocolUtils.GetEasDateZulu(Birthday.Value));
+                    wr.AddElementWithDefaultPrefix("Birthday", Zaltavex.ExchangeMigratorLib.Protocols.ProtocolUtils.GetEasDateZulu(Birthday.Value));
                 }
             }
 

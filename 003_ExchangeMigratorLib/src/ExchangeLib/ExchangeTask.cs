@@ -68,7 +68,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 body = body.Replace("\r\n", "\\n")
                     .Replace(";", "\\;")
                     .Replace(",", "\\,");
-                return MigratorSettings.Instance.ExchangeServerVersion < ExchangeServerVersion.Exchange2013 ? 
+                return MigratorSettings.Instance.ExchangeServerVersion < ExchangeVersion.Exchange2013 ? 
                     "<html><body>" + body.Replace("\\n", "<br>") + "</body></html>" :
                     body;
             }

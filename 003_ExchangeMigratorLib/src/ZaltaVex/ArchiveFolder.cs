@@ -5,6 +5,7 @@ using Zaltavex.ExchangeMigratorLib.Utils;
 using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using RcpClientWrapperImport;
+using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 using System;
 using System.Collections.Generic;
 

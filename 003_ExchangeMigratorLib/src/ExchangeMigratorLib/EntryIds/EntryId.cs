@@ -137,7 +137,7 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
         /// <returns></returns>
         protected byte GetBits(byte input, int offset, int length)
         {
-            return (byte)((byte)(input << offset) >> (8 - (length + offset)));
+            return (byte)((byte)(input << offset) >> (8 - length));
         }
     }
 
@@ -244,8 +244,8 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
                         // Bit padding: first bit is 0
                         if (GetBits(encodedData[0], 0, 1) == 0)
                         {
-                            Mae = GetBits(encodedData[0], 2, 2);
-                            Format = GetBits(encodedData[0], 4, 4);
+                            Mae = GetBits(encodedData[0], 1, 2);
+                            Format = GetBits(encodedData[0], 3, 4);
                             M = GetBits(encodedData[0], 7, 1) != 0;
                             U = GetBits(encodedData[1], 0, 1) != 0;
 

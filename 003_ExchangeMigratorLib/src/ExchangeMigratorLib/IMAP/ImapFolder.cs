@@ -1,10 +1,8 @@
 using Zaltavex.ExchangeMigratorDefs;
 using Zaltavex.ExchangeMigratorDefs.Enums;
-using Zaltavex.ExchangeMigratorDefs.Exceptions;
 using Zaltavex.ExchangeMigratorDefs.Folders;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ExchangeMigratorDefs.Items.Stats.Statistics;
-using Zaltavex.ExchangeMigratorDefs.Others;
+using static Zaltavex.ExchangeMigratorDefs.Items.Stats.Statistics;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Items;
 using Zaltavex.ZaltavexUtils.Log;
@@ -21,7 +19,7 @@ using Folder = ImapX.Folder;
 
 namespace Zaltavex.ExchangeMigratorLib.IMAP
 {
-    public class ImapFolder : FolderBase<Folder, Message>, ITargetFolder
+    public class ImapFolder : FolderBase<Folder, Message>, IFolder, ITargetFolder
     {
         private static readonly string uidnext = "uidnext";
         private readonly Logger.Helper m_log = new Logger.Helper(nameof(ImapFolder));

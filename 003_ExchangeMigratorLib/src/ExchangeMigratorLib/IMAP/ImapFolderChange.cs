@@ -1,5 +1,4 @@
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ExchangeMigratorDefs.Others;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Items;
 using Zaltavex.ZaltavexUtils.Log;

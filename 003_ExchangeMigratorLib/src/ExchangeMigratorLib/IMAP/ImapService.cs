@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
-using Zaltavex.ZaltavexUtils.MiscSupport;
 using System.IO;
 using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex;

@@ -4,39 +4,27 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Zaltavex.ExchangeMigratorDefs.Enums;
-using Zaltavex.ExchangeMigratorDefs.ExTypes;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ExchangeMigratorDefs.Items.Stats;
-using Zaltavex.ExchangeMigratorDefs.MasterObjects.Interfaces;
-using Zaltavex.ExchangeMigratorDefs.ServiceTypes;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorLib.Com;
 using Zaltavex.ExchangeMigratorLib.ExchangeAccess;
-using Zaltavex.ExchangeMigratorLib.Folders;
-using Zaltavex.ExchangeMigratorLib.Folders.Base;
-using Zaltavex.ExchangeMigratorLib.Folders.Calendar;
-using Zaltavex.ExchangeMigratorLib.Folders.GroupFolders;
-using Zaltavex.ExchangeMigratorLib.Folders.Mail;
-using Zaltavex.ExchangeMigratorLib.Folders.Tasks;
-using Zaltavex.ExchangeMigratorLib.Folders.ToDo;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.IMAP;
-using Zaltavex.ExchangeMigratorLib.IMAP.Model;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi;
 using Zaltavex.ExchangeMigratorLib.MasterObjects;
-using Zaltavex.ExchangeMigratorLib.MasterObjects.Kerio;
 using Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators;
 using Zaltavex.ExchangeMigratorLib.Services;
-using Zaltavex.ExchangeMigratorLib.Services.Base;
 using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Newtonsoft.Json;
 using RcpClientWrapperImport;
+using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 
 namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
 {
@@ -389,7 +377,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
                                 MigratedPublicFolder migratedPublicFolder = masterObject as MigratedPublicFolder;
                                 PublicFoldersMigration publicFolderMigrator = new PublicFoldersMigration(connection, migratedPublicFolder);
                                 InitMigrator(statistic, publicFolderMigrator);
-                                publicFolderMigrator.CreateItem(migratedPublicFolder.RootFolder);
+                                publicFolderMigrator.CreateItem((IFolder)migratedPublicFolder.RootFolder);
                                 break;
                             }
 

@@ -62,7 +62,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
             }
             if (i == members.Length)
             {
-                throw new InvalidOperationException("Missing AdjustmentRule.m_baseUtcOffsetDelta");
+                return null; // Mono's AdjustmentRule has no such member (its rules carry no delta)
             }
             return members[i];
         }
@@ -75,7 +75,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
         private static TimeSpan GetStandardBias(TimeZoneInfo.AdjustmentRule rule)
         {
             // The standard bias is the difference between the base UTC offset and the UTC offset of the rule.
-            var ret = rule != null
+            var ret = rule != null && m_baseUtcOffsetDeltaInfo != null
                 ? (TimeSpan)FormatterServices.GetObjectData(rule,
                     new MemberInfo[] { m_baseUtcOffsetDeltaInfo })[0]
                 : new TimeSpan(0);
@@ -208,7 +208,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
         public static TimeZoneInfo GetTzInfo(Func<TimeZoneInfo> accessor, string tzName)
         {
             //exchange server supports TZ
-            if (MigratorSettings.Instance.ExchangeServerVersion > MigratorSettings.ExchangeServerVersions.Exchange2007)
+            if (MigratorSettings.Instance.ExchangeServerVersion > Microsoft.Exchange.WebServices.Data.ExchangeVersion.Exchange2007_SP1)
             {
                 if (accessor != null)
                 {

@@ -10,6 +10,7 @@ using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorLib.Com;
 using System.Collections.Generic;
 using RcpClientWrapperImport;
+using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 using Zaltavex.ZaltavexUtils.Log;
 using System.IO;
 using static Zaltavex.ZaltavexUtils.Log.Logger;

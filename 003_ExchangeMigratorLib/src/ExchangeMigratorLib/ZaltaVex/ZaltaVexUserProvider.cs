@@ -1,5 +1,4 @@
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ExchangeMigratorDefs.Mailbox;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Com;
 using Zaltavex.ZaltavexUtils.Log;

@@ -12,8 +12,6 @@ using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers;
-using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers.Lotus;
-using Zaltavex.ExchangeMigratorLib.UI.Forms;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 {

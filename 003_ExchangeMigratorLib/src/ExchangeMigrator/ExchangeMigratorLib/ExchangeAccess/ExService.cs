@@ -79,8 +79,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 folderChange.MoreChangesAvailable,
                 folderChange.SyncState,
                 folderChange,
-                (fCh) => fCh.FolderId.UniqueId,
-                assignFolder: false);
+                (fCh) => fCh.FolderId.UniqueId);
         }
 
         public IChangeCollection<IItemChange> SyncFolderItems(IFolder folder, string dbSyncState)
@@ -274,6 +273,14 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Members of a group; an Exchange group's source id is its address (see MigratedGroup), which EWS expands.
+        /// </summary>
+        public List<string> ExpandGroup(string sourceSid)
+        {
+            return ExpandMailingList(sourceSid);
         }
 
         public void ExpandPublicFolders(out string message)

@@ -1,6 +1,5 @@
-using Zaltavex.ExchangeMigratorLib.Enums;
+using Zaltavex.ZaltavexUtils.Log;
 using Zaltavex.ExchangeMigratorLib.Exceptions;
-using Zaltavex.ExchangeMigratorLib.Migrations.Base;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using System;
 using System.Collections.Generic;

@@ -72,17 +72,17 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects
             switch (name)
             {
                 case WellKnownFolderName.Inbox:
-                    return ZaltaVexFolderType.FOLDER_INBOX;
+                    return ZaltaVexFolderType.Inbox;
                 case WellKnownFolderName.JunkEmail:
-                    return ZaltaVexFolderType.FOLDER_SPAM;
+                    return ZaltaVexFolderType.Junk;
                 case WellKnownFolderName.Drafts:
-                    return ZaltaVexFolderType.FOLDER_DRAFTS;
+                    return ZaltaVexFolderType.Drafts;
                 case WellKnownFolderName.SentItems:
-                    return ZaltaVexFolderType.FOLDER_SENT;
+                    return ZaltaVexFolderType.Sent;
                 case WellKnownFolderName.DeletedItems:
-                    return ZaltaVexFolderType.FOLDER_TRASH;
+                    return ZaltaVexFolderType.Trash;
                 default:
-                    return ZaltaVexFolderType.FOLDER_INVALID;
+                    return ZaltaVexFolderType.Default;
             }
         }
 

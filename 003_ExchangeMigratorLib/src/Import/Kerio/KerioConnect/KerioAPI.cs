@@ -33,16 +33,16 @@ namespace Zaltavex.ExchangeMigratorLib.KerioConnect
 		public string DownloadPhotoBase64(string url)
 		{
 			var httpHandler = new HttpRequestResponseHandler(m_httpClient) { Token = Token };
-			var request = httpHandler.InitRequest("imag/jpeg", null, null, url);
+			var request = httpHandler.InitRequest("image/jpeg", null, null, url);
 
 			var photo = httpHandler.ProcessRequestAndGetResponse(request, (content) => { return content.ReadAsByteArrayAsync(); });
 
 			return System.Convert.ToBase64String(photo);
 		}
 
-		public bool Connect(string host, int port)
+		public bool Connect(string host, int port, bool useTls = true)
 		{
-			m_httpClient = new HttpClient() { BaseAddress = new Uri($"https://{host}:{port}/admin/api/jsonrpc/") };
+			m_httpClient = new HttpClient() { BaseAddress = new Uri($"{(useTls ? "https" : "http")}://{host}:{port}/admin/api/jsonrpc/") };
 			return Reconnect();
 		}
 

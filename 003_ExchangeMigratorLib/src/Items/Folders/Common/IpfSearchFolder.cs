@@ -1,10 +1,8 @@
 using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorDefs.Folders;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ExchangeMigratorDefs.Settings;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorJournal.Settings;
-using Zaltavex.ExchangeMigratorLib.Exceptions.Impersonation;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;

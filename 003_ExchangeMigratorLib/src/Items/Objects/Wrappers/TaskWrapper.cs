@@ -6,7 +6,7 @@ using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers.Base;
 using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorJournal.Settings;
-using Zaltavex.ZaltaVexUtils.Protocols;
+using Zaltavex.ExchangeMigratorLib.Protocols;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 {
@@ -134,7 +134,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 			propertySet.Add(TaskSchema.StatusDescription);
 			propertySet.Add(TaskSchema.TotalWork);
 			propertySet.Add(ItemSchema.Body);
-			if (MigratorSettings.Instance.ExchangeServerVersion >= ExchangeServerVersion.Exchange2010SP1)
+			if (MigratorSettings.Instance.ExchangeServerVersion >= ExchangeVersion.Exchange2010_SP1)
 			{
 				propertySet.Add(ItemSchema.ConversationId);
 			}
@@ -238,10 +238,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 				case RecurrenceType.Daily:
 					return "DAILY";
 				case RecurrenceType.Monthly:
+				case RecurrenceType.RelativeMonthly:
 					return "MONTHLY";
 				case RecurrenceType.Weekly:
 					return "WEEKLY";
 				case RecurrenceType.Yearly:
+				case RecurrenceType.RelativeYearly:
 					return "YEARLY";
 				default:
 					throw new Exception($"Recurrence type {type} not supported");
@@ -326,7 +328,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 			{
 				case RecurrenceType.RelativeYearly:
 					{
-						return $";BYMONTH={(int)recurrence.Month}{GetByDayPart(recurrence)};BYSETPOS={recurrence.DayOfTheWeekIndex}";
+						return $";BYMONTH={(int)recurrence.Month}{GetByDayPart(recurrence)};BYSETPOS={GetSetPos(recurrence.DayOfTheWeekIndex)}";
 					}
 				case RecurrenceType.Monthly:
 					{
@@ -334,7 +336,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 					}
 				case RecurrenceType.RelativeMonthly:
 					{
-						return $";BYDAY={GetByDayPart(recurrence.DayOfTheWeek)};BYSETPOS={recurrence.DayOfTheWeekIndex}";
+						return $";BYDAY={GetByDayPart(recurrence.DayOfTheWeek)};BYSETPOS={GetSetPos(recurrence.DayOfTheWeekIndex)}";
 					}
 				case RecurrenceType.Weekly:
 					{
@@ -345,6 +347,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 			}
 		}
+
+		private static int GetSetPos(DayOfTheWeekIndex index) => index == DayOfTheWeekIndex.Last ? -1 : (int)index + 1;
 
 		private string GetRRule(IRecurrence recurrence)
 		{
@@ -367,7 +371,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 		private string AttendeeProperty(string contact)
 		{
-			return "ATTENDEE;ROLE=REQ-PARTICIPANT:mailto=" + contact;
+			return "ATTENDEE;ROLE=REQ-PARTICIPANT:mailto:" + contact;
 		}
 	}
 }

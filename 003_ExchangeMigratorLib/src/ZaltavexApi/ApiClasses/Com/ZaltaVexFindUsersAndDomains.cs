@@ -10,6 +10,7 @@ using Zaltavex.ExchangeMigratorLib.ZaltaVex;
 using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using RcpClientWrapperImport;
+using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 using System;
 using System.Collections.Generic;
 

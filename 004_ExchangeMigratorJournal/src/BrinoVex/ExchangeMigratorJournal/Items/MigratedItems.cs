@@ -81,7 +81,9 @@ namespace Zaltavex.ExchangeMigratorDefs.Items.Base
 
 namespace Zaltavex.ExchangeMigratorDefs.Items
 {
+    using Zaltavex.ExchangeMigratorDefs.Enums;
     using Zaltavex.ExchangeMigratorDefs.Items.Base;
+    using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
 
     public class MigratedUser : MigratedItem
     {
@@ -99,6 +101,13 @@ namespace Zaltavex.ExchangeMigratorDefs.Items
         public string AuthModeValue { get; set; }
         public string Password { get; set; }
         public string CompanyContactId { get; set; }
+
+        /// <summary>
+        /// The source's special folders by folder id (filled when the user's folders are bound).
+        /// </summary>
+        public Dictionary<string, ZaltaVexFolderType> FolderTypeMap { get; } = new Dictionary<string, ZaltaVexFolderType>();
+        public ZaltaVexContentFilter ContentFilter { get; set; }
+        public AutoResponderConfig AutoResponder { get; set; }
     }
 
     public class MigratedMailingList : MigratedItem

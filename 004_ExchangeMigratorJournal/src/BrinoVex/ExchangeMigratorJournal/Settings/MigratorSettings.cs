@@ -120,6 +120,11 @@ namespace Zaltavex.ExchangeMigratorJournal.Settings
         public int KerioImapPort { get; set; } = 993;
         public bool KerioImapUseTls { get; set; } = true;
         public bool KerioImapAlwaysTrust { get; set; }
+        /// <summary>The Kerio Admin API (JSON-RPC at /admin/api/jsonrpc/) on KerioHost: port, TLS, administrator.</summary>
+        public int KerioAdminPort { get; set; } = 4040;
+        public bool KerioAdminUseTls { get; set; } = true;
+        public string KerioAdminUsername { get; set; }
+        public string KerioAdminPassword { get; set; }
 
         // ZaltaVex source
         public string ZaltavexSourceLocation { get; set; }

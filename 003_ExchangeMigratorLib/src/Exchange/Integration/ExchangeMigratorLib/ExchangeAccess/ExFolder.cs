@@ -12,10 +12,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
     using ExchangeMigratorJournal.Settings;
     using System.Threading;
     using ExchangeMigratorJournal.Core;
-    using Model;
-    using ZaltavexUtils.Log.Logger;
+    using static ZaltavexUtils.Log.Logger;
     using ZaltavexUtils.Log;
-    using Items.Stats;
     using ExchangeMigratorDefs.Items.Stats;
 
 

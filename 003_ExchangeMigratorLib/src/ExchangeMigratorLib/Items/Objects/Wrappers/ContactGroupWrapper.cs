@@ -3,7 +3,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
   using Base;
   using ExchangeMigratorDefs.Interfaces;
   using ExchangeMigratorJournal.Settings;
-  using ZaltaVexUtils.Protocols;
+  using Protocols;
   using Microsoft.Exchange.WebServices.Data;
   using System.Text;
   using System.Xml.Serialization;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ZaltaVexUtils.Protocols;
+using Zaltavex.ExchangeMigratorLib.Protocols;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Exchange.WebServices.Data;
 
@@ -106,7 +106,8 @@ namespace Zaltavex.ExchangeMigratorLib.Eas
 				case RecurrenceType.NoRecurrence:
 					return string.Empty;
 				default:
-					return recurrence.ToString();
+					// the EAS number of the pattern (MS-ASCAL Recurrence Type)
+					return new[] { "", "", "0", "1", "2", "3", "5", "6" }[(int)recurrence.RecurrenceType];
 			}
 		}
 

@@ -63,6 +63,15 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 		}
 
 		/// <summary>
+		/// Gets the server's text of the error that <see cref="GetLastError"/> read last
+		/// </summary>
+		public string LastErrorMessage
+		{
+			get;
+			private set;
+		}
+
+		/// <summary>
 		/// Gets or sets the <see cref="IpmItemBase"/> object that this get associated to in purpose of ability to propagate exceptions.
 		/// </summary>
 		public IpmItemBase IpmItem
@@ -99,7 +108,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 
 			m_log.WriteLog(LogLevel.Info, "Creating COM " + credentials.Username);
 
-			var handler = new HttpClientHandler { Credentials = new NetworkCredential(m_credentials.Username, m_credentials.Password) };
+			var handler = new HttpClientHandler { Credentials = new NetworkCredential(m_credentials.Username, m_credentials.Password), PreAuthenticate = true };
 
 			var portApp = credentials.HttpPort == 443 ? "" : string.Format(":{0}", credentials.HttpPort);
 			var useTls = credentials.HttpUseTls ? "s" : "";
@@ -170,10 +179,11 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 		/// <param name="FName">method name</param>
 		/// <param name="parameters">array of parameters</param>
 		/// <returns></returns>
-		protected string MethodInvoker(string FName, string[] parameters)
+		protected string MethodInvoker(string FName, params string[] parameters)
 		{
 			m_log.WriteLog(LogLevel.Info, "Invoking method " + FName);
 			LastError = 0; // clear error
+			LastErrorMessage = string.Empty;
 
 			if (string.IsNullOrEmpty(m_connection))
 			{
@@ -187,24 +197,8 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 
 			if (err && parameters != null && parameters.Length > 0 && !parameters[0].Equals("GetLastError")) // check for error code (if we didn't call GetLastError and saw that there is error, because we don't want to enter infinity loop)
 			{
-				var lastError = GetLastError();
-				m_log.WriteLog(LogLevel.Info, "IW response: " + ret + ". Last error: " + lastError);
-
-				if (string.IsNullOrEmpty(lastError))
-				{
-					LastError = -1; // unknown error
-					return ret; // some method sometimes returns even when there is no error, and this seems not to be an error at all
-				}
-
-				int pos = lastError.IndexOf(':');
-				try
-				{
-					LastError = Convert.ToInt32(pos <= 0 ? lastError : lastError.Substring(0, pos));
-				}
-				catch (Exception)
-				{
-					LastError = -1; // unknown error
-				}
+				ReadLastError();
+				m_log.WriteLog(LogLevel.Info, "IW response: " + ret + ". Last error: " + LastError + ":" + LastErrorMessage);
 			}
 			return ret;
 		}
@@ -214,7 +208,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 		/// </summary>
 		/// <param name="parameters">array of parameters (1st index is method name, other ones are method arguments)</param>
 		/// <returns>value returned form RPC sendRpc or "0" if method was not called due a missing parameters</returns>
-		protected string MethodInvokerBase64(string[] parameters)
+		protected string MethodInvokerBase64(params string[] parameters)
 		{
 			if (parameters == null || parameters.Length == 0)
 			{
@@ -335,10 +329,31 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 		#endregion
 
 		#region Misc operations
+        /// <summary>
+        /// Asks the server for the last error ("code:text"); returns the code (callers parse it as a number), keeps the
+        /// text in <see cref="LastErrorMessage"/>.
+        /// </summary>
         public string GetLastError()
         {
-            var response = MethodInvoker("FunctionCall", new[] { "GetLastError", m_sid, "", "", "" });
-            return response;
+            ReadLastError();
+            return LastError.ToString();
+        }
+
+        private void ReadLastError()
+        {
+            var lastError = MethodInvoker("FunctionCall", "GetLastError", m_sid, "", "", "");
+            LastError = -1; // unknown error
+            LastErrorMessage = lastError ?? string.Empty;
+            if (string.IsNullOrEmpty(lastError))
+            {
+                return; // some method sometimes returns even when there is no error, and this seems not to be an error at all
+            }
+            int pos = lastError.IndexOf(':');
+            if (int.TryParse(pos <= 0 ? lastError : lastError.Substring(0, pos), out var code))
+            {
+                LastError = code;
+                LastErrorMessage = pos <= 0 ? string.Empty : lastError.Substring(pos + 1);
+            }
         }
 
 		public static bool BoolResult(string resultStr)

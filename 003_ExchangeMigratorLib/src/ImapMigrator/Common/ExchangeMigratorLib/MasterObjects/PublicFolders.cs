@@ -2,13 +2,12 @@ using System.Collections.Generic;
 using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ExchangeMigratorDefs.Utils;
-using Zaltavex.ExchangeMigratorLib.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Root;
 using Zaltavex.ExchangeMigratorLib.Items.Objects;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ZaltaVexUtils.Protocols;
+using Zaltavex.ExchangeMigratorLib.Protocols;
 using Zaltavex.ZaltavexUtils.Log;
 using Microsoft.Exchange.WebServices.Data;
 

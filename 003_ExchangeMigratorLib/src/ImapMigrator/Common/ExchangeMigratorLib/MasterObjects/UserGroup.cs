@@ -6,7 +6,7 @@ using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Objects;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
-using Zaltavex.ZaltaVexUtils.Protocols;
+using Zaltavex.ExchangeMigratorLib.Protocols;
 using Zaltavex.ZaltavexUtils.Log;
 using System.Collections.Generic;
 

@@ -142,9 +142,12 @@ namespace Zaltavex.ExchangeMigratorLib.Com
             return MethodInvoker("FunctionCall", "getattachmentpath", gid, uid, attName, paramStr);
         }
 
-        public string GetAttachment(string gid, string uid, string filename, string revId = "")
+        /// <summary>
+        /// Content of a document's file (of a revision when given), found by the item's uid or, without one, by file name
+        /// </summary>
+        public string GetAttachment(string gid, string filename, string revId = "", string uid = "")
         {
-            return MethodInvoker("FunctionCall", "getattachment", gid, uid, filename, revId);
+            return MethodInvoker("FunctionCall", "getattachment", gid, uid ?? "", filename, revId ?? "");
         }
 
         /// <summary>
@@ -188,9 +191,9 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// <returns></returns>
         public Dictionary<string, string> GetItemInfo(string fid, string iid)
         {
-            var result = MethodInvoker("FunctionCall", "getiteminfo", fid, iid, "", "");
+            var result = ParseItemList(MethodInvoker("FunctionCall", "getiteminfo", fid, iid, "", ""));
 
-            return ParseItemList(result)[0];
+            return result.Count > 0 ? result[0] : null;
         }
 
         /// <summary>
@@ -224,7 +227,13 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// <returns></returns>
         public bool LoginUser(string user, string password)
         {
-            if ((m_sid = MethodInvoker("FunctionCall", "loginuser", user, password, "", "")) != null)
+            m_sid = MethodInvoker("FunctionCall", "loginuser", user, password, "", "");
+            if (m_sid == "0")
+            {
+                m_sid = null; // the server's failure answer, not a session
+            }
+
+            if (!string.IsNullOrEmpty(m_sid))
             {
                 m_log.WriteLog(LogLevel.INFORMATION, "Logged as " + user);
                 m_connected = true;
@@ -341,9 +350,18 @@ namespace Zaltavex.ExchangeMigratorLib.Com
             return this.MethodInvokerBase64("addvcalendar", fid, vcard, oid, paramList);
         }
 
+        /// <summary>
+        /// Deletes an item of a folder (fid) or of any folder of a group (gid)
+        /// </summary>
+        /// <returns>"1" on success, "" on failure (callers read it as a number or as non-empty)</returns>
         public string DeleteItem(string gid, string oid)
         {
-            return MethodInvoker("FunctionCall", "deleteitem", gid, oid, "0", "");
+            return Outcome(MethodInvoker("FunctionCall", "deleteitem", gid, oid, "0", ""));
+        }
+
+        private static string Outcome(string result)
+        {
+            return BoolResult(result) ? "1" : string.Empty;
         }
 
         public string AddFolderRights(string gid, string folderName, string mailbox, string rights)
@@ -366,15 +384,16 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// </summary>
         /// <param name="fullName"></param>
         /// <param name="folderType"></param>
-        /// <returns>Folder's FID</returns>
+        /// <returns>"1" on success, "" on failure (callers read it as a bool or as non-empty)</returns>
         public string CreateFolder(string gid, string fullName, string folderType)
         {
-            return MethodInvokerBase64("AddFolder", gid, fullName, folderType, "");
+            return Outcome(MethodInvokerBase64("AddFolder", gid, fullName, folderType, ""));
         }
 
+        /// <returns>"1" on success, "" on failure (callers read it as a bool or as a number)</returns>
         public string DeleteFolder(string gid, string fullName)
         {
-            return MethodInvokerBase64("DeleteFolder", gid, fullName, "", "");
+            return Outcome(MethodInvokerBase64("DeleteFolder", gid, fullName, "", ""));
         }
 
         /// <summary>

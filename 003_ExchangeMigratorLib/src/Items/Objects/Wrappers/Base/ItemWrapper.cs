@@ -43,7 +43,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers.Base
 			    ItemSchema.Size
 		    };
 
-		    if (MigratorSettings.Instance.ExchangeServerVersion >= ExchangeServerVersion.Exchange2010SP1)
+		    if (MigratorSettings.Instance.ExchangeServerVersion >= ExchangeVersion.Exchange2010_SP1)
 		    {
 			    ret.Add(ItemSchema.MimeContent);
 		    }

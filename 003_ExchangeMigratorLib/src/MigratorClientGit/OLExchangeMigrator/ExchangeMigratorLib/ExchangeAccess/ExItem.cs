@@ -139,7 +139,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
 		public static ExItem Create(Item item)
 		{
-			bool isOldExchange = MigratorSettings.Instance.ExchangeServerVersion <= ExchangeServerVersion.Exchange2007SP1;
+			bool isOldExchange = MigratorSettings.Instance.ExchangeServerVersion <= ExchangeVersion.Exchange2007_SP1;
 			switch (item.ItemClass)
 			{	// contact
 			    case "IPM.Contact":

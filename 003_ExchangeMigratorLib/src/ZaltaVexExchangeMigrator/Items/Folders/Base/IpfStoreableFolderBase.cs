@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorDefs.Items.Stats;
 using Zaltavex.ExchangeMigratorDefs.Utils;

@@ -1,6 +1,7 @@
 using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Identity.Client;
+using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 using System;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;

@@ -9,7 +9,6 @@ using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorJournal.Enums;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Com;
-using Zaltavex.ExchangeMigratorLib.Joiner;
 using Zaltavex.ExchangeMigratorLib.MasterObjects.Base;
 using Zaltavex.ExchangeMigratorLib.Utils;
 using Zaltavex.ZaltavexUtils.Log;

@@ -444,11 +444,11 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
                     return RuleCondition.MatchFunctionType.Equals;
 
                 case ZaltaVexContentFilter.ContainType.StartsWith:
-                case ZaltaVexContentFilter.ContainType.NotEndsWith:
+                case ZaltaVexContentFilter.ContainType.NotStartsWith: // the negation is in LogicalNot (BendNot)
                     return RuleCondition.MatchFunctionType.StartWith;
 
                 case ZaltaVexContentFilter.ContainType.EndsWith:
-                case ZaltaVexContentFilter.ContainType.NotStartsWith:
+                case ZaltaVexContentFilter.ContainType.NotEndsWith:
                     return RuleCondition.MatchFunctionType.EndsWith;
 
                 case ZaltaVexContentFilter.ContainType.InCombinedAddressBooks: // (v)InCombinedAddressBooks

@@ -1,0 +1,21 @@
+// Stand-in for the missing NewApi RuleConditionType: own code written from the callers in this repository; not the
+// vendor's code. Its number goes on the wire as <conditiontype>; the stand-in server keeps it as sent.
+namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
+{
+    public enum RuleConditionType
+    {
+        AllMessagesMatch = 0,
+        WhereMessageContainsAttachment = 1,
+        WhereMessageIsSpam = 2,
+        WhereMessagePriorityIs = 3,
+        WhereMessageSizeIs = 4,
+        WhereSenderRecipientIsLocalRemote = 5,
+        WhereSpamScoreIs = 6,
+        WhereSenderMatch = 7,
+        WhereRecipientMatch = 8,
+        WhereSubjectMatch = 9,
+        WhereBodyMatch = 10,
+        WhereAttachmentNameMatch = 11,
+        WhereAnyHeaderMatch = 12
+    }
+}

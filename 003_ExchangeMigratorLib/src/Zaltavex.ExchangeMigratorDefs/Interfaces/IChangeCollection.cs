@@ -1,0 +1,16 @@
+// Stand-in for the missing source-abstraction contract of the same name: own code written from the callers and
+// implementers in this repository; not the vendor's code.
+using System.Collections.Generic;
+
+namespace Zaltavex.ExchangeMigratorDefs.Interfaces
+{
+    /// <summary>The result of one sync: the changes (the collections are their own enumerators) and the new sync state.
+    /// Covariant: a collection of ExItemChange is handed out as one of IItemChange.</summary>
+    public interface IChangeCollection<out T> : IEnumerable<T>, IEnumerator<T>
+    {
+        string SyncState { get; }
+        bool MoreChangesAvailable { get; }
+        int Count { get; }
+        bool PropertiesLoaded { get; }
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for the missing source-abstraction contract of the same name: own code written from the callers and
+// implementers in this repository; not the vendor's code.
+using System.Collections.Generic;
+
+namespace Zaltavex.ExchangeMigratorDefs.Interfaces
+{
+    /// <summary>The directory side of an IMAP source (Kerio, ZaltaVex): group members and user vCards.</summary>
+    public interface IUserProvider
+    {
+        List<string> ExpandGroup(string sourceSid);
+        string GetUserVCard(string userDomainName, string companyContactId, string userId);
+    }
+}

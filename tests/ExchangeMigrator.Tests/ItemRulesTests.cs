@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.Exchange.WebServices.Data;
+using Xunit;
+using Zaltavex.ExchangeMigratorDefs.Enums;
+using Zaltavex.ExchangeMigratorDefs.Interfaces;
+using Zaltavex.ExchangeMigratorLib.Eas;
+using Zaltavex.ExchangeMigratorLib.EntryIds;
+using Zaltavex.ExchangeMigratorLib.ExchangeAccess;
+using Zaltavex.ExchangeMigratorLib.Items.Folders;
+using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers;
+using Zaltavex.ExchangeMigratorLib.MasterObjects;
+using Zaltavex.ExchangeMigratorLib.Utils;
+
+namespace ExchangeMigrator.Tests
+{
+    /// <summary>
+    /// The item, folder and versit rules of part 003 that run without a server (the EWS stand-in serves the Exchange items).
+    /// </summary>
+    public class ItemRulesTests
+    {
+        [Fact]
+        public void FolderMappingNamesSpecialFoldersAsTheSourceBindsThem()
+        {
+            // User.BindSpecialFolder stores these types; FolderMapping must turn them into the target names (the FOLDER_* slip).
+            Assert.Equal("INBOX", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.Inbox), "Posteingang"));
+            Assert.Equal("~spam", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.JunkEmail), "Junk"));
+            Assert.Equal("Sent", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.SentItems), "Gesendet"));
+            Assert.Equal("Trash", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.DeletedItems), "Deleted"));
+            Assert.Equal("Drafts", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.Drafts), "Entwurf"));
+            Assert.Equal("Projects", FolderMapping.GetDefaultIwName(User.WellKnownFolderNameToIwType(WellKnownFolderName.Calendar), "Projects"));
+            Assert.Equal("@@TRASH@@", FolderMapping.GetDefaultIwName(ZaltaVexFolderType.RemovedFolder, null));
+            Assert.Equal("a_b", FolderMapping.GetDefaultIwName(ZaltaVexFolderType.Unspecified, "a/b"));
+
+            var mapping = new FolderMapping();
+            Assert.True(mapping.IsEmpty());
+            mapping.SetUtf7FolderName("Gesendete Elemente", User.WellKnownFolderNameToIwType(WellKnownFolderName.SentItems));
+            mapping.SetUtf7FolderName("Inbox", ZaltaVexFolderType.Inbox);
+            Assert.False(mapping.IsEmpty());
+            Assert.Equal("Gesendete Elemente", mapping.Sent);
+            Assert.Contains("<Sent>Gesendete Elemente</Sent>", mapping.Serialize());
+        }
+
+        [Fact]
+        public void VCardAndVObjectWriteAndReadContentLines()
+        {
+            var card = new VCard { Fn = "Carol Smith", Title = "Boss" };
+            card.SurnameList.Add("Smith");
+            card.GivenNameList.Add("Carol");
+            card.EmailAddressList.Add("carol@example.net");
+            card.VoicePhone = "+420 1";
+            string text = card.Write();
+            Assert.StartsWith("BEGIN:VCARD", text);
+            Assert.Contains("N:Smith;Carol;;;", text);
+            Assert.Contains("TEL;TYPE=work,voice:+420 1", text);
+            Assert.Contains("EMAIL:carol@example.net", text);
+            Assert.DoesNotContain("NICKNAME", text);
+
+            VObject.Line line = VObject.ParseLine("ATTENDEE;CN=\"Smith, Carol\";ROLE=REQ-PARTICIPANT:mailto:carol@example.net");
+            Assert.Equal("ATTENDEE", line.name);
+            Assert.Equal("mailto:carol@example.net", line.value);
+            Assert.Equal(new[] { "CN", "ROLE" }, line.paramNames.Cast<System.Text.RegularExpressions.Capture>().Select(c => c.Value));
+            Assert.Equal("\"x;y\"", VObject.GetParamValue("x;y"));
+
+            string longLine = "DESCRIPTION:" + new string('x', 200);
+            string folded = VObject.FoldLine(longLine);
+            Assert.All(folded.Split(new[] { "\r\n" }, StringSplitOptions.None), l => Assert.True(l.Length <= 75));
+            Assert.Equal(new List<string> { "BEGIN:VEVENT", longLine, "END:VEVENT" }, VObject.ParseLines("BEGIN:VEVENT\r\n" + folded + "\r\nEND:VEVENT"));
+        }
+
+        [Fact]
+        public void OneOffEntryIdReadsItsFlagsAndStrings()
+        {
+            var bytes = new List<byte> { 0, 0, 0, 0 };
+            bytes.AddRange(new byte[] { 0x81, 0x2b, 0x1f, 0xa4, 0xbe, 0xa3, 0x10, 0x19, 0x9d, 0x6e, 0x00, 0xdd, 0x01, 0x0f, 0x54, 0x02 });
+            bytes.AddRange(new byte[] { 0, 0 });       // version
+            bytes.AddRange(new byte[] { 0x42, 0x90 }); // MAE 2, Format 1, M 0 | U 1, R 0, L 1
+            foreach (string s in new[] { "Carol", "SMTP", "carol@example.net" })
+            {
+                bytes.AddRange(System.Text.Encoding.Unicode.GetBytes(s));
+                bytes.AddRange(new byte[] { 0, 0 });
+            }
+
+            var id = Assert.IsType<OneOffEntryId>(EntryId.Create(bytes.ToArray()));
+            Assert.True(id.IsValid);
+            Assert.Equal(2, id.Mae);
+            Assert.Equal(1, id.Format);
+            Assert.False(id.M);
+            Assert.True(id.U);
+            Assert.True(id.L);
+            Assert.Equal("Carol", id.DisplayName);
+            Assert.Equal("SMTP", id.AddressType);
+            Assert.Equal("carol@example.net", id.EmailAddress);
+            Assert.Null(EntryId.Create(new byte[] { 1, 0, 0, 0 }));
+        }
+
+        [Fact]
+        public void TimeZoneUtilsWritesTheEasTimeZoneBlob()
+        {
+            TimeZoneInfo zone = TimeZoneInfo.CreateCustomTimeZone("Test", TimeSpan.FromHours(1), "Test", "Test Standard", "Test Daylight",
+                new[]
+                {
+                    TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(new DateTime(2000, 1, 1), DateTime.MaxValue.Date, TimeSpan.FromHours(1),
+                        TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 2, 0, 0), 3, 5, DayOfWeek.Sunday),
+                        TimeZoneInfo.TransitionTime.CreateFloatingDateRule(new DateTime(1, 1, 1, 3, 0, 0), 10, 5, DayOfWeek.Sunday))
+                });
+            byte[] blob = Convert.FromBase64String(TimeZoneUtils.ConstructEasTimeZoneStr(zone, new DateTime(2024, 6, 1)));
+            Assert.Equal(172, blob.Length);
+            Assert.Equal(-60, BitConverter.ToInt32(blob, 0));
+            Assert.Equal("Test Standard", System.Text.Encoding.Unicode.GetString(blob, 4, 64).TrimEnd('\0'));
+            Assert.Equal(-60, BitConverter.ToInt32(blob, 168));     // DaylightBias
+            Assert.Equal(string.Empty, TimeZoneUtils.ConstructEasTimeZoneStr(null, DateTime.Now));
+        }
+
+        [Fact]
+        public void ExchangeContactTaskAndEventBecomeEasAndVersit()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "em-items-" + Path.GetRandomFileName());
+            string mailbox = Path.Combine(root, "alice@example.com");
+            Directory.CreateDirectory(Path.Combine(mailbox, "Contacts"));
+            Directory.CreateDirectory(Path.Combine(mailbox, "Tasks"));
+            Directory.CreateDirectory(Path.Combine(mailbox, "Calendar"));
+            File.WriteAllText(Path.Combine(root, "credentials.txt"), "admin:secret\n");
+            File.WriteAllText(Path.Combine(mailbox, "Contacts", "carol.json"),
+                "{ \"ItemClass\": \"IPM.Contact\", \"Subject\": \"Carol\", \"GivenName\": \"Carol\", \"Surname\": \"Smith\", \"Birthday\": \"1990-05-01T00:00:00Z\" }");
+            File.WriteAllText(Path.Combine(mailbox, "Tasks", "report.json"),
+                "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Report\", \"DueDate\": \"2026-12-31T00:00:00Z\", \"Status\": \"InProgress\", \"Body\": \"write it\", "
+                + "\"Recurrence\": { \"Pattern\": \"Weekly\", \"Interval\": 2, \"DaysOfTheWeek\": [ \"Monday\", \"Friday\" ], \"StartDate\": \"2026-12-01T00:00:00Z\" } }");
+            File.WriteAllText(Path.Combine(mailbox, "Calendar", "meet.ics"),
+                "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:Meet\r\nDTSTART:20261201T090000Z\r\nRRULE:FREQ=WEEKLY;BYDAY=TU\r\n"
+                + "ORGANIZER:MAILTO:IMCEAEX-_o=org@example.com\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
+
+            var service = new ExchangeService(ExchangeVersion.Exchange2013)
+            {
+                Url = new Uri(root),
+                Credentials = new WebCredentials("admin", "secret"),
+                ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "alice@example.com")
+            };
+
+            string eas = new ExOldContact((Contact)Item.Bind(service, new ItemId("alice@example.com/Contacts/carol"))).GetEasBody();
+            Assert.Contains("Birthday", eas);
+            Assert.Contains("Carol", eas);
+
+            string todo = new TaskWrapper(new ExTask((Task)Item.Bind(service, new ItemId("alice@example.com/Tasks/report")))).GetItemBody();
+            Assert.Contains("BEGIN:VTODO\r\n", todo);
+            Assert.Contains("SUMMARY:Report\r\n", todo);
+            Assert.Contains("DUE;VALUE=DATE:20261231\r\n", todo);
+            Assert.Contains("STATUS:IN-PROCESS\r\n", todo);
+
+            string versit = new ExVersitItem(Item.Bind(service, new ItemId("alice@example.com/Calendar/meet"))).GetVersit();
+            Assert.Contains("RRULE:FREQ=WEEKLY;BYDAY=TU\r\n", versit);
+            Assert.Contains("ORGANIZER:MAILTO:nonexistent@example.com\r\n", versit);
+        }
+
+        [Fact]
+        public void RelativeRecurrenceBecomesRRuleAndEasPattern()
+        {
+            var recurrence = new FakeRecurrence
+            {
+                RecurrenceType = RecurrenceType.MonthlyRelative, DayOfTheWeek = DayOfTheWeek.Tuesday, DayOfTheWeekIndex = DayOfTheWeekIndex.Second,
+                IsInterval = true, Interval = 1, HasEnd = true, NumberOfOccurrences = 5
+            };
+            var task = new FakeTask { Recurrence = recurrence, Contacts = new StringList(new[] { "bob@example.com" }), DisplayCc = "Bob" };
+
+            // Relative monthly patterns threw "not supported" and BYSETPOS printed the index name (Second).
+            string todo = new TaskWrapper(task).GetItemBody();
+            Assert.Contains("RRULE:FREQ=MONTHLY;INTERVAL=1;BYDAY=TU;BYSETPOS=2\r\n", todo);
+            Assert.Contains("ATTENDEE;ROLE=REQ-PARTICIPANT:mailto:bob@example.com\r\n", todo);
+            recurrence.RecurrenceType = RecurrenceType.YearlyRelative;
+            recurrence.DayOfTheWeekIndex = DayOfTheWeekIndex.Last;
+            recurrence.Month = Month.March;
+            Assert.Contains("RRULE:FREQ=YEARLY;INTERVAL=1;BYMONTH=3;BYDAY=TU;BYSETPOS=-1\r\n", new TaskWrapper(task).GetItemBody());
+
+            // The EAS RecurrenceType is the pattern's number (it was the object's type name).
+            var writer = new EasWriter("Calendar");
+            writer.OpenElement("ApplicationData");
+            writer.WriteRecurrence(recurrence, EasWriter.DateFormat.Eas);
+            writer.CloseElement();
+            string eas = writer.ToString();
+            Assert.Contains("RecurrenceType>6<", eas);
+            Assert.Contains("Occurrences>5<", eas);
+            Assert.Contains("MonthOfYear>3<", eas);
+            Assert.Contains("DayOfWeekMask>4<", eas);
+            Assert.Contains("Instance>5<", eas);
+        }
+
+        [Fact]
+        public void SimpleHtmlParserKeepsTheTextOfBodyLines()
+        {
+            var parser = new SimpleHtmlParser();
+            Assert.Equal("Hello world" + Environment.NewLine + "Bye" + Environment.NewLine,
+                parser.GetInnerText("<html>\n<head><title>T</title></head>\n<body>\n<p>Hello&nbsp;world</p>\n<div>Bye</div>\n</body>\n</html>"));
+            Assert.Equal(string.Empty, parser.GetInnerText(null));
+        }
+
+        private class FakeRecurrence : IRecurrence
+        {
+            public RecurrenceType RecurrenceType { get; set; }
+            public IEnumerable<DayOfTheWeek> DaysOfTheWeek { get; set; } = new DayOfTheWeek[0];
+            public int DayOfMonth { get; set; }
+            public DayOfTheWeek DayOfTheWeek { get; set; }
+            public DayOfTheWeekIndex DayOfTheWeekIndex { get; set; }
+            public Month Month { get; set; }
+            public bool HasEnd { get; set; }
+            public int? NumberOfOccurrences { get; set; }
+            public DateTime? EndDate { get; set; }
+            public bool IsInterval { get; set; }
+            public int Interval { get; set; }
+        }
+
+        private class FakeTask : ITask
+        {
+            public string Id => "task-1";
+            public string Subject => "Pay";
+            public string ItemClass => "IPM.Task";
+            public MimeContent MimeContent => null;
+            public DateTime? DateTimeCreated => null;
+            public bool IsDraft => false;
+            public bool IsResend => false;
+            public long TotalSize => 0;
+            public bool HasAttachments => false;
+            public IAttachmentCollection Attachments => null;
+            public IService Service => null;
+            public StringList Categories => new StringList();
+            public int ChangeCount => 1;
+            public DateTime? CompleteDate => null;
+            public StringList Contacts { get; set; }
+            public string DisplayCc { get; set; }
+            public DateTime? DueDate => null;
+            public Importance Importance => Importance.Normal;
+            public bool IsComplete => false;
+            public bool IsRecurring => true;
+            public DateTime? LastModifiedTime => null;
+            public string Owner => "alice@example.com";
+            public double PercentComplete => 0;
+            public IRecurrence Recurrence { get; set; }
+            public DateTime? ReminderDueBy => null;
+            public Sensitivity Sensitivity => Sensitivity.Normal;
+            public DateTime? StartDate => null;
+            public TaskStatus? Status => null;
+            public string TextBody => null;
+        }
+    }
+}
