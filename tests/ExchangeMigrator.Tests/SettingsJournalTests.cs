@@ -12,7 +12,8 @@ namespace ExchangeMigrator.Tests
         public void StartLoadsTheSettingsFileAndOpensTheJournal()
         {
             string folder = Path.Combine(Path.GetTempPath(), "em-settings-" + Path.GetRandomFileName());
-            Assert.Equal(0, StartTests.RunProgram(folder, "settings.example.xml", out string output));
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(folder).FullName, "closed.xml"), "<MigratorSettings><MigrationSource>ZaltaVex</MigrationSource><ZaltavexSourceLocation>127.0.0.1</ZaltavexSourceLocation><ZaltavexSourceHttpPort>1</ZaltavexSourceHttpPort></MigratorSettings>");
+            Assert.Equal(1, StartTests.RunProgram(folder, "closed.xml", out string output));
             Assert.Contains("Journal: " + Path.Combine(folder, "Journal"), output);
             Assert.True(File.Exists(Path.Combine(folder, "Journal", "journal.txt")));
 

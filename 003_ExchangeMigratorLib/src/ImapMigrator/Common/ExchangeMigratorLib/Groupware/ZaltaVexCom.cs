@@ -221,7 +221,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 			p64[0] = parameters[0];
 			for (var index = 1; index < parameters.Length; index++)
 			{
-				p64[index] = Convert.ToBase64String(Encoding.UTF8.GetBytes(parameters[index]));
+				p64[index] = Convert.ToBase64String(Encoding.UTF8.GetBytes(parameters[index] ?? string.Empty));
 			}
 
 			var t = MethodInvoker("FunctionCallBase64", p64);

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using StandInServer;
+using Xunit;
+
+namespace ExchangeMigrator.Tests
+{
+    /// <summary>
+    /// The start runs a whole migration from a ZaltaVex source into a ZaltaVex target, both stand-in servers made from the samples.
+    /// </summary>
+    public class MigrationTests : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "em-migration-" + Path.GetRandomFileName());
+        private readonly Server m_source;
+        private readonly Server m_target;
+
+        public MigrationTests()
+        {
+            m_source = StartStandIn("zaltavex-source");
+            m_target = StartStandIn("zaltavex-target");
+            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
+                .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
+                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<");
+            Directory.CreateDirectory(m_folder);
+            File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
+        }
+
+        /// <summary>
+        /// Copies a sample data folder of the stand-in server and serves it on free ports.
+        /// </summary>
+        internal Server StartStandIn(string sample)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "ExchangeMigrator.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            string source = Path.Combine(root, "stubs", "StandInServer", "Sample", sample);
+            string data = Path.Combine(m_folder, sample);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string copy = data + file.Substring(source.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.WriteAllText(copy, File.ReadAllText(file).Replace("@DIR@", data));
+            }
+            Server server = new Server(data);
+            server.Start();
+            return server;
+        }
+
+        private string[] TargetMailbox(string user)
+        {
+            return Directory.GetFiles(Path.Combine(m_target.DataDir, "zaltavex", user), "*.*", SearchOption.AllDirectories)
+                .Where(file => !Path.GetFileName(file).StartsWith(".")).ToArray();
+        }
+
+        [Fact]
+        public void ZaltaVexMailboxesAccountsAndListsReachTheTarget()
+        {
+            Assert.Equal(0, StartTests.RunProgram(Path.Combine(m_folder, "run"), Path.Combine(m_folder, "settings.xml"), out string output));
+
+            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", output);
+            string accounts = Path.Combine(m_target.DataDir, "zaltavex-server", "domains", "example.com", "accounts");
+            Assert.Equal(new[] { "alice", "bob", "sales", "staff" }, Directory.GetDirectories(accounts).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Contains("bob@example.com", File.ReadAllText(Path.Combine(accounts, "sales", "members.txt")));
+            string[] mailbox = TargetMailbox("alice@example.com");
+            Assert.Equal(3, mailbox.Count(file => file.EndsWith(".eml")));
+            Assert.Single(mailbox, file => file.Contains(Path.Combine("INBOX", "Projects")));
+            Assert.Single(mailbox, file => file.EndsWith(".vcf"));
+            Assert.Single(mailbox, file => file.EndsWith(".ics"));
+        }
+
+        public void Dispose()
+        {
+            m_source.Dispose();
+            m_target.Dispose();
+        }
+    }
+}
