@@ -17,36 +17,13 @@ namespace ExchangeMigrator.Tests
 
         public MigrationTests()
         {
-            m_source = StartStandIn("zaltavex-source");
-            m_target = StartStandIn("zaltavex-target");
+            m_source = StandIns.Start("zaltavex-source", m_folder);
+            m_target = StandIns.Start("zaltavex-target", m_folder);
             string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
                 .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
                 .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<");
             Directory.CreateDirectory(m_folder);
             File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
-        }
-
-        /// <summary>
-        /// Copies a sample data folder of the stand-in server and serves it on free ports.
-        /// </summary>
-        internal Server StartStandIn(string sample)
-        {
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "ExchangeMigrator.sln")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            }
-            string source = Path.Combine(root, "stubs", "StandInServer", "Sample", sample);
-            string data = Path.Combine(m_folder, sample);
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string copy = data + file.Substring(source.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.WriteAllText(copy, File.ReadAllText(file).Replace("@DIR@", data));
-            }
-            Server server = new Server(data);
-            server.Start();
-            return server;
         }
 
         private string[] TargetMailbox(string user)

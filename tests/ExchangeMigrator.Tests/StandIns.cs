@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using StandInServer;
+
+namespace ExchangeMigrator.Tests
+{
+    /// <summary>
+    /// Stand-in servers made from the samples in stubs/, for the tests that run a job against them.
+    /// </summary>
+    internal static class StandIns
+    {
+        /// <summary>
+        /// A file or folder of the repository.
+        /// </summary>
+        internal static string RepositoryPath(params string[] parts)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "ExchangeMigrator.sln")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            return Path.Combine(root, Path.Combine(parts));
+        }
+
+        /// <summary>
+        /// Copies the sample data folder stubs/StandInServer/Sample/&lt;sample&gt; into the folder (@DIR@ in its .txt files becomes the copy's path)
+        /// and serves it on free ports.
+        /// </summary>
+        internal static Server Start(string sample, string folder)
+        {
+            string source = RepositoryPath("stubs", "StandInServer", "Sample", sample);
+            string data = Path.Combine(folder, sample);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string copy = data + file.Substring(source.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+                if (file.EndsWith(".txt"))
+                {
+                    File.WriteAllText(copy, File.ReadAllText(file).Replace("@DIR@", data));
+                }
+            }
+            Server server = new Server(data);
+            server.Start();
+            return server;
+        }
+    }
+}
