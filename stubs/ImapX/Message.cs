@@ -319,7 +319,8 @@ namespace ImapX
             }
             else if (entity is TextPart text)
             {
-                ContentStream = text.Text;
+                // as on the wire: MimeKit gives the platform's line ends, IMAP and the versit parsers (VObject) CRLF
+                ContentStream = text.Text.Replace("\r\n", "\n").Replace("\n", "\r\n");
             }
             else
             {

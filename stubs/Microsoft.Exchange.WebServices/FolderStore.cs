@@ -10,6 +10,7 @@
 //     <folder path>/           folders (Inbox, Sent Items, Deleted Items, Drafts, Junk Email, Calendar, Contacts, ...)
 //       folder.json            optional: FolderClass (default by the top folder: Calendar, Contacts, Tasks, Notes,
 //                              Journal, else IPF.Note), DisplayName, Permissions [{"User":"smtp|Default|Anonymous",..}]
+//                              (Permissions only when a load asks for FolderSchema.Permissions, as in EWS)
 //       <name>.eml|.vcf|.ics   an item's MIME content (IPM.Note, IPM.Contact, IPM.Appointment by default)
 //       <name>.json            an item's EWS properties by name (ItemClass, IsRead, Flag, Categories, contact and task
 //                              fields, Members, Recurrence {"Pattern":"Weekly",..}, Attachments, ExtendedProperties)
@@ -168,7 +169,14 @@ namespace Microsoft.Exchange.WebServices.Data
             folder.ParentFolderId = slash < 0 ? null : new FolderId(key.Substring(0, slash));
             folder.DisplayName = (string)meta?["DisplayName"] ?? key.Substring(slash + 1);
             folder.FolderClass = cls;
-            foreach (JObject p in (meta?["Permissions"] as JArray ?? new JArray()))
+            return folder;
+        }
+
+        /// <summary>Permissions, as in EWS, come only when a load asks for them (FolderSchema.Permissions).</summary>
+        private void LoadPermissions(Folder folder)
+        {
+            folder.Permissions.m_items.Clear();
+            foreach (JObject p in (ReadJson(Path.Combine(DirOf(folder.StorePath), "folder.json"))?["Permissions"] as JArray ?? new JArray()))
             {
                 var permission = new FolderPermission();
                 Fill(permission, p);
@@ -176,7 +184,6 @@ namespace Microsoft.Exchange.WebServices.Data
                 permission.UserId = Enum.TryParse(user, true, out StandardUser standard) ? new UserId(standard) : new UserId(user);
                 folder.Permissions.InternalAdd(permission);
             }
-            return folder;
         }
 
         internal Folder BindFolder(ExchangeService service, FolderId id)
@@ -366,7 +373,7 @@ namespace Microsoft.Exchange.WebServices.Data
             return Directory.Exists(DirOf(key)) && ItemFiles(key).TryGetValue(id, out files);
         }
 
-        internal void Reload(ExchangeService service, ServiceObject obj)
+        internal void Reload(ExchangeService service, ServiceObject obj, PropertySet propertySet)
         {
             Begin(service, $"Load {obj.StorePath}");
             if (obj is Item item)
@@ -381,6 +388,10 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 throw Error(ServiceError.ErrorFolderNotFound, "The specified folder could not be found in the store.");
             }
+            else if (propertySet.Contains(FolderSchema.Permissions))
+            {
+                LoadPermissions((Folder)obj);
+            }
             End(service, $"Load {obj.StorePath} done");
         }
 
@@ -391,7 +402,7 @@ namespace Microsoft.Exchange.WebServices.Data
             if (itemClass.StartsWith("IPM.Task")) return new Task();
             if (itemClass.StartsWith("IPM.Appointment")) return new Appointment();
             if (itemClass == "IPM.Post") return new PostItem();
-            if (itemClass.StartsWith("IPM.StickyNote") || itemClass.StartsWith("IPM.Activity")) return new Item();
+            if (itemClass.StartsWith("IPM.StickyNote")) return new Item();
             return new EmailMessage();
         }
 

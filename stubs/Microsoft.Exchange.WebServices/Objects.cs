@@ -215,7 +215,7 @@ namespace Microsoft.Exchange.WebServices.Data
         /// <summary>Reads the object again from the stand-in store (all properties are served whatever the set asks for).</summary>
         public void Load(PropertySet propertySet)
         {
-            Service.Store.Reload(Service, this);
+            Service.Store.Reload(Service, this, propertySet);
             foreach (var p in propertySet)
             {
                 if (!m_loadedProperties.Contains(p))

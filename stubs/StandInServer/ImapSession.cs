@@ -371,6 +371,13 @@ namespace StandInServer
             {
                 return "NO Mailbox is not selectable";
             }
+            // test hook: a file .refuse-append in the flavour's root refuses the next APPEND once (an item that fails)
+            string refuse = Path.Combine(m_store.Root, ".refuse-append");
+            if (File.Exists(refuse))
+            {
+                File.Delete(refuse);
+                return "NO APPEND refused";
+            }
             var folder = new MailFolder(r.Dir);
             long uid = folder.Append(a[i].Data, flags, date);
             return "OK [APPENDUID " + folder.Meta.UidValidity + " " + uid + "] APPEND completed";

@@ -21,7 +21,8 @@ namespace ExchangeMigrator.Tests
             m_target = StandIns.Start("zaltavex-target", m_folder);
             string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
                 .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
-                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<");
+                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<")
+                .Replace(">None</PublicFoldersMigration>", ">AllInOne</PublicFoldersMigration>");
             Directory.CreateDirectory(m_folder);
             File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
         }
@@ -39,13 +40,18 @@ namespace ExchangeMigrator.Tests
 
             Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", output);
             string accounts = Path.Combine(m_target.DataDir, "zaltavex-server", "domains", "example.com", "accounts");
-            Assert.Equal(new[] { "alice", "bob", "sales", "staff" }, Directory.GetDirectories(accounts).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Equal(new[] { "alice", "bob", "relay", "room1", "sales", "shared", "staff" }, Directory.GetDirectories(accounts).Select(Path.GetFileName).OrderBy(name => name));
             Assert.Contains("bob@example.com", File.ReadAllText(Path.Combine(accounts, "sales", "members.txt")));
             string[] mailbox = TargetMailbox("alice@example.com");
             Assert.Equal(3, mailbox.Count(file => file.EndsWith(".eml")));
             Assert.Single(mailbox, file => file.Contains(Path.Combine("INBOX", "Projects")));
             Assert.Single(mailbox, file => file.EndsWith(".vcf"));
             Assert.Single(mailbox, file => file.EndsWith(".ics"));
+            // the public folder (a groupware-shared group), the rule and domain config files, the target's password policy restored
+            Assert.Single(TargetMailbox("shared@example.com"), file => file.EndsWith(".eml"));
+            string server = Path.Combine(m_target.DataDir, "zaltavex-server");
+            Assert.True(File.Exists(Path.Combine(server, "mail", "example.com", "alice", "filter.dat")) && File.Exists(Path.Combine(server, "config", "example.com", "filter.dat")));
+            Assert.Contains("c_accounts_policies_pass_enable=1", File.ReadAllText(Path.Combine(server, "server.txt")));
         }
 
         public void Dispose()

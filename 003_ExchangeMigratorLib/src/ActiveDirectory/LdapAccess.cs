@@ -83,10 +83,10 @@ namespace Zaltavex.ExchangeMigratorLib.DirectoryService
 						item = user;
 						break;
 					case RecipientConferenceRoomMailbox:
-						item = new MigratedResource(ssid, username, ldapAccount, email, MigratedItemType.Resource, new Dictionary<string, string>());
+						item = new MigratedResource(ssid, username, ldapAccount, email, MigratedItemType.RoomResource, new Dictionary<string, string>());
 						break;
 					case RecipientEquipmentMailbox:
-						item = new MigratedResource(ssid, username, ldapAccount, email, MigratedItemType.MailContact, new Dictionary<string, string>());
+						item = new MigratedResource(ssid, username, ldapAccount, email, MigratedItemType.EquipmentResource, new Dictionary<string, string>());
 						break;
 					default:
 						m_log.WriteLog(LogLevel.VERBOSE, string.Format("Skipping entry {0} with unkonwn type: {1}", entry.Name, accountType));

@@ -264,7 +264,8 @@ namespace StandInServer.Http
 
         private string AccountProperty(string address, Dictionary<string, string> props, string name)
         {
-            if ((name == "m_listfile_contents" || name == "g_listfile_contents") && m_target.AccountExists(address))
+            // a mailing list's members are M_ListFile_Contents, a group's G_ListFile_Contents
+            if ((name == "m_listfile_contents" ? Type(address) == "1" : name == "g_listfile_contents" && Type(address) == "7") && m_target.AccountExists(address))
             {
                 return string.Join("\r\n", m_target.Members(address));
             }

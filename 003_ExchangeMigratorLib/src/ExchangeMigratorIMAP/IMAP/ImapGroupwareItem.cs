@@ -91,11 +91,14 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                 throw new Exception("Attempt to download MIME body failed or unexpected item type downloaded");
             }
 
-            var attachments = attachmentOffset != -1 ? msg.Attachments.Skip(attachmentOffset).ToArray() : msg.Attachments;
+            // the versit part itself is no attachment of the item: skip it by its index among the attachments
+            int versitAttachment = attachmentOffset != -1 ? msg.BodyParts.Take(attachmentOffset).Count(part => part.ContentDisposition?.DispositionType == @"attachment") : -1;
+            var attachments = msg.Attachments.Where((attachment, index) => index != versitAttachment).ToArray();
             m_attachments = attachments == null || attachments.Length == 0 ? null : new ImapAttachmentCollection(attachments);
 
             this.BendIfDistribList();
-            if (MigratorSettings.Instance.MigrationSource == Zaltavex.ExchangeMigratorDefs.Enums.MigrationSourceType.IMAPSourceOnly)
+            if (MigratorSettings.Instance.MigrationSource == Zaltavex.ExchangeMigratorDefs.Enums.MigrationSourceType.IMAPSourceOnly ||
+                MigratorSettings.Instance.MigrationSource == Zaltavex.ExchangeMigratorDefs.Enums.MigrationSourceType.Kerio)
             {
                 if (expectedVersitType == VersitType.Note)
                 {
@@ -262,7 +265,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                                 string content = GetPhotoAttachmentContent(msg, cid, out contentType);
                                 if (content != null)
                                 {
-                                    fixedVCardLines.Add(line.name + ";" + name + "=" + contentType + ";ENCODING=B;" + content);
+                                    fixedVCardLines.Add(line.name + ";ENCODING=B;TYPE=" + contentType + ":" + content);
                                     fixedAttachment = true;
                                 }
                                 else

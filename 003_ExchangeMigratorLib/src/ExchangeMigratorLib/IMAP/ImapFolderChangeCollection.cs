@@ -20,6 +20,8 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         private readonly CommonFolderCollection m_imapFolderCollection;
         // this list keeps track of already migrated folders
         public List<IFolder> AlreadyMigratedFolderList { get; } = new List<IFolder>();
+        // the IDs of all folders found, subfolders included: the next run's old sync state
+        private readonly List<string> m_folderIds = new List<string>();
         private ImapService m_service;
         private readonly IImapFolderInfo m_imapFolderInfo;
 
@@ -74,8 +76,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                     return null;
                 }
 
-                var syncState = string.Join("|",
-                    m_imapFolderCollection.ToList().ConvertAll(i => ImapFolder.GetFolderId(i, m_service)));
+                var syncState = string.Join("|", m_folderIds);
                 return string.IsNullOrEmpty(syncState) ? null : syncState;
             }
         }
@@ -99,6 +100,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         }
 
         private void ProcessFolder(Folder folder, bool publicFolderLookup, List<string> existingFolderList, IFolder imapFolder) {
+            m_folderIds.Add(imapFolder.Id);
             if (SkipFolder(publicFolderLookup, folder)) {
                 existingFolderList.Remove(imapFolder.Id);
                 return;

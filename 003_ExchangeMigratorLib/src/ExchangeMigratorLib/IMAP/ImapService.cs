@@ -324,10 +324,13 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
 
             var idSplit = itemId.Split('@');
-            if (idSplit.Length != 2 && !MigratorSettings.Instance.FoundDomains.ContainsKey(idSplit[1]))
+            if (idSplit.Length != 2 || !MigratorSettings.Instance.FoundDomains.ContainsKey(idSplit[1]))
             {
                 throw new ArgumentException("Invalid itemId=" + itemId + " provided");
             }
+            // the Kerio public folders (master object keriopublicfolders@domain) are read as the domain's public folder admin
+            var kerioPublicFolderAdmin = MigratorSettings.Instance.KerioPublicFolderAdminList.FirstOrDefault(admin => ServerCapabilities.Kerio && idSplit[0].Equals("keriopublicfolders") && admin.Key.Equals(idSplit[1]));
+            itemId = kerioPublicFolderAdmin.Value == null ? itemId : kerioPublicFolderAdmin.Value + "@" + kerioPublicFolderAdmin.Key;
 
             // check if we are reconnecting to server we were previously impersonated as
 
@@ -445,7 +448,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                     }
                     foreach (var publicFolder in publicFolders)
                     {
-                        MigratedPublicFolder migratedPublicFolder = new MigratedPublicFolder("keriopublicfolders", kerioPublicFolderAdmin.Key, adminEmail, null,
+                        MigratedPublicFolder migratedPublicFolder = new MigratedPublicFolder("keriopublicfolders", kerioPublicFolderAdmin.Key, "keriopublicfolders@" + kerioPublicFolderAdmin.Key, null,
                             new Dictionary<string, string>());
                         Logger.Instance.WriteLog(LogLevel.Verbose, "Adding public folder " + publicFolder.DisplayName);
                         domain.SelectedItems.Add(migratedPublicFolder);
@@ -456,6 +459,15 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                 catch (Exception e)
                 {
                     m_log.WriteLog(LogLevel.Error, "Unable to explore public folders in domain " + kerioPublicFolderAdmin.Key + ", because: " + e.Message);
+                }
+            }
+            // ZaltaVex source: the groupware-shared groups ZaltaVexFindUsersAndDomains found
+            foreach (var iwPublicFolders in MigratorSettings.Instance.IwPublicFolderList)
+            {
+                if (MigratorSettings.Instance.FoundDomains.TryGetValue(iwPublicFolders.Key, out MigratedDomain iwDomain) && (iwDomain.SelectedItems.Count > 0 || MigratorSettings.Instance.CreateEmptyDomains))
+                {
+                    iwDomain.SelectedItems.AddRange(iwPublicFolders.Value);
+                    publicFoldersExpanded = true;
                 }
             }
             message = publicFoldersExpanded ? "Public folders enqueued for migration" : "None public folder has been enqueued for migration";

@@ -389,6 +389,17 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
                                 break;
                             }
 
+                        case Zaltavex.ExchangeMigratorDefs.Items.Enums.MigratedItemType.Resource:
+                        case Zaltavex.ExchangeMigratorDefs.Items.Enums.MigratedItemType.RoomResource:
+                        case Zaltavex.ExchangeMigratorDefs.Items.Enums.MigratedItemType.EquipmentResource:
+                            {
+                                // A resource is created on the target with its account; it has no mailbox items to migrate
+                                m_migrator = null;
+                                statistic.Status = Zaltavex.ExchangeMigratorDefs.Items.Stats.Statistics.StatusType.OK;
+                                statistic.StatusMsg = "Resource does not have any items to migrate";
+                                break;
+                            }
+
                         default:
                             {
                                 m_migrator = null;

@@ -71,7 +71,7 @@ namespace Zaltavex.ExchangeMigratorLib.Services
 
 				ewsService = new ExchangeService(TimeZoneInfo.Utc)
 				{
-					Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx"),
+					Url = new Uri(MigratorSettings.Instance.Office365EwsUrl),
 					Credentials = m_oauthCredentials,
 					TraceListener = ExchangeMigratorLib.ExchangeAccess.ExTraceListener.Instance,
 					TraceFlags = TraceFlags.EwsRequest | TraceFlags.EwsResponse,

@@ -26,7 +26,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         public override void Load(bool load)
         {
             if (MigratorSettings.Instance.MigrationSource == MigrationSourceType.Internal ||
-                MigratorSettings.Instance.MigrationSource == MigrationSourceType.Notes)
+                MigratorSettings.Instance.MigrationSource == MigrationSourceType.Notes || m_item is ITask)
             {
                 DoLoad<ITask, TaskWrapper>(load, (ewsType) => new TaskWrapper(ewsType));
             }

@@ -43,6 +43,7 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators
             base.Migrate();
 
             if (MigratorSettings.Instance.MigrationSource != ExchangeMigratorDefs.Enums.MigrationSourceType.Exchange &&
+                MigratorSettings.Instance.MigrationSource != ExchangeMigratorDefs.Enums.MigrationSourceType.Office365 &&
                 MigratorSettings.Instance.MigrationSource != ExchangeMigratorDefs.Enums.MigrationSourceType.FromFile)
             {
                 return;

@@ -1,3 +1,4 @@
+using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorLib.Interfaces;
 using Zaltavex.ExchangeMigratorLib.Items.Folders.Base;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
@@ -15,6 +16,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Common
 		{
 			get { return m_folderId; }
 		}
+		public override string FullPath => JournalOperator.Instance.GetFolderPath(MasterObject.SourceAddress, m_folderId) ?? string.Empty;
 
 		public IpfRemovedFolder(MasterObjectBase masterObject, string folderId, IMigrator migrator) : base(masterObject, null, migrator)
 		{

@@ -206,7 +206,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 						return TaskWrapper.GetPropertySet();
 
 					case "Outlook":
-						switch (GetClass(RemoveFirstClass(due)))
+						switch (GetClass(RemoveFirstClass(RemoveFirstClass(due))))
 						{
 							case "Recall":
 								return ItemWrapper.GetPropertySet();
@@ -274,7 +274,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 						return new IpmStickyNote(parentFolder, item, oid) { MasterObjectStatistics = statistics };
 
 					case "Outlook":
-						switch (GetClass(RemoveFirstClass(due)))
+						switch (GetClass(RemoveFirstClass(RemoveFirstClass(due))))
 						{
 							case "HomePage":
 								// known feature: won't migrate folder RSS Feeds -> Microsoft Outlook newsfeeds

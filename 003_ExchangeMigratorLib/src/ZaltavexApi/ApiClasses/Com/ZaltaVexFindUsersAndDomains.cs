@@ -84,6 +84,10 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 {
                     ProcessDomain(domain, credentials);
                 }
+
+                // the export policies were changed for the passwords read above: the source gets its own back
+                api.SetProperty("C_Accounts_Policies_Pass_DenyExport", MigratorSettings.Instance.ExportUserPasswordOrig);
+                api.SetProperty("C_Accounts_Policies_Pass_AllowAdminPass", MigratorSettings.Instance.ExportAdminPasswordOrig);
             }
             catch (Exception ex)
             {
@@ -168,9 +172,9 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 var filterList = new Dictionary<AccountType, string>
                 {
                     { AccountType.User, @"u_alias;u_mailbox;u_name;u_comment;u_type;u_password;u_authmode;u_authmodevalue;u_remoteaddress;u_useremoteaddress;u_backup;u_accountvalid" },
-                    { AccountType.Resource, @"r_alias;r_activity;r_saveto;r_name" },
+                    { AccountType.Resource, @"s_type" },
                     { AccountType.Group, @"g_description;g_groupwareshared;g_groupwaremembers;g_name" },
-                    { AccountType.StaticRoute, @"s_type" },
+                    { AccountType.StaticRoute, @"r_alias;r_activity;r_saveto;r_name" },
                     { AccountType.MailingList, @"m_digestconfirmed;m_listfile_contents" }
                 };
 
@@ -434,7 +438,7 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 return null;
             }
 
-            var memberStr = GetValue(propertyList, "g_listfile_contents", accountName);
+            var memberStr = GetValue(propertyList, "m_listfile_contents", accountName);
             if (!string.IsNullOrEmpty(memberStr))
             {
                 List<string> members = new List<string>(memberStr.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));

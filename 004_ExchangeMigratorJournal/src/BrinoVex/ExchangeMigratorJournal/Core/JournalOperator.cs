@@ -139,6 +139,14 @@ namespace Zaltavex.ExchangeMigratorJournal.Core
             }
         }
 
+        /// <summary>
+        /// The target path the folder was migrated to, or null when the journal has none.
+        /// </summary>
+        public string GetFolderPath(string user, string fid)
+        {
+            return Get(Folders, user, fid);
+        }
+
         public void AddFolder(string user, string fid, string fullPath)
         {
             Set(Folders, user, fid, fullPath);

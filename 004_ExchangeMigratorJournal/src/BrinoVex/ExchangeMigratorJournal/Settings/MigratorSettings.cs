@@ -102,6 +102,10 @@ namespace Zaltavex.ExchangeMigratorJournal.Settings
         public string Office365ClientSecret { get; set; }
         public string Office365Tenant { get; set; }
         public string Office365ImpersonateEmail { get; set; }
+        /// <summary>The Office 365 hosts the code names; a run against stand-ins points them at this machine.</summary>
+        public string Office365GraphUrl { get; set; } = "https://graph.microsoft.com/v1.0";
+        public string Office365AuthorityHost { get; set; } = "https://login.microsoftonline.com/";
+        public string Office365EwsUrl { get; set; } = "https://outlook.office365.com/EWS/Exchange.asmx";
 
         // LDAP
         public string LdapLocation { get; set; }

@@ -43,7 +43,15 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         public ExFolder(Folder folder)
         {
             m_folder = folder;
+            CopyPermissions();
+        }
 
+        /// <summary>
+        /// Copies the folder's permissions; EWS fills them only once a load asks for them (see LoadProperties)
+        /// </summary>
+        private void CopyPermissions()
+        {
+            Permissions.Clear();
             foreach (FolderPermission f in m_folder.Permissions)
             {
                 if (!string.IsNullOrEmpty(f.UserId.PrimarySmtpAddress))
@@ -189,6 +197,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             };
 
             ExchangeConnector.BackoffCall(() => m_folder.Load(psetToLoad));
+            CopyPermissions();
         }
 
         public IChangeCollection<IItemChange> SyncItems(string syncState)

@@ -85,22 +85,22 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
                 m_newFolders.Sort(FolderComparer);
                 PerformFolderMigration(ref m_newFolders, (folder) =>
                 {
-                    return folder.Create(m_migratedObject.TargetAddress, ctx);
+                    return folder.Create(m_migratedObject.SourceAddress, ctx);
                 });
 
                 PerformFolderMigration(ref m_modifiedFolders, (folder) =>
                 {
-                    return folder.Modify(m_migratedObject.TargetAddress, ctx);
+                    return folder.Modify(m_migratedObject.SourceAddress, ctx);
                 });
 
                 PerformFolderMigration(ref m_deletedFolders, ((folder) =>
                 {
-                    return folder.Delete(m_migratedObject.TargetAddress, ctx);
+                    return folder.Delete(m_migratedObject.SourceAddress, ctx);
                 }));
 
                 PerformFolderMigration(ref m_alreadyMigratedFolders, (folder) =>
                 {
-                    return folder.Update(m_migratedObject.TargetAddress, ctx);
+                    return folder.Update(m_migratedObject.SourceAddress, ctx);
                 });
 
                 CreateFolderMappings();
@@ -144,7 +144,7 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
             {
                 m_migratedObject.DisposeTargetImapService();
 
-                foreach (IpfStoreableFolderBase folder in m_newFolders)
+                foreach (IpfStoreableFolderBase folder in m_knownFolders.Values)
                 {
                     if (folder is IpfGroupwareFolder groupwareFolder)
                     {
@@ -295,7 +295,7 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
                     if (CheckAbort(folder))
                         return;
 
-                    folder.Migrate(m_migratedObject.TargetAddress);
+                    folder.Migrate(m_migratedObject.SourceAddress);
 
                     if (CheckAbort(folder))
                         return;

@@ -85,7 +85,7 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects.Base
             var iwImapClient = new IwImapClient(IwImapClient.ETargetType.ZaltaVex,
                                          loginCredentials.Hostname, loginCredentials.ImapPort,
                                          loginCredentials.ImapUseTls,
-                                         !MigratorSettings.Instance.ExchangeServerTrustCertificate)
+                                         !loginCredentials.ImapTrustCertificate)
             {
                 AuthType = IwImapClient.AuthenticationType.SaslPlain,
                 UserName = loginCredentials.Username,

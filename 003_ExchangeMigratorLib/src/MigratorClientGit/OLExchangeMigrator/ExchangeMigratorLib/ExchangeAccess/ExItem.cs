@@ -172,6 +172,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 			    // appointment
 			    case "IPM.Appointment":
 			    case "IPM.Post":
+			    case "IPM.StickyNote":
 			        return new ExVersitItem(item);
 
 			    default:

@@ -1,6 +1,7 @@
 using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Identity.Client;
+using Zaltavex.ExchangeMigratorJournal.Settings;
 using LogLevel = Zaltavex.ZaltavexUtils.Log.LogLevel;
 using System;
 using System.Net.Http.Headers;
@@ -36,7 +37,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                 .Create(this.clientId)
                 .WithClientSecret(this.clientSecret)
                 .WithClientId(this.clientId)
-                .WithTenantId(this.tenantId)
+                .WithAuthority(MigratorSettings.Instance.Office365AuthorityHost, this.tenantId)
+                .WithInstanceDiscovery(GraphAccess.IsDefaultAuthority)
                 .Build();
         }
 

@@ -5,6 +5,7 @@ using Zaltavex.ZaltavexUtils.Log;
 using static Zaltavex.ZaltavexUtils.Log.Logger;
 using Microsoft.Graph;
 using Microsoft.Graph.Models;
+using Zaltavex.ExchangeMigratorJournal.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,15 +20,34 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         private Helper m_log = new Helper("GraphClient");
 
         public GraphAccess(string clientId, string clientSecret, string tenant)
+            : this(Credential(tenant, clientId, clientSecret))
         {
-            m_authProvider = new ClientSecretCredential(tenant, clientId, clientSecret);
-            m_client = new GraphServiceClient(m_authProvider);
         }
 
         public GraphAccess(ClientSecretCredential authProvider)
         {
             m_authProvider = authProvider;
-            m_client = new GraphServiceClient(m_authProvider);
+            // a managed handler: the Graph client's default on .NET Framework (WinHttpHandler) does not run on Mono
+            // the token goes only to the hosts named here (the SDK's default list holds the cloud's Graph hosts only)
+            string graphUrl = MigratorSettings.Instance.Office365GraphUrl;
+            m_client = new GraphServiceClient(GraphClientFactory.Create(finalHandler: new System.Net.Http.HttpClientHandler()),
+                new Microsoft.Graph.Authentication.AzureIdentityAuthenticationProvider(m_authProvider, new[] { new Uri(graphUrl).Host }, null, true), graphUrl);
+        }
+
+        /// <summary>True when the sign-in authority is the cloud's own (MSAL's instance discovery only knows the cloud's hosts).</summary>
+        public static bool IsDefaultAuthority
+        {
+            get { return new Uri(MigratorSettings.Instance.Office365AuthorityHost).Host == "login.microsoftonline.com"; }
+        }
+
+        /// <summary>The client-secret credential against the sign-in authority of the settings.</summary>
+        public static ClientSecretCredential Credential(string tenant, string clientId, string clientSecret)
+        {
+            return new ClientSecretCredential(tenant, clientId, clientSecret, new ClientSecretCredentialOptions
+            {
+                AuthorityHost = new Uri(MigratorSettings.Instance.Office365AuthorityHost),
+                DisableInstanceDiscovery = !IsDefaultAuthority
+            });
         }
 
         public List<MigratedItem> GetUserAccounts()
@@ -134,7 +154,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                 if (group.MailEnabled.GetValueOrDefault())
                 {
                     string groupName = group.Mail;
-                    if (!group.GroupTypes.Contains("Unified"))
+                    if (group.GroupTypes == null || !group.GroupTypes.Contains("Unified"))
                     {
                         groups.Add(new MigratedMailingList(group.Id, groupName, groupName, null, new Dictionary<string, string>()));
                     }
@@ -183,6 +203,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                 config.Headers.Add("ConsistencyLevel", "eventual");
                 config.QueryParameters.Filter = filter;
                 config.QueryParameters.Count = true;
+                // otherMails is not among the user properties Graph returns by default
+                config.QueryParameters.Select = new string[] { "id", "userPrincipalName", "mail", "otherMails", "displayName" };
             });
             var pageIterator = Microsoft.Graph.PageIterator<User, UserCollectionResponse>
                 .CreatePageIterator(

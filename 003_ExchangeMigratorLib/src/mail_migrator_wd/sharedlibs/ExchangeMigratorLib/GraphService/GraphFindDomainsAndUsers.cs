@@ -25,7 +25,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
 
         public GraphFindDomainsAndUsers(string tenant, string clientId, string clientSecret, List<string> selectedItems = null)
         { 
-            m_authProvider = new ClientSecretCredential(tenant, clientId, clientSecret);
+            m_authProvider = GraphAccess.Credential(tenant, clientId, clientSecret);
             m_selectedItems = selectedItems;
         }
 
@@ -44,6 +44,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                 { 
                     return string.Join(" or ", filtered) ?? "";
                 }
+                // a selection with no user in this domain: the domain is not searched
+                return null;
             }
             return "endsWith(mail,'@"+ domain.Replace("'", "''") +"')";
         }

@@ -71,7 +71,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
         public bool IsRead => m_message.IsRead;
 
-        public Dictionary<PropertyType, object> Properties => new Dictionary<PropertyType, object>();
+        public Dictionary<PropertyType, object> Properties { get; } = new Dictionary<PropertyType, object>();
 
         public void InitProperties()
         {

@@ -43,7 +43,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
         public IpfStoreableFolderBase ParentFolder => string.IsNullOrEmpty(m_parentFolderId) ? null : m_parentMigrator.GetFolder(m_parentFolderId);
         public ZaltaVexFolderType FolderType { get; protected set; }
         public string Name => FolderMapping.GetDefaultIwName(FolderType, m_rawFolder?.DisplayName);
-        public string FullPath => ParentFolder == null ? Name : Path.Combine(ParentFolder.FullPath, Name);
+        public virtual string FullPath => ParentFolder == null ? Name : Path.Combine(ParentFolder.FullPath, Name);
         public virtual string Fid => m_rawFolder?.Id;
         public string FolderSyncState { get; private set; }
 
@@ -441,7 +441,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                             if (change.Folder != null)
                             {
                                 var storeableFolder = Create(MasterObject, change.Folder, m_parentMigrator);
-                                JournalOperator.Instance.AddFolder(MasterObject.TargetAddress, change.Id, storeableFolder.FullPath);
+                                JournalOperator.Instance.AddFolder(MasterObject.SourceAddress, change.Id, storeableFolder.FullPath);
                             }
                         }
                         continue;
