@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Linq;
+using StandInServer;
+using Xunit;
+
+namespace ExchangeMigrator.Tests
+{
+    /// <summary>
+    /// A second run over the same selection migrates through the journal only what changed at the source.
+    /// </summary>
+    public class ReRunTests : IDisposable
+    {
+        private readonly string m_folder = Path.Combine(Path.GetTempPath(), "em-rerun-" + Path.GetRandomFileName());
+        private readonly Server m_source;
+        private readonly Server m_target;
+
+        public ReRunTests()
+        {
+            m_source = StandIns.Start("zaltavex-source", m_folder);
+            m_target = StandIns.Start("zaltavex-target", m_folder);
+            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
+                .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
+                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<");
+            File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
+        }
+
+        private string Run()
+        {
+            Assert.Equal(0, StartTests.RunProgram(Path.Combine(m_folder, "run"), Path.Combine(m_folder, "settings.xml"), out string output));
+            return output;
+        }
+
+        private string Source(params string[] path)
+        {
+            return Path.Combine(m_source.DataDir, "zaltavex", "alice@example.com", Path.Combine(path));
+        }
+
+        private string[] Target(string folder, string pattern)
+        {
+            string path = Path.Combine(m_target.DataDir, "zaltavex", "alice@example.com", folder);
+            return Directory.Exists(path) ? Directory.GetFiles(path, pattern) : new string[0];
+        }
+
+        [Fact]
+        public void SecondRunMigratesTheChangesAndThirdRunNothing()
+        {
+            string bob = File.ReadAllText(Source("Contacts", "1.eml"));
+            File.WriteAllText(Source("Contacts", "carol.eml"), bob.Replace("Bob", "Carol").Replace("bob", "carol"));
+            Run();
+
+            File.WriteAllText(Source("INBOX", "new.eml"), File.ReadAllText(Source("INBOX", "1.eml")).Replace("Welcome", "Added"));
+            File.WriteAllText(Source("Contacts", "1.eml"), bob.Replace("555 0100", "555 0199"));
+            File.WriteAllText(Source("Contacts", "dave.eml"), bob.Replace("Bob", "Dave").Replace("bob", "dave"));
+            File.Delete(Source("Contacts", "2.eml"));
+            Directory.Move(Source("INBOX", "Projects"), Source("INBOX", "Archive"));
+            Directory.Delete(Source("Sent"), true);
+            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", Run());
+
+            Assert.Equal(3, Target("INBOX", "*.eml").Length);
+            Assert.Single(Target(Path.Combine("INBOX", "Archive"), "*.eml"));
+            Assert.False(Directory.Exists(Path.Combine(m_target.DataDir, "zaltavex", "alice@example.com", "INBOX", "Projects")));
+            Assert.False(Directory.Exists(Path.Combine(m_target.DataDir, "zaltavex", "alice@example.com", "Sent")));
+            string[] contacts = Target("Contacts", "*.vcf").Select(File.ReadAllText).ToArray();
+            Assert.Equal(2, contacts.Length);
+            Assert.Contains(contacts, vcard => vcard.Contains("FN:Bob Example") && vcard.Contains("555 0199"));
+            Assert.Contains(contacts, vcard => vcard.Contains("FN:Dave Example"));
+
+            string journal = File.ReadAllText(Path.Combine(m_folder, "Journal", "journal.txt"));
+            Assert.Contains("alice@example.com: Successful, 0 items, 0 failed", Run());
+            Assert.Equal(journal, File.ReadAllText(Path.Combine(m_folder, "Journal", "journal.txt")));
+        }
+
+        [Fact]
+        public void FailedItemIsRetriedByTheNextRun()
+        {
+            File.WriteAllText(Path.Combine(m_target.DataDir, "zaltavex", ".refuse-append"), string.Empty);
+            Assert.Contains("alice@example.com: Successful, 5 items, 1 failed", Run());
+            Assert.Single(Target("INBOX", "*.eml"));
+
+            Assert.Contains("alice@example.com: Successful, 1 items, 0 failed", Run());
+            Assert.Equal(2, Target("INBOX", "*.eml").Length);
+        }
+
+        public void Dispose()
+        {
+            m_source.Dispose();
+            m_target.Dispose();
+            Directory.Delete(m_folder, true);
+        }
+    }
+}
