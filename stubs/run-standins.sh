@@ -71,7 +71,7 @@ case $1 in
         start_one zaltavex-source "$(port ZaltavexSourceImapPort)" "$(port KerioImapPort)" "$(port ZaltavexSourceHttpPort)"
         start_one zaltavex-target "$(port ZaltavexServerImapPort)" 0 "$(port ZaltavexServerHttpPort)"
         # Exchange: the EWS sample as the mailbox folder ExchangeServerUrl names, and the directory in slapd
-        rm -rf "$work/exchange"; cp -R "$here/Microsoft.Exchange.WebServices/Sample" "$work/exchange"
+        rm -rf "$work/Journal" "$work/exchange"; cp -R "$here/Microsoft.Exchange.WebServices/Sample" "$work/exchange"
         sh "$here/ldap/start-slapd.sh" "$work/ldap" 3389
         [ -z "${STANDIN_TLS_PFX:-}" ] || start_office365
         ;;

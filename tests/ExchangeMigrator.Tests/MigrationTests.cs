@@ -19,12 +19,8 @@ namespace ExchangeMigrator.Tests
         {
             m_source = StandIns.Start("zaltavex-source", m_folder);
             m_target = StandIns.Start("zaltavex-target", m_folder);
-            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
-                .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
-                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<")
-                .Replace(">None</PublicFoldersMigration>", ">AllInOne</PublicFoldersMigration>");
-            Directory.CreateDirectory(m_folder);
-            File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
+            string settings = StandIns.WriteZaltaVexSettings(m_folder, m_source, m_target);
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace(">None</PublicFoldersMigration>", ">AllInOne</PublicFoldersMigration>"));
         }
 
         private string[] TargetMailbox(string user)

@@ -19,10 +19,7 @@ namespace ExchangeMigrator.Tests
         {
             m_source = StandIns.Start("zaltavex-source", m_folder);
             m_target = StandIns.Start("zaltavex-target", m_folder);
-            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
-                .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<")
-                .Replace(">10243<", ">" + m_target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + m_target.HttpPort + "<");
-            File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
+            StandIns.WriteZaltaVexSettings(m_folder, m_source, m_target);
         }
 
         private string Run()
@@ -80,6 +77,15 @@ namespace ExchangeMigrator.Tests
 
             Assert.Contains("alice@example.com: Successful, 1 items, 0 failed", Run());
             Assert.Equal(2, Target("INBOX", "*.eml").Length);
+        }
+
+        [Fact]
+        public void ForcedInitialMigrationStartsOver()
+        {
+            Run();
+            string settings = Path.Combine(m_folder, "settings.xml");
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("</MigratorSettings>", "<ForcedInitialMigration>true</ForcedInitialMigration></MigratorSettings>"));
+            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", Run());
         }
 
         public void Dispose()

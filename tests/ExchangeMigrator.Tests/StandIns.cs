@@ -23,6 +23,22 @@ namespace ExchangeMigrator.Tests
         }
 
         /// <summary>
+        /// Writes folder/settings.xml: the example settings with the ZaltaVex source's and, when given, the target's ports.
+        /// </summary>
+        internal static string WriteZaltaVexSettings(string folder, Server source, Server target)
+        {
+            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
+                .Replace(">10143<", ">" + source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + source.HttpPort + "<");
+            if (target != null)
+            {
+                settings = settings.Replace(">10243<", ">" + target.ZaltaVexImapPort + "<").Replace(">10280<", ">" + target.HttpPort + "<");
+            }
+            string file = Path.Combine(folder, "settings.xml");
+            File.WriteAllText(file, settings);
+            return file;
+        }
+
+        /// <summary>
         /// Copies the sample data folder stubs/StandInServer/Sample/&lt;sample&gt; into the folder (@DIR@ in its .txt files becomes the copy's path)
         /// and serves it on free ports.
         /// </summary>

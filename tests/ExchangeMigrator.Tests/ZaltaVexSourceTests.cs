@@ -29,10 +29,7 @@ namespace ExchangeMigrator.Tests
         public ZaltaVexSourceTests()
         {
             m_source = StandIns.Start("zaltavex-source", m_folder);
-            string settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.example.xml"))
-                .Replace(">10143<", ">" + m_source.ZaltaVexImapPort + "<").Replace(">10080<", ">" + m_source.HttpPort + "<");
-            File.WriteAllText(Path.Combine(m_folder, "settings.xml"), settings);
-            MigratorSettings.Load(Path.Combine(m_folder, "settings.xml"));
+            MigratorSettings.Load(StandIns.WriteZaltaVexSettings(m_folder, m_source, null));
         }
 
         public void Dispose()

@@ -179,6 +179,7 @@ namespace Zaltavex.ExchangeMigratorConsole
                 List<MigratedItem> items = selection.Count == 0
                     ? domain.Items
                     : domain.Items.Where(item => selection.Contains(item.SourceAddress, StringComparer.OrdinalIgnoreCase)).ToList();
+                items.ForEach(item => item.ForcedInitialMigration = MigratorSettings.Instance.ForcedInitialMigration);
                 domain.SelectedItems.AddRange(items.Except(domain.SelectedItems).ToList());
                 new JournalSelectionSave(domain.Name, items.Select(item => item.SourceAddress).ToList()).SyncOperation();
             }

@@ -73,6 +73,8 @@ namespace Zaltavex.ExchangeMigratorJournal.Settings
         public DateTime DateTo { get; set; }
         public bool MigrateDeletedItems { get; set; }
         public bool MigrateFailedItemsOnceAgain { get; set; } = true;
+        /// <summary>The selected objects are migrated from scratch: the journal forgets them first.</summary>
+        public bool ForcedInitialMigration { get; set; }
         public bool MigrateExchangeInboxRules { get; set; } = true;
         public bool IncludeDeletedGroupware { get; set; }
         public bool IgnoreFolderHierarchySyncState { get; set; }
