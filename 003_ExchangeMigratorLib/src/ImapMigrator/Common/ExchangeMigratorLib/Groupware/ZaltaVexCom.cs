@@ -108,7 +108,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 
 			m_log.WriteLog(LogLevel.Info, "Creating COM " + credentials.Username);
 
-			var handler = new HttpClientHandler { Credentials = new NetworkCredential(m_credentials.Username, m_credentials.Password), PreAuthenticate = true };
+			var handler = new HttpClientHandler { Credentials = new NetworkCredential(m_credentials.Username, m_credentials.Password) };
 
 			var portApp = credentials.HttpPort == 443 ? "" : string.Format(":{0}", credentials.HttpPort);
 			var useTls = credentials.HttpUseTls ? "s" : "";
