@@ -84,7 +84,7 @@ namespace ExchangeMigrator.Tests
         {
             Run();
             string settings = Path.Combine(m_folder, "settings.xml");
-            File.WriteAllText(settings, File.ReadAllText(settings).Replace("</MigratorSettings>", "<ForcedInitialMigration>true</ForcedInitialMigration></MigratorSettings>"));
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace(">false</ForcedInitialMigration>", ">true</ForcedInitialMigration>"));
             Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", Run());
         }
 
