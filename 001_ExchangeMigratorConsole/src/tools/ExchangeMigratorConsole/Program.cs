@@ -32,6 +32,7 @@ namespace Zaltavex.ExchangeMigratorConsole
         {
             AppCore core = AppCore.Instance;
             core.ConfigureLogs();
+            core.OpenMemoryLog();
             core.OpenFileLog();
             core.StartApplication();
             core.DoLog(TextTranslator.Instance.Translate("Started", AppCore.LogsDir));
