@@ -287,7 +287,18 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 if (m_mimeContent == null && ContentFile != null)
                 {
-                    m_mimeContent = new MimeContent("UTF-8", File.ReadAllBytes(ContentFile));
+                    // served with CRLF line ends, as EWS does, whatever the sample file has
+                    var raw = File.ReadAllBytes(ContentFile);
+                    var content = new List<byte>(raw.Length);
+                    for (int i = 0; i < raw.Length; i++)
+                    {
+                        if (raw[i] == '\n' && (i == 0 || raw[i - 1] != '\r'))
+                        {
+                            content.Add((byte)'\r');
+                        }
+                        content.Add(raw[i]);
+                    }
+                    m_mimeContent = new MimeContent("UTF-8", content.ToArray());
                 }
                 return m_mimeContent;
             }
@@ -366,7 +377,7 @@ namespace Microsoft.Exchange.WebServices.Data
         public string Delegator { get; internal set; }
         public DateTime? DueDate { get; set; }
         public bool IsComplete { get; internal set; }
-        public bool IsRecurring { get; internal set; }
+        public bool IsRecurring => Recurrence != null;
         public bool IsTeamTask { get; internal set; }
         public string Mileage { get; set; }
         public string Owner { get; internal set; }

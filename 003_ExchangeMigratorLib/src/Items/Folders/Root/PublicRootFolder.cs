@@ -11,6 +11,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Root
 	/// </summary>
 	public class PublicRootFolder : RootFolderBase
 	{
+		private readonly bool m_sourceFolderGiven;
+
 		/// <summary>
 		/// Konstruktor
 		/// </summary>
@@ -20,6 +22,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Root
 		public PublicRootFolder(MasterObjectBase parentObject, IMigrator parent, IFolder folder) :
 			base(parentObject, parent.Service.GetFolderId(Microsoft.Exchange.WebServices.Data.WellKnownFolderName.PublicFoldersRoot), parent)
 		{
+			m_sourceFolderGiven = folder != null;
 			if (folder != null)
 			{
 				var actions = new List<System.Action>();
@@ -34,6 +37,17 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Root
 						action();
 					}
 				}
+			}
+		}
+
+		/// <summary>
+		/// A given source folder overrides the default root: the hierarchy of the impersonated mailbox is not explored
+		/// </summary>
+		public override void Explore()
+		{
+			if (!m_sourceFolderGiven)
+			{
+				base.Explore();
 			}
 		}
 	}

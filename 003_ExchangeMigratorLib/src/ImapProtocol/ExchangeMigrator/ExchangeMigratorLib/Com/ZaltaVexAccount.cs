@@ -7,6 +7,7 @@ using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Items.Base;
 using Zaltavex.ExchangeMigratorDefs.Items.Enums;
 using Zaltavex.ExchangeMigratorDefs.Items.Stats;
+using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorLib.Groupware;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex;
@@ -164,6 +165,17 @@ namespace Zaltavex.ExchangeMigratorLib.Com
             {
                 SetProperty(ref set, "U_UseRemoteAddress", "1");
                 SetProperty(ref set, "U_RemoteAddress", user.RemoteAddress);
+            }
+            AutoResponderConfig responder = user.AutoResponder;
+            if (responder != null)
+            {
+                SetProperty(ref set, "U_Respond", responder.Mode == AutoResponderConfig.ResponderMode.MODE_AUTO_REPLY ? "1" : "0");
+                SetProperty(ref set, "U_RespondPeriod", responder.RespondPeriod.ToString());
+                SetProperty(ref set, "U_RespondBetweenFrom", responder.From?.ToString("yyyy/MM/dd HH:mm") ?? "");
+                SetProperty(ref set, "U_RespondBetweenTo", responder.To?.ToString("yyyy/MM/dd HH:mm") ?? "");
+                SetProperty(ref set, "U_RespondSubject", responder.Subject ?? "");
+                SetProperty(ref set, "U_RespondMessage", responder.Message ?? "");
+                SetProperty(ref set, "U_RespondForward", responder.Forward ? string.Join(";", responder.ForwardRecipients) : "");
             }
         }
 

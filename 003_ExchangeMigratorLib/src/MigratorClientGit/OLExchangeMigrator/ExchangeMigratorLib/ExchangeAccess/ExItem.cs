@@ -193,7 +193,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         private void GetUserTz()
         {
             var service = m_item.Service;
-            if (service == null)
+            if (service == null || service.ImpersonatedUserId == null)
             {
                 m_log.WriteLog(LogLevel.WARN, "Cannot get user's TZ. Service is not initialized yet.");
                 return;
