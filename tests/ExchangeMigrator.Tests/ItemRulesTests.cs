@@ -164,14 +164,14 @@ namespace ExchangeMigrator.Tests
             };
             var task = new FakeTask { Recurrence = recurrence, Contacts = new StringList(new[] { "bob@example.com" }), DisplayCc = "Bob" };
 
-            // Relative monthly patterns threw "not supported" and BYSETPOS printed the index name (Second).
+            // Relative monthly patterns threw "not supported", BYSETPOS printed the index name (Second) and a numbered series had no COUNT.
             string todo = new TaskWrapper(task).GetItemBody();
-            Assert.Contains("RRULE:FREQ=MONTHLY;INTERVAL=1;BYDAY=TU;BYSETPOS=2\r\n", todo);
+            Assert.Contains("RRULE:FREQ=MONTHLY;INTERVAL=1;BYDAY=TU;BYSETPOS=2;COUNT=5\r\n", todo);
             Assert.Contains("ATTENDEE;ROLE=REQ-PARTICIPANT:mailto:bob@example.com\r\n", todo);
             recurrence.RecurrenceType = RecurrenceType.YearlyRelative;
             recurrence.DayOfTheWeekIndex = DayOfTheWeekIndex.Last;
             recurrence.Month = Month.March;
-            Assert.Contains("RRULE:FREQ=YEARLY;INTERVAL=1;BYMONTH=3;BYDAY=TU;BYSETPOS=-1\r\n", new TaskWrapper(task).GetItemBody());
+            Assert.Contains("RRULE:FREQ=YEARLY;INTERVAL=1;BYMONTH=3;BYDAY=TU;BYSETPOS=-1;COUNT=5\r\n", new TaskWrapper(task).GetItemBody());
 
             // The EAS RecurrenceType is the pattern's number (it was the object's type name).
             var writer = new EasWriter("Calendar");

@@ -29,7 +29,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         public string Owner => GetPropertyValue(() => m_task.Owner);
         public double PercentComplete => GetPropertyValue(() => m_task.PercentComplete);
         public Recurrence Recurrence => GetPropertyValue(() => m_task.Recurrence);
-        public DateTime? ReminderDueBy => GetPropertyValue(() => m_task.ReminderDueBy);
+        public DateTime? ReminderDueBy => GetPropertyValue(() => m_task.IsReminderSet ? m_task.ReminderDueBy : (DateTime?)null);
         public int? ReminderMinutesBeforeStart => GetPropertyValue(() => m_task.ReminderMinutesBeforeStart);
         public DateTime? StartDate => GetPropertyValue(() => m_task.StartDate);
         public DateTime? EndDate => this.StartDate == null || this.DueDate == null ? (DateTime?)null : new DateTime(this.StartDate.Value.Ticks).Add(this.DueDate.Value - this.StartDate.Value);
@@ -40,6 +40,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         public DateTime? LastModifiedTime => GetPropertyValue(() => m_task.LastModifiedTime);
         public int ChangeCount => GetPropertyValue(() => m_task.ChangeCount);
         public Sensitivity Sensitivity => GetPropertyValue(() => m_task.Sensitivity);
+        // CREATED is written as UTC, so not in the user's time zone (ExItem.DateTimeCreated)
+        DateTime? IItem.DateTimeCreated => GetPropertyValue(() => (DateTime?)m_task.DateTimeCreated);
 
         IRecurrence ITask.Recurrence
         {

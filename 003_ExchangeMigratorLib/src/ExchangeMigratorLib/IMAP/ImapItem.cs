@@ -74,7 +74,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         public long TotalSize {
             get
             {
-                long totalSize = BodySize;
+                long totalSize = 0; // BodySize (RFC822.SIZE) already holds the body parts counted here
                 foreach (var part in m_message.BodyParts)
                 {
                     totalSize += part.Size;

@@ -126,6 +126,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 			propertySet.Add(ItemSchema.ParentFolderId);
 			propertySet.Add(TaskSchema.PercentComplete);
 			propertySet.Add(TaskSchema.Recurrence);
+			propertySet.Add(ItemSchema.IsReminderSet);
 			propertySet.Add(ItemSchema.ReminderDueBy);
 			propertySet.Add(ItemSchema.ReminderMinutesBeforeStart);
 			propertySet.Add(ItemSchema.Sensitivity);
@@ -264,7 +265,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 		{
 			if (!recurrence.HasEnd || recurrence.EndDate == null)
 			{
-				return string.Empty;
+				return recurrence.HasEnd && recurrence.NumberOfOccurrences != null ? ";COUNT=" + recurrence.NumberOfOccurrences : string.Empty;
 			}
 
 			return ";UNTIL=" + ProtocolUtils.GetVersitDateZulu((DateTime)recurrence.EndDate);

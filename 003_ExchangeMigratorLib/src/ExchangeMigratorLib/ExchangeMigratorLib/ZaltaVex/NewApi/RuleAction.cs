@@ -8,6 +8,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 		[XmlElement(ElementName = "actiontype")]
 		public int ActionType { get; set; }
 
+		[XmlElement(ElementName = "messageaction")]
 		public int MessageAction { get; set; }
 		public enum MessageActionType
 		{

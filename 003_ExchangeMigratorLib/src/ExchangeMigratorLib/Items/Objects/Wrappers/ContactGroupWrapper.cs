@@ -43,7 +43,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
       l_vcard.AppendLine("CLASS:" + m_contactGroup.Sensitivity.ToString().ToUpper());
 
-      foreach (GroupMember l_member in m_contactGroup.Members)
+      foreach (GroupMember l_member in m_contactGroup.Members ?? new GroupMemberCollection())
       {
         if (string.IsNullOrEmpty(l_member.AddressInformation.Name))
         {

@@ -70,5 +70,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 return ExItem.GetPropertyValue<Sensitivity>(() => m_item.Sensitivity);
             }
         }
+
+        // CREATED is written as UTC, so not in the user's time zone (ExItem.DateTimeCreated)
+        DateTime? IItem.DateTimeCreated => GetPropertyValue(() => (DateTime?)m_item.DateTimeCreated);
     }
 }
