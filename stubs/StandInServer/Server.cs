@@ -89,7 +89,8 @@ namespace StandInServer
             }
         }
 
-        private int Listen(int port, Action<Stream> serve)
+        /// <summary>Listens on 127.0.0.1 (port 0: a free one), serving each connection on its own thread; returns the port.</summary>
+        internal int Listen(int port, Action<Stream> serve)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();

@@ -49,50 +49,18 @@ namespace StandInServer.Http
         public static int ListenHttps(Server server, int port, string pfxFile, string password = "")
         {
             var certificate = new X509Certificate2(pfxFile, password);
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            port = server.Listen(port, stream =>
+            {
+                using (var tls = new SslStream(stream))
+                {
+                    tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
+                    server.Http.Serve(tls, server.Trace);
+                }
+            });
             lock (m_httpsPorts)
             {
                 m_httpsPorts.Add(port);
             }
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try
-                    {
-                        client = listener.AcceptTcpClient();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                    new Thread(() =>
-                    {
-                        try
-                        {
-                            using (var tls = new SslStream(client.GetStream()))
-                            {
-                                tls.AuthenticateAsServer(certificate, false, SslProtocols.Tls12, false);
-                                server.Http.Serve(tls, server.Trace);
-                            }
-                        }
-                        catch (Exception e) when (e is IOException || e is SocketException || e is AuthenticationException || e is ObjectDisposedException)
-                        {
-                        }
-                        catch (Exception e)
-                        {
-                            server.Trace("HTTPS session failed: " + e);
-                        }
-                        finally
-                        {
-                            client.Close();
-                        }
-                    }) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
             return port;
         }
 
