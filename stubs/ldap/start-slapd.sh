@@ -6,6 +6,7 @@
 #   start-slapd.sh stop [DIR]    stop the instance whose pid file is in DIR
 # Bind as cn=admin,dc=example,dc=com with the password secret; anonymous users may only bind.
 set -e
+PATH=$PATH:/usr/sbin # slapd and slapadd
 HERE=$(cd "$(dirname "$0")" && pwd)
 stop()
 {
