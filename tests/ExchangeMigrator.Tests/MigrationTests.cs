@@ -34,7 +34,7 @@ namespace ExchangeMigrator.Tests
         {
             Assert.Equal(0, StartTests.RunProgram(Path.Combine(m_folder, "run"), Path.Combine(m_folder, "settings.xml"), out string output));
 
-            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", output);
+            Assert.Contains("alice@example.com: Successful, 6 items, 0 failed", output);
             string accounts = Path.Combine(m_target.DataDir, "zaltavex-server", "domains", "example.com", "accounts");
             Assert.Equal(new[] { "alice", "bob", "relay", "room1", "sales", "shared", "staff" }, Directory.GetDirectories(accounts).Select(Path.GetFileName).OrderBy(name => name));
             Assert.Contains("bob@example.com", File.ReadAllText(Path.Combine(accounts, "sales", "members.txt")));
@@ -43,6 +43,10 @@ namespace ExchangeMigrator.Tests
             Assert.Single(mailbox, file => file.Contains(Path.Combine("INBOX", "Projects")));
             Assert.Single(mailbox, file => file.EndsWith(".vcf"));
             Assert.Single(mailbox, file => file.EndsWith(".ics"));
+            // the document with its revision, and bob's subscription to the folder alice shares with him
+            Assert.Single(mailbox, file => file.EndsWith(".doc.xml"));
+            Assert.Single(mailbox, file => file.Contains(".doc.xml.rev.") && !file.EndsWith(".params"));
+            Assert.Equal("~alice@example.com/Team", File.ReadAllText(Path.Combine(accounts, "bob", "subscriptions.txt")).Trim());
             // the public folder (a groupware-shared group), the rule and domain config files, the target's password policy restored
             Assert.Single(TargetMailbox("shared@example.com"), file => file.EndsWith(".eml"));
             string server = Path.Combine(m_target.DataDir, "zaltavex-server");

@@ -33,6 +33,11 @@ namespace ExchangeMigrator.Tests
             return Path.Combine(m_source.DataDir, "zaltavex", "alice@example.com", Path.Combine(path));
         }
 
+        private static string Base64(string text)
+        {
+            return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
+        }
+
         private string[] Target(string folder, string pattern)
         {
             string path = Path.Combine(m_target.DataDir, "zaltavex", "alice@example.com", folder);
@@ -52,7 +57,10 @@ namespace ExchangeMigrator.Tests
             File.Delete(Source("Contacts", "2.eml"));
             Directory.Move(Source("INBOX", "Projects"), Source("INBOX", "Archive"));
             Directory.Delete(Source("Sent"), true);
-            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", Run());
+            // a new version of the document: the current one becomes a revision
+            File.Copy(Source("Documents", "4d2a.doc.xml"), Source("Documents", "4d2a.doc.xml.rev.20240301100000000"));
+            File.WriteAllText(Source("Documents", "4d2a.doc.xml"), "<Document><name>report.txt</name><body enc=\"base64\">" + Base64("Quarterly report, version 3\n") + "</body></Document>");
+            Assert.Contains("alice@example.com: Successful, 6 items, 0 failed", Run());
 
             Assert.Equal(3, Target("INBOX", "*.eml").Length);
             Assert.Single(Target(Path.Combine("INBOX", "Archive"), "*.eml"));
@@ -62,6 +70,7 @@ namespace ExchangeMigrator.Tests
             Assert.Equal(2, contacts.Length);
             Assert.Contains(contacts, vcard => vcard.Contains("FN:Bob Example") && vcard.Contains("555 0199"));
             Assert.Contains(contacts, vcard => vcard.Contains("FN:Dave Example"));
+            Assert.Contains(Target("Documents", "*.rev.*").Select(File.ReadAllText), revision => revision.Contains(Base64("Quarterly report, version 2\n")));
 
             string journal = File.ReadAllText(Path.Combine(m_folder, "Journal", "journal.txt"));
             Assert.Contains("alice@example.com: Successful, 0 items, 0 failed", Run());
@@ -72,10 +81,13 @@ namespace ExchangeMigrator.Tests
         public void FailedItemIsRetriedByTheNextRun()
         {
             File.WriteAllText(Path.Combine(m_target.DataDir, "zaltavex", ".refuse-append"), string.Empty);
-            Assert.Contains("alice@example.com: Successful, 5 items, 1 failed", Run());
+            Assert.Contains("alice@example.com: Successful, 6 items, 1 failed", Run());
             Assert.Single(Target("INBOX", "*.eml"));
+            // the document is marked failed too: the retry reads its hex id, which was taken for a decimal number
+            string journal = Path.Combine(m_folder, "Journal", "journal.txt");
+            File.AppendAllText(journal, File.ReadAllLines(journal).Last(line => line.Contains("\t4d2a\t0")).Replace("\t4d2a\t0", "\t4d2a\t1") + "\n");
 
-            Assert.Contains("alice@example.com: Successful, 1 items, 0 failed", Run());
+            Assert.Contains("alice@example.com: Successful, 2 items, 0 failed", Run());
             Assert.Equal(2, Target("INBOX", "*.eml").Length);
         }
 
@@ -85,7 +97,7 @@ namespace ExchangeMigrator.Tests
             Run();
             string settings = Path.Combine(m_folder, "settings.xml");
             File.WriteAllText(settings, File.ReadAllText(settings).Replace(">false</ForcedInitialMigration>", ">true</ForcedInitialMigration>"));
-            Assert.Contains("alice@example.com: Successful, 5 items, 0 failed", Run());
+            Assert.Contains("alice@example.com: Successful, 6 items, 0 failed", Run());
         }
 
         public void Dispose()

@@ -367,10 +367,13 @@ namespace StandInServer.Http
         private static string[] ItemRow(string file)
         {
             var p = Params(file);
-            return new[] { Oid(file), Path.GetFileName(file).Substring(Oid(file).Length + 1), p.TryGetValue("EvnLocation", out string loc) ? loc : "", "1", new FileInfo(file).Length.ToString() };
+            bool doc = p.TryGetValue("EvnLocation", out string loc);
+            // a document's EvnComplete is its file size; Evn_Created a FILETIME
+            return new[] { Oid(file), Path.GetFileName(file).Substring(Oid(file).Length + 1), doc ? loc : "", doc ? Body(file, "").Length.ToString() : "1", new FileInfo(file).Length.ToString(),
+                doc ? loc : Oid(file), File.GetLastWriteTimeUtc(file).ToFileTimeUtc().ToString() };
         }
 
-        private static readonly string[] s_itemHeaders = { "EVN_ID", "EVN_TYPE", "EvnLocation", "EvnComplete", "EVN_SIZE" };
+        private static readonly string[] s_itemHeaders = { "EVN_ID", "EVN_TYPE", "EvnLocation", "EvnComplete", "EVN_SIZE", "EvnTitle", "Evn_Created" };
 
         private string Groupware(RpcObject obj, string fn, List<string> a)
         {
@@ -455,6 +458,14 @@ namespace StandInServer.Http
                         return "1";
                     }
                     string dir = FolderDirOf(a0, a1);
+                    if (Directory.Exists(dir) && m_target.TypeChar(dir) == "M" && !a2.Equals("M", StringComparison.OrdinalIgnoreCase))
+                    {
+                        // a mail folder made over IMAP becomes a groupware folder of the type asked for
+                        FolderMeta meta = FolderMeta.Load(dir);
+                        meta.Type = ZaltaVexTarget.TypeName(a2);
+                        meta.Save();
+                        return "1";
+                    }
                     if (Directory.Exists(dir))
                     {
                         return Fail(27, "directory already exists");
@@ -584,10 +595,11 @@ namespace StandInServer.Http
                 case "getitemrevisionlist":
                 {
                     string file = FindItem(a0, a1);
-                    return Table(new[] { "RevID", "RevSize", "RevParams" }, Revisions(file).Select(r => new[]
+                    string[] names = { "RevComment", "RevEmail", "RevTimeStamp" };
+                    return Table(new[] { "RevID", "RevSize" }.Concat(names).ToArray(), Revisions(file).Select(r => new[]
                     {
-                        r, new FileInfo(file + ".rev." + r).Length.ToString(), File.Exists(file + ".rev." + r + ".params") ? File.ReadAllText(file + ".rev." + r + ".params") : ""
-                    }));
+                        r, new FileInfo(file + ".rev." + r).Length.ToString()
+                    }.Concat(names.Select(n => Params(file + ".rev." + r).TryGetValue(n, out string v) ? v : "")).ToArray()));
                 }
                 case "deleteitemrevision":
                 case "edititemrevision":
@@ -618,7 +630,7 @@ namespace StandInServer.Http
                 {
                     string file = FindItem(a0, a1);
                     Params(file).TryGetValue("EvnLocation", out string name);
-                    return Table(new[] { "AttName", "AttSize", "AttType" }, name == null ? new string[0][] : new[] { new[] { name, Body(file, a3).Length.ToString(), "file" } });
+                    return Table(new[] { "AttName", "AttSize", "AttType" }, name == null ? new string[0][] : new[] { new[] { name, Body(file, a3).Length.ToString(), "F" } });
                 }
                 case "getattachment":
                 {

@@ -327,7 +327,7 @@ namespace Zaltavex.ExchangeMigratorDefs.Folders
 			}
 			m_failedItemList = new Dictionary<string, string>();
 
-			foreach (var item in failedItemList.OrderBy(selector => Convert.ToInt64(selector.Key)))
+			foreach (var item in failedItemList.OrderBy(selector => selector.Key.Length).ThenBy(selector => selector.Key, StringComparer.Ordinal))
 			{
 				m_failedItemList.Add(item.Key, item.Value);
 			}

@@ -195,7 +195,8 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
             int index = 0;
             var folderCollection = GetLastExistingFolderCollection(m_imapClient.Folders, pathElements, ref index);
-            if (index >= pathElements.Count)
+            // document folders are listed apart from the folder tree
+            if (index >= pathElements.Count || m_imapClient.Folders.DocumentFolderList.Any(folder => ImapUTF7.Decode(folder.Path).Equals(string.Join(m_imapClient.ImapPathDelimiter.ToString(), pathElements), StringComparison.InvariantCultureIgnoreCase)))
             {
                 m_log.WriteLog(LogLevel.Verbose, "Folder tree " + String.Join("/", pathElements.ToArray()) + " already exists.");
                 return true;

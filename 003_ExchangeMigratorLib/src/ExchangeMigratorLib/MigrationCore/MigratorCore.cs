@@ -640,7 +640,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
             if (idx < splittedPath.Count)
             {
                 splittedPath.RemoveRange(0, idx);
-                ret = RcpUtils.SlashTarget("~" + string.Join("/", splittedPath?.ToArray()));
+                ret = RcpUtils.SlashTarget("~" + string.Join("/", splittedPath?.ToArray()).TrimStart('~'));
             }
             else
             {
