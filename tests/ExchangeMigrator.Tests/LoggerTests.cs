@@ -16,11 +16,18 @@ namespace ExchangeMigrator.Tests
             Logger.Instance.CreateMemoryLog();
             Logger.Instance.Open();
             log.WriteLog(LogLevel.ERROR, "kept in memory");
+            log.WriteByteLog("bytes before the file log", new byte[] { 1 });
             Logger.Instance.CreateLog(folder, "all.txt");
             log.WriteLog(LogLevel.DEBUG, "below the level");
             for (int i = 0; i < 10; i++)
             {
                 log.WriteLog(LogLevel.Warn, "message " + i);
+            }
+            Logger.Instance.Close();
+            Logger.Instance.CreateLog(folder, "all.txt");
+            for (int i = 0; i < 10; i++)
+            {
+                log.WriteLog(LogLevel.Warn, "again " + i);
             }
             Logger.Instance.Close();
             Logger.Instance.RotateBySize = 0;
@@ -30,6 +37,7 @@ namespace ExchangeMigrator.Tests
             Assert.True(files.Length > 1);
             Assert.Contains("kept in memory", all);
             Assert.Contains("message 9", all);
+            Assert.Contains("again 9", all);
             Assert.DoesNotContain("below the level", all);
         }
     }

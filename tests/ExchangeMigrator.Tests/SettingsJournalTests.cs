@@ -3,6 +3,7 @@ using System.IO;
 using Xunit;
 using Zaltavex.ExchangeMigratorJournal.Core;
 using Zaltavex.ExchangeMigratorJournal.Enums;
+using Zaltavex.ExchangeMigratorJournal.Utils;
 
 namespace ExchangeMigrator.Tests
 {
@@ -85,6 +86,15 @@ namespace ExchangeMigrator.Tests
 
             Assert.Equal(new List<string> { "anna", "bob" }, load.Selection);
             Assert.Null(other.Selection);
+        }
+
+        [Fact]
+        public void DateTimeBlockOfAFullYearEndsAtItsLastMoment()
+        {
+            var block = new DateTimeBlock(new System.DateTime(2020, 3, 1));
+            var year = block.GenerateNextBlock();
+            Assert.Equal(new System.DateTime(2021, 1, 1), year.Item1);
+            Assert.Equal(new System.DateTime(2021, 12, 31, 23, 59, 59, 999), year.Item2);
         }
     }
 }

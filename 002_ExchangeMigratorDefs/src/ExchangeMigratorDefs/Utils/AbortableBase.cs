@@ -72,6 +72,7 @@ namespace Zaltavex.ExchangeMigratorDefs.Utils
         /// </summary>
         public virtual void Start(object initObject)
         {
+            m_abort = false;
             m_workerThread = new Thread(WorkerThread) {Name = m_name};
             m_workerThread.Start(initObject);
         }

@@ -32,6 +32,7 @@ namespace Zaltavex.ExchangeMigratorDefs.Utils
         {
             if (m_workerThread == null)
             {
+                m_abort = false;
                 m_workerThread = new Thread(DoWorkerThread);
                 m_workerThread.Name = m_name;
                 m_workerThread.IsBackground = false;

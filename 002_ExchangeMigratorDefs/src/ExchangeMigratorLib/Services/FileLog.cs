@@ -48,7 +48,12 @@ namespace Zaltavex.ExchangeMigratorLib.Services
             if ((Rotate && DateTime.Today != m_openedOn) || (RotateBySize > 0 && m_logFile.BaseStream.Length >= RotateBySize))
             {
                 m_logFile.Close();
-                File.Move(m_fullPath, string.Format("{0}.{1}", m_fullPath, ++m_rotated));
+                string rotatedPath;
+                do
+                {
+                    rotatedPath = string.Format("{0}.{1}", m_fullPath, ++m_rotated);
+                } while (File.Exists(rotatedPath));
+                File.Move(m_fullPath, rotatedPath);
                 Initialize(m_fileName);
             }
         }
@@ -70,7 +75,7 @@ namespace Zaltavex.ExchangeMigratorLib.Services
         private void Initialize(string fileName)
         {
             Directory.CreateDirectory(m_directory);
-            m_logFile = File.CreateText(m_fullPath = Path.Combine(m_directory, fileName));
+            m_logFile = File.AppendText(m_fullPath = Path.Combine(m_directory, fileName));
             m_openedOn = DateTime.Today;
         }
         #endregion

@@ -123,6 +123,10 @@ namespace Zaltavex.ZaltavexUtils.Log
 
         public void WriteByteLog(string fileName, byte[] array)
         {
+            if (m_fullPath == null)
+            {
+                return;
+            }
             string path = Path.Combine(m_fullPath, fileName);
 
             using (Stream stream = File.Create(path))

@@ -82,7 +82,7 @@ namespace Zaltavex.ExchangeMigratorJournal.Utils
                 }
                 else
                 {
-                    retVal = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), new DateTime(m_year, 12, 31));
+                    retVal = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), new DateTime(m_year, 12, 31, 23, 59, 59, 999));
                     m_year++;
                 }
             }

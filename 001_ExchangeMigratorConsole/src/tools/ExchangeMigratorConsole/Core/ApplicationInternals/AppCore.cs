@@ -89,7 +89,7 @@ namespace Zaltavex.ExchangeMigratorConsole.Core.ApplicationInternals
         public void UpdateRcpWrapper()
         {
             string appDir = System.IO.Path.GetDirectoryName(Application.ExecutablePath);
-            Process myProcess = new Process();
+            using Process myProcess = new Process();
             myProcess.StartInfo.FileName = System.IO.Path.Combine(appDir, "Config.exe");
             myProcess.StartInfo.Verb = "runas";
             myProcess.StartInfo.UseShellExecute = true;
