@@ -68,6 +68,16 @@ namespace ExchangeMigrator.Tests
             string folded = VObject.FoldLine(longLine);
             Assert.All(folded.Split(new[] { "\r\n" }, StringSplitOptions.None), l => Assert.True(l.Length <= 75));
             Assert.Equal(new List<string> { "BEGIN:VEVENT", longLine, "END:VEVENT" }, VObject.ParseLines("BEGIN:VEVENT\r\n" + folded + "\r\nEND:VEVENT"));
+            Assert.Equal("a\tb", VObject.ParseLine("NOTE:a\tb").value);
+
+            // Text values are escaped (backslash, semicolon, comma, line break), so each property stays one CRLF line that VObject reads back.
+            var odd = new VCard { Fn = "Smith, Carol", Title = "Boss; Sales\nEast" };
+            odd.Address.StreetAddress = "Main St 1; Floor 2";
+            odd.Address.Locality = "Brno";
+            List<string> oddLines = VObject.ParseLines(odd.Write());
+            Assert.Contains("FN:Smith\\, Carol", oddLines);
+            Assert.Contains("TITLE:Boss\\; Sales\\nEast", oddLines);
+            Assert.Contains("ADR;TYPE=work:;;Main St 1\\; Floor 2;Brno;;;", oddLines);
         }
 
         [Fact]
@@ -112,6 +122,14 @@ namespace ExchangeMigrator.Tests
             Assert.Equal("Test Standard", System.Text.Encoding.Unicode.GetString(blob, 4, 64).TrimEnd('\0'));
             Assert.Equal(-60, BitConverter.ToInt32(blob, 168));     // DaylightBias
             Assert.Equal(string.Empty, TimeZoneUtils.ConstructEasTimeZoneStr(null, DateTime.Now));
+
+            // A zone whose last rule ended (daylight saving abolished) has no daylight transitions after it.
+            TimeZoneInfo.AdjustmentRule rule = zone.GetAdjustmentRules()[0];
+            TimeZoneInfo abolished = TimeZoneInfo.CreateCustomTimeZone("Old", TimeSpan.FromHours(3), "Old", "Old Standard", "Old Daylight",
+                new[] { TimeZoneInfo.AdjustmentRule.CreateAdjustmentRule(new DateTime(2000, 1, 1), new DateTime(2010, 12, 31), TimeSpan.FromHours(1), rule.DaylightTransitionStart, rule.DaylightTransitionEnd) });
+            blob = Convert.FromBase64String(TimeZoneUtils.ConstructEasTimeZoneStr(abolished, new DateTime(2024, 6, 1)));
+            Assert.Equal(0, BitConverter.ToUInt16(blob, 154));   // DaylightDate.wMonth
+            Assert.Equal(0, BitConverter.ToInt32(blob, 168));
         }
 
         [Fact]
@@ -124,10 +142,13 @@ namespace ExchangeMigrator.Tests
             Directory.CreateDirectory(Path.Combine(mailbox, "Calendar"));
             File.WriteAllText(Path.Combine(root, "credentials.txt"), "admin:secret\n");
             File.WriteAllText(Path.Combine(mailbox, "Contacts", "carol.json"),
-                "{ \"ItemClass\": \"IPM.Contact\", \"Subject\": \"Carol\", \"GivenName\": \"Carol\", \"Surname\": \"Smith\", \"Birthday\": \"1990-05-01T00:00:00Z\" }");
+                "{ \"ItemClass\": \"IPM.Contact\", \"Subject\": \"Carol\", \"GivenName\": \"Carol\", \"Surname\": \"Smith\", \"Birthday\": \"1990-05-01T00:00:00Z\", "
+                + "\"BusinessHomePage\": \"http://carol.example.net\", \"Categories\": [ \"Friends\" ], \"Children\": [ \"Tom\" ] }");
             File.WriteAllText(Path.Combine(mailbox, "Tasks", "report.json"),
                 "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Report\", \"DueDate\": \"2026-12-31T00:00:00Z\", \"Status\": \"InProgress\", \"Body\": \"write it\", "
                 + "\"Recurrence\": { \"Pattern\": \"Weekly\", \"Interval\": 2, \"DaysOfTheWeek\": [ \"Monday\", \"Friday\" ], \"StartDate\": \"2026-12-01T00:00:00Z\" } }");
+            File.WriteAllText(Path.Combine(mailbox, "Tasks", "wait.json"),
+                "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Call Bob, Ann; later\", \"Status\": \"WaitingOnOthers\", \"PercentComplete\": 50, \"Body\": \"" + new string('x', 100) + "\" }");
             File.WriteAllText(Path.Combine(mailbox, "Calendar", "meet.ics"),
                 "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:Meet\r\nDTSTART:20261201T090000Z\r\nRRULE:FREQ=WEEKLY;BYDAY=TU\r\n"
                 + "ORGANIZER:MAILTO:IMCEAEX-_o=org@example.com\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
@@ -142,12 +163,24 @@ namespace ExchangeMigrator.Tests
             string eas = new ExOldContact((Contact)Item.Bind(service, new ItemId("alice@example.com/Contacts/carol"))).GetEasBody();
             Assert.Contains("Birthday", eas);
             Assert.Contains("Carol", eas);
+            // the business home page is written as WebPage (not as BussinessHomePage), each category once inside Categories, the children inside Children
+            Assert.Contains("<Contacts:WebPage>http://carol.example.net</Contacts:WebPage>", eas);
+            Assert.DoesNotContain("BussinessHomePage", eas);
+            Assert.Single(eas.Split('\n'), l => l.Contains("Category>Friends<"));
+            Assert.Contains("<Children>", eas);
 
             string todo = new TaskWrapper(new ExTask((Task)Item.Bind(service, new ItemId("alice@example.com/Tasks/report")))).GetItemBody();
             Assert.Contains("BEGIN:VTODO\r\n", todo);
             Assert.Contains("SUMMARY:Report\r\n", todo);
             Assert.Contains("DUE;VALUE=DATE:20261231\r\n", todo);
             Assert.Contains("STATUS:IN-PROCESS\r\n", todo);
+
+            // a waiting task is in process, the percentage an integer, the subject escaped, long lines folded
+            string waiting = new TaskWrapper(new ExTask((Task)Item.Bind(service, new ItemId("alice@example.com/Tasks/wait")))).GetItemBody();
+            Assert.Contains("STATUS:IN-PROCESS\r\n", waiting);
+            Assert.Contains("PERCENT-COMPLETE:50\r\n", waiting);
+            Assert.Contains("SUMMARY:Call Bob\\, Ann\\; later\r\n", waiting);
+            Assert.All(waiting.Split(new[] { "\r\n" }, StringSplitOptions.None), l => Assert.True(l.Length <= 75));
 
             string versit = new ExVersitItem(Item.Bind(service, new ItemId("alice@example.com/Calendar/meet"))).GetVersit();
             Assert.Contains("RRULE:FREQ=WEEKLY;BYDAY=TU\r\n", versit);
@@ -173,7 +206,8 @@ namespace ExchangeMigrator.Tests
             recurrence.Month = Month.March;
             Assert.Contains("RRULE:FREQ=YEARLY;INTERVAL=1;BYMONTH=3;BYDAY=TU;BYSETPOS=-1;COUNT=5\r\n", new TaskWrapper(task).GetItemBody());
 
-            // The EAS RecurrenceType is the pattern's number (it was the object's type name).
+            // The EAS RecurrenceType is the pattern's number (it was the object's type name); every pattern keeps its interval.
+            recurrence.Interval = 2;
             var writer = new EasWriter("Calendar");
             writer.OpenElement("ApplicationData");
             writer.WriteRecurrence(recurrence, EasWriter.DateFormat.Eas);
@@ -184,6 +218,12 @@ namespace ExchangeMigrator.Tests
             Assert.Contains("MonthOfYear>3<", eas);
             Assert.Contains("DayOfWeekMask>4<", eas);
             Assert.Contains("Instance>5<", eas);
+            Assert.Contains("Interval>2<", eas);
+
+            // No recurrence writes no Recurrence element.
+            var single = new EasWriter("Calendar");
+            single.WriteRecurrence(new FakeRecurrence { RecurrenceType = RecurrenceType.NoRecurrence }, EasWriter.DateFormat.Eas);
+            Assert.DoesNotContain("Recurrence", single.ToString());
         }
 
         [Fact]
@@ -193,6 +233,12 @@ namespace ExchangeMigrator.Tests
             Assert.Equal("Hello world" + Environment.NewLine + "Bye" + Environment.NewLine,
                 parser.GetInnerText("<html>\n<head><title>T</title></head>\n<body>\n<p>Hello&nbsp;world</p>\n<div>Bye</div>\n</body>\n</html>"));
             Assert.Equal(string.Empty, parser.GetInnerText(null));
+
+            // A body tag with attributes or capitals, a plain text line, and a document cut before </body> followed by another one.
+            Assert.Equal("Hi" + Environment.NewLine + "plain text" + Environment.NewLine,
+                parser.GetInnerText("<HTML>\n<BODY class=\"x\">\n<p>Hi</p>\nplain text\n</BODY>\n</HTML>"));
+            parser.GetInnerText("<body>\n<p>cut</p>");
+            Assert.Equal("B" + Environment.NewLine, parser.GetInnerText("<head>\n<p>H</p>\n</head>\n<body>\n<p>B</p>\n</body>"));
         }
 
         private class FakeRecurrence : IRecurrence

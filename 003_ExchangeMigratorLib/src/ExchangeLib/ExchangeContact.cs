@@ -72,8 +72,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 }
             }
 
-            wr.WriteStringValue(BusinessHomePage, "BussinessHomePage");
-            wr.WriteStringList(Categories, "Category");
+            wr.WriteStringValue(BusinessHomePage, "WebPage");
             wr.WriteStringList(Companies, "Company");
             wr.WriteStringValue(CompanyName, "CompanyName");
             wr.WriteStringValue(GivenName, "FirstName");
@@ -257,7 +256,13 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 wr.CloseElement();
             }
 
-            wr.WriteStringList(Children, "Child");
+            if (Children != null)
+            {
+                wr.OpenElement("Children");
+                wr.WriteStringList(Children, "Child");
+                wr.CloseElement();
+            }
+
             wr.WriteStringValue(SpouseName, "Spouse");
             wr.WriteBody(Body);
 

@@ -107,7 +107,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                 }
                 rule = candidate;
             }
-            return rule;
+            return rule != null && rule.DateEnd >= time.Date ? rule : null;
         }
 
         private static TimeZoneInfo FindTzInfoByName(string tzName)

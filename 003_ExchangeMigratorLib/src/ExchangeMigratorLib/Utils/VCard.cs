@@ -38,7 +38,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                 bool empty = String.IsNullOrEmpty(POBox) && String.IsNullOrEmpty(ExtendedAddress) &&
                     String.IsNullOrEmpty(StreetAddress) && String.IsNullOrEmpty(Locality) && String.IsNullOrEmpty(Region) &&
                     String.IsNullOrEmpty(PostalCode) && String.IsNullOrEmpty(CountryName);
-                return empty ? String.Empty : POBox + ";" + ExtendedAddress + ";" + StreetAddress + ";" + Locality + ";" + Region + ";" + PostalCode + ";" + CountryName;
+                return empty ? String.Empty : VObject.EscapeText(POBox) + ";" + VObject.EscapeText(ExtendedAddress) + ";" + VObject.EscapeText(StreetAddress) + ";" + VObject.EscapeText(Locality) + ";" + VObject.EscapeText(Region) + ";" + VObject.EscapeText(PostalCode) + ";" + VObject.EscapeText(CountryName);
             }
         }
         public PostalAddress Address { get; set; } = new PostalAddress();
@@ -52,14 +52,14 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
             {
                 bool empty = String.IsNullOrEmpty(OrganizationName) && String.IsNullOrEmpty(OrganizationUnit1Name) &&
                     String.IsNullOrEmpty(OrganizationUnit2Name);
-                return empty ? String.Empty : OrganizationName + ";" + OrganizationUnit1Name + ";" + OrganizationUnit2Name;
+                return empty ? String.Empty : VObject.EscapeText(OrganizationName) + ";" + VObject.EscapeText(OrganizationUnit1Name) + ";" + VObject.EscapeText(OrganizationUnit2Name);
             }
         }
         public Organization Org { get; set; } = new Organization();
 
         private Helper m_log = new Helper(nameof(VCard));
 
-        private static readonly string CRLF = System.Environment.NewLine;
+        private static readonly string CRLF = "\r\n";
 
         /// <summary>
         /// Returns the vcard serialized as a string.
@@ -72,9 +72,9 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
             {
                 vcard += "BEGIN:VCARD" + CRLF;
                 vcard += "VERSION:4.0" + CRLF;
-                OptionallyAddProperty(ref vcard, "FN", Fn);
+                OptionallyAddProperty(ref vcard, "FN", VObject.EscapeText(Fn));
                 OptionallyAddProperty(ref vcard, "N", GetN());
-                OptionallyAddProperty(ref vcard, "NICKNAME", NickName);
+                OptionallyAddProperty(ref vcard, "NICKNAME", VObject.EscapeText(NickName));
                 OptionallyAddProperty(ref vcard, "PHOTO", Photo);
                 OptionallyAddProperty(ref vcard, "TEL", VoicePhone, new List<string>() { "TYPE=work,voice" });
                 OptionallyAddProperty(ref vcard, "TEL", CellPhone, new List<string>() { "TYPE=cell,text" });
@@ -85,7 +85,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                 OptionallyAddProperty(ref vcard, "IMPP", Impp);
                 OptionallyAddProperty(ref vcard, "BDAY", Bday);
                 OptionallyAddProperty(ref vcard, "ANNIVERSARY", Anniversary);
-                OptionallyAddProperty(ref vcard, "TITLE", Title);
+                OptionallyAddProperty(ref vcard, "TITLE", VObject.EscapeText(Title));
                 OptionallyAddProperty(ref vcard, "ADR", Address.ToString(), new List<string>() { "TYPE=work" });
                 OptionallyAddProperty(ref vcard, "ORG", Org.ToString());
             }
@@ -124,7 +124,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                 {
                     n += ",";
                 }
-                n += subName.Replace(",", "\\,");
+                n += VObject.EscapeText(subName);
             }
             return n;
         }

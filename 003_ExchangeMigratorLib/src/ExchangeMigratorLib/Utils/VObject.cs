@@ -20,7 +20,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
             const string param_name = "(?<paramName>" + iana_token + ")";
             const string param = param_name + "=" + param_value + "(," + param_value + ")*";
             const string name = "(?<name>" + iana_token + ")";
-            const string value = "(?<value>[^\\x00-\\x19]*)";
+            const string value = "(?<value>[^\\x00-\\x08\\x0A-\\x19]*)";
             const string line = "^" + name + "(;" + param + ")*:" + value + "$";
             return line;
         }
@@ -84,6 +84,16 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                 return "\"" + value + "\"";
             }
             return value;
+        }
+
+        /// <summary>
+        /// Escapes a text value as the vCard and iCalendar text rules give (backslash, semicolon, comma, line break).
+        /// </summary>
+        /// <param name="value">The text to escape.</param>
+        /// <returns>The escaped text.</returns>
+        public static string EscapeText(string value)
+        {
+            return value?.Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\r\n", "\\n").Replace("\n", "\\n").Replace("\r", "\\n");
         }
 
         public static string[] ParseLinesToArray(string vObject)

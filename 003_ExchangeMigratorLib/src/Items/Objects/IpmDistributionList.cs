@@ -29,7 +29,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         public override string GetVersit()
         {
             return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCalendarVersit(gid, m_oid));
+                => iwGroupware.GetVCardVersit(gid, m_oid));
         }
 
         public override bool SaveItem(MigrationContext context)

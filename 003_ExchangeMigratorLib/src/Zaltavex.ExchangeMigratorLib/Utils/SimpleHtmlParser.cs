@@ -11,6 +11,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
     {
         public IEnumerable GetText(string html)
         {
+            m_inBody = false;
             using (var reader = new StringReader(html))
             {
                 string line;
@@ -19,7 +20,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
 
                     if (m_inBody)
                     {
-                        if (line.Contains("</body>"))
+                        if (line.IndexOf("</body>", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             m_inBody = false;
                             break;
@@ -31,7 +32,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
                     }
                     else
                     {
-                        if (line.Contains("<body>"))
+                        if (line.IndexOf("<body", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             m_inBody = true;
                         }
@@ -78,7 +79,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
 
         private bool m_inBody = false;
         private static System.Text.RegularExpressions.Regex m_lineParser = new System.Text.RegularExpressions.Regex(
-            @"^((<.*?>)+)(?<TEXT>.*?)((<.*?>)+)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            @"^((<.*?>)*)(?<TEXT>.*?)((<.*?>)*)$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
     }
 }

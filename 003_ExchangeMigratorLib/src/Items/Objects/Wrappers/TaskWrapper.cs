@@ -7,6 +7,7 @@ using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers.Base;
 using Zaltavex.ExchangeMigratorDefs.Enums;
 using Zaltavex.ExchangeMigratorJournal.Settings;
 using Zaltavex.ExchangeMigratorLib.Protocols;
+using Zaltavex.ExchangeMigratorLib.Utils;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 {
@@ -64,7 +65,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 			ret += OptionallyAddProperty("CATEGORIES", () => !string.IsNullOrEmpty(categoriesStr), () => categoriesStr);
 			ret += OptionallyAddProperty("DESCRIPTION", () => !string.IsNullOrEmpty(task.TextBody), () => task.TextBody);
-			ret += "SUMMARY:" + task.Subject + "\r\n";
+			ret += VObject.FoldLine("SUMMARY:" + VObject.EscapeText(task.Subject)) + "\r\n";
 			ret += "UID:" + task.Id + "\r\n";
 			ret += "ORGANIZER:" + task.Owner + "\r\n";
 
@@ -72,7 +73,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 			ret += OptionallyAddProperty("DUE;VALUE=DATE", () => task.DueDate != null, () => ((DateTime)task.DueDate).ToString("yyyyMMdd"));
 
 			ret += OptionallyAddProperty("COMPLETED", () => task.IsComplete && task.CompleteDate != null, () => ProtocolUtils.GetVersitDateZulu((DateTime)task.CompleteDate));
-			ret += $"PERCENT-COMPLETE:{task.PercentComplete:0.0}\r\n";
+			ret += $"PERCENT-COMPLETE:{task.PercentComplete:0}\r\n";
 
 			ret += OptionallyAddProperty("CREATED", () => task.DateTimeCreated != null, () => ProtocolUtils.GetVersitDateZulu((DateTime)task.DateTimeCreated));
 			ret += OptionallyAddProperty("LAST-MODIFIED", () => task.LastModifiedTime != null, () => ProtocolUtils.GetVersitDateZulu((DateTime)task.LastModifiedTime));
@@ -89,7 +90,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 			ret += OptionallyAddMultiProperty<IAttachment>(() => task.HasAttachments && task.Attachments != null, AttachmentProperty, task.Attachments);
 
-			ret += OptionallyAddMultiProperty(() => !string.IsNullOrEmpty(task.DisplayCc), AttendeeProperty, task.Contacts);
+			ret += OptionallyAddMultiProperty(() => !string.IsNullOrEmpty(task.DisplayCc) && task.Contacts != null, AttendeeProperty, task.Contacts);
 
 			ret += OptionallyAddStructuredProperty(() => task.ReminderDueBy != null, () => GetVAlarm((DateTime)task.ReminderDueBy));
 
@@ -159,9 +160,9 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 				case TaskStatus.Completed:
 					return "COMPLETED";
 				case TaskStatus.WaitingOnOthers:
-					return "CANCELLED";
+					return "IN-PROCESS";
 				case TaskStatus.Deferred:
-					return string.Empty;
+					return "NEEDS-ACTION";
 				default:
 					throw new NotImplementedException($"Unknown task status: {((ITask)m_item).Status.Value}");
 			}
@@ -174,7 +175,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 				return string.Empty;
 			}
 
-			return $"{name}:{valueGet()}\r\n";
+			return VObject.FoldLine($"{name}:{valueGet()}") + "\r\n";
 		}
 
 		private string OptionallyAddMultiProperty<ElementType>(Func<bool> condition, Func<ElementType, string> elementValueGetter, IEnumerable<ElementType> elementCollection)

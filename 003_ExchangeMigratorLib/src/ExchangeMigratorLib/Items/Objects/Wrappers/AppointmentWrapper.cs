@@ -1012,7 +1012,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 			if (!isException)
 			{
-				if (m_exceptions.Count > 0)
+				if (m_exceptions.Count > 0 || DeletedOccurrences?.Count > 0)
 				{
 					writer.OpenElement(string.Empty, "Exceptions");
 					foreach (Appointment exception in m_exceptions)
@@ -1021,6 +1021,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 						writer.OpenElement(string.Empty, "Exception");
 						appointmentWrapper.AppendAppointment(true, writer);
 						writer.CloseElement();
+					}
+					if (DeletedOccurrences != null)
+					{
+						foreach (DeletedOccurrenceInfo deleted in DeletedOccurrences)
+						{
+							writer.OpenElement(string.Empty, "Exception");
+							writer.WriteStringValue("1", "IsDeleted");
+							writer.WriteStringValue(ProtocolUtils.GetVersitDateZulu(deleted.OriginalStart), "ExceptionStartTime");
+							writer.CloseElement();
+						}
 					}
 					writer.CloseElement();
 				}
@@ -1161,7 +1171,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 							response = "3";
 							break;
 						case MeetingResponseType.Tentative:
-							response = "1";
+							response = "2";
 							break;
 						case MeetingResponseType.Unknown:
 							response = "1";

@@ -305,15 +305,15 @@ namespace Zaltavex.ExchangeMigratorLib.Eas
 
 		public void WriteRecurrence(IRecurrence recurrence, DateFormat dateFormat)
 		{
+			var recurrenceType = GetRecurrenceType(recurrence);
+			if (string.IsNullOrEmpty(recurrenceType))
+			{
+				return;
+			}
+
 			OpenElement("Recurrence");
 			try
 			{
-				var recurrenceType = GetRecurrenceType(recurrence);
-			    if (string.IsNullOrEmpty(recurrenceType))
-			    {
-			        return;
-			    }
-
                 WriteStringValue(recurrenceType, "RecurrenceType");
 
 			    if (recurrence.HasEnd)
@@ -335,11 +335,15 @@ namespace Zaltavex.ExchangeMigratorLib.Eas
 			            }
 			        }
 			    }
+
+			    if (recurrence.IsInterval)
+			    {
+			        WriteStringValue(recurrence.Interval.ToString(), "Interval");
+			    }
 				
 			    switch (recurrence.RecurrenceType)
 				{
 					case RecurrenceType.Daily:
-						WriteStringValue(recurrence.Interval.ToString(), "Interval");
 						break;
 					case RecurrenceType.Weekly:
 						WriteWeeklyPattern(recurrence);
