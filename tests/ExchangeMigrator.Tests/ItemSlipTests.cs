@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Exchange.WebServices.Data;
 using Xunit;
+using Zaltavex.ExchangeMigratorDefs.Enums;
+using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
 using Zaltavex.ExchangeMigratorLib.ExchangeAccess;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers;
 
@@ -9,7 +13,7 @@ namespace ExchangeMigrator.Tests
 {
     /// <summary>
     /// Slips mended on the Exchange item path: Exchange items served by the EWS stand-in from a mailbox in Europe/Prague,
-    /// written by the item wrappers as the migration writes them.
+    /// written by the item wrappers as the migration writes them; the mailbox's inbox rules and folder changes as ExService reads them.
     /// </summary>
     public class ItemSlipTests : IDisposable
     {
@@ -21,7 +25,8 @@ namespace ExchangeMigrator.Tests
             Directory.CreateDirectory(Path.Combine(mailbox, "Tasks"));
             Directory.CreateDirectory(Path.Combine(mailbox, "Contacts"));
             File.WriteAllText(Path.Combine(m_root, "credentials.txt"), "admin:secret\n");
-            File.WriteAllText(Path.Combine(mailbox, "mailbox.json"), "{ \"TimeZone\": \"Europe/Prague\" }");
+            File.WriteAllText(Path.Combine(mailbox, "mailbox.json"), "{ \"TimeZone\": \"Europe/Prague\", \"Rules\": [ { \"DisplayName\": \"Plain only\", \"Priority\": 1,"
+                + " \"Exceptions\": { \"HasAttachments\": true }, \"Actions\": { \"MarkAsRead\": true } } ] }");
             File.WriteAllText(Path.Combine(mailbox, "Tasks", "plain.json"),
                 "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Plain\", \"DateTimeCreated\": \"2026-01-15T10:00:00Z\" }");
             File.WriteAllText(Path.Combine(mailbox, "Tasks", "remind.json"),
@@ -35,16 +40,20 @@ namespace ExchangeMigrator.Tests
             Directory.Delete(m_root, true);
         }
 
-        private Item Bind(ExchangeVersion version, string id)
+        private ExchangeService Service(ExchangeVersion version)
         {
             // as ExchangeConnector.GetService makes it: times in UTC, the mailbox's user impersonated
-            var service = new ExchangeService(version, TimeZoneInfo.Utc)
+            return new ExchangeService(version, TimeZoneInfo.Utc)
             {
                 Url = new Uri(m_root),
                 Credentials = new WebCredentials("admin", "secret"),
                 ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, "alice@example.com")
             };
-            return Item.Bind(service, new ItemId("alice@example.com/" + id));
+        }
+
+        private Item Bind(ExchangeVersion version, string id)
+        {
+            return Item.Bind(Service(version), new ItemId("alice@example.com/" + id));
         }
 
         [Fact]
@@ -67,6 +76,22 @@ namespace ExchangeMigrator.Tests
             Assert.Contains("FN:Empty", card);
             Assert.Contains("CREATED:20260115T100000Z", card);
             Assert.DoesNotContain("MEMBER", card);
+        }
+
+        [Fact]
+        public void InboxRuleExceptionIsNegatedAndChangesCanBeEnumeratedAgain()
+        {
+            using (var service = new ExService(Service(ExchangeVersion.Exchange2013)))
+            {
+                // "except if it has attachments" was migrated as "if it has attachments"
+                var condition = service.GetContentFilterRules(new Dictionary<string, ZaltaVexFolderType>()).FilterList.Single().ConditionList.Single();
+                Assert.Equal((int)ZaltaVexContentFilter.ContainType.NotMatchesPattern, condition.ContainType);
+
+                // a second pass over the same changes yielded nothing
+                var changes = service.SyncFolderHierarchy("alice@example.com", null);
+                Assert.Equal(2, changes.Count());
+                Assert.Equal(2, changes.Count());
+            }
         }
     }
 }

@@ -145,7 +145,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
                     foreach (TraceItem trace in tb.Traces)
                     {
-                        string fileName = Path.Combine(tracePath, string.Format("{0:D4}-{1}-{2}.txt", tb.Name, trace.Number, trace.TraceType));
+                        string fileName = Path.Combine(tracePath, string.Format("{0}-{1:D4}-{2}.txt", tb.Name, trace.Number, trace.TraceType));
 
 
                         if (!File.Exists(fileName))

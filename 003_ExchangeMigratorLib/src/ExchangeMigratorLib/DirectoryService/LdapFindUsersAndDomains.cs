@@ -25,7 +25,7 @@ namespace Zaltavex.ExchangeMigratorLib.DirectoryService
 
             try
             {
-                string itemDomain = item.SourceDomain.ToLowerInvariant();
+                string itemDomain = item.SourceDomain?.ToLowerInvariant();
 
                 if (string.IsNullOrEmpty(itemDomain))
                 {

@@ -59,22 +59,22 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
         /// <summary>
         /// Upper bits of OneOffUid GUID
         /// </summary>
-        public static long OneOffUidUpper { get { return BitConverter.ToInt64(c_oneOffUid, 8 / 2); } }
+        public static long OneOffUidUpper { get { return BitConverter.ToInt64(c_oneOffUid, 8); } }
 
         /// <summary>
         /// Upper bits of AddressBookUid GUID
         /// </summary>
-        public static long AddressBookUidUpper { get { return BitConverter.ToInt64(c_addressBookUid, 8 / 2); } }
+        public static long AddressBookUidUpper { get { return BitConverter.ToInt64(c_addressBookUid, 8); } }
 
         /// <summary>
         /// Upper bits of ContactAddressUid GUID
         /// </summary>
-        public static long ContactAddressUidUpper { get { return BitConverter.ToInt64(c_contactAddressUid, 8 / 2); } }
+        public static long ContactAddressUidUpper { get { return BitConverter.ToInt64(c_contactAddressUid, 8); } }
 
         /// <summary>
         /// Upper bits of PersonalDistributionListUid GUID
         /// </summary>
-        public static long PersonalDistributionListUidUpper { get { return BitConverter.ToInt64(c_personalDistributionListUid, 8 / 2); } }
+        public static long PersonalDistributionListUidUpper { get { return BitConverter.ToInt64(c_personalDistributionListUid, 8); } }
 
         /// <summary>
         /// Constructor
@@ -103,7 +103,7 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
                     {
                         byte[] providerUID = temporary.Pop(16);
                         long lowerBits = BitConverter.ToInt64(providerUID, 0);
-                        long upperBits = BitConverter.ToInt64(providerUID, 8 / 2);
+                        long upperBits = BitConverter.ToInt64(providerUID, 8);
 
                         if (lowerBits == OneOffUidLower && upperBits == OneOffUidUpper)
                         {

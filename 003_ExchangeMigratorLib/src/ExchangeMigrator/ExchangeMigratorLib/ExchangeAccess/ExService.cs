@@ -740,7 +740,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 {
                     And = 1,
                     HeaderType = (int)ZaltaVexRuleConditionType.AttachmentCount,
-                    ContainType = (int)ZaltaVexContentFilter.ContainType.NotEmpty,
+                    ContainType = (int)(containType == ZaltaVexContentFilter.ContainType.AndNot ? ZaltaVexContentFilter.ContainType.NotMatchesPattern : ZaltaVexContentFilter.ContainType.NotEmpty),
                     Contain = ".*"
                 };
                 iwsConditionList.Add(iwsCondition);

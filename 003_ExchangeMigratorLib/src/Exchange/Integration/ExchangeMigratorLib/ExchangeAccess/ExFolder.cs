@@ -430,7 +430,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         bool LoadProperties(IEnumerable<ItemChange> itemChangeCollection, out Dictionary<ItemChange, string> toSkip)
         {
             HashSet<string> itemClasses = new HashSet<string>();
-            string writeStr = itemChangeCollection.Count() > 0 ? string.Empty : "NOT ";
+            string writeStr = itemChangeCollection.Count() > 0 ? "NOT " : string.Empty;
 
             toSkip = new Dictionary<ItemChange, string>();
             foreach (var itemChange in itemChangeCollection)
@@ -562,9 +562,9 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
                                 if (i > 0 && i < itemsToProcess && allLoaded)
                                 {
-                                    SyncItemCount = i - 1;
-                                    itemsToProcess = i - 1;
-                                    m_log.WriteLog(LogLevel.DETAIL, $"Number of items synced at once decreased to {(i - 1)}");
+                                    SyncItemCount = i;
+                                    itemsToProcess = i;
+                                    m_log.WriteLog(LogLevel.DETAIL, $"Number of items synced at once decreased to {i}");
                                 }
                             }
                         }

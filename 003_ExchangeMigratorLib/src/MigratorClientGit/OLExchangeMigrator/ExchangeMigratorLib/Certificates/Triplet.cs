@@ -76,7 +76,6 @@ namespace Zaltavex.ExchangeMigratorLib.Certificates
                         data = new byte[length];
                         if (null != (next = buffer.Pop(length)))
                         {
-                            Array.Reverse(next);
                             next.CopyTo(data, 0);
                             switch (tag)
                             {

@@ -108,7 +108,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             Byte[] b = Encoding.UTF8.GetBytes(flag);
             foreach (byte r in b)
             {
-                if ((r > 32) && (r < 128))
+                if ((r > 32) && (r < 128) && (r != '+') && (r != '\''))
                     sb.Append(Convert.ToChar(r));
                 else if (r == 32)
                     sb.Append("+");

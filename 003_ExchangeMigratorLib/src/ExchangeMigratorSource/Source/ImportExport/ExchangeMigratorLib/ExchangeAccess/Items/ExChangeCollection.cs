@@ -58,6 +58,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
         public IEnumerator<IChangeType> GetEnumerator()
         {
+            Reset();
             return this;
         }
 
@@ -93,6 +94,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
         IEnumerator IEnumerable.GetEnumerator()
         {
+            Reset();
             return this;
         }
 

@@ -9,7 +9,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
     public class ExAttachmentCollection : IAttachmentCollection
     {
         private static Helper m_log = new Helper("ExAttachmentCollection");
-        private List<IAttachment> m_attachments;
+        private List<IAttachment> m_attachments = new List<IAttachment>();
 
         public ExAttachmentCollection(AttachmentCollection attachmentCollection)
         {
