@@ -430,7 +430,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         bool LoadProperties(IEnumerable<ItemChange> itemChangeCollection, out Dictionary<ItemChange, string> toSkip)
         {
             HashSet<string> itemClasses = new HashSet<string>();
-            string writeStr = itemChangeCollection.Count() > 0 ? "NOT " : string.Empty;
+            string writeStr = itemChangeCollection.Count() > 0 ? string.Empty : "NOT ";
 
             toSkip = new Dictionary<ItemChange, string>();
             foreach (var itemChange in itemChangeCollection)
