@@ -109,7 +109,51 @@ namespace ExchangeMigrator.Tests
                 service.Impersonate(ConnectingIdType.SmtpAddress, "keriopublicfolders@example.com");
                 Assert.Equal("alice@example.com", service.ImpersonatedUser);
                 Assert.Single(service.ExplorePublicFolders());
+
+                // a renamed public folder keeps the public folder form of its id
+                ImapFolder calendar = service.GetFolder("Public Folders/Company Calendar");
+                Assert.Equal("example.com/PublicFolders/Company Calendar", calendar.Id);
+                Assert.True(client.RenameFolder(calendar, "Party Calendar"));
+                Assert.Equal("example.com/PublicFolders/Party Calendar", calendar.Id);
             }
+        }
+
+        [Fact]
+        public void ContactPhotoSpreadOverLinesAndGroupedLinesStayWhole()
+        {
+            string photo = Convert.ToBase64String(Enumerable.Range(0, 120).Select(i => (byte)i).ToArray());
+            File.WriteAllText(KerioFile("alice@example.com", "Contacts", "3.eml"), "Subject: Carol\r\nContent-Type: multipart/related; boundary=\"c1\"\r\n\r\n"
+                + "--c1\r\nContent-Type: text/vcard\r\n\r\nBEGIN:VCARD\r\nVERSION:3.0\r\nFN:Carol\r\nitem1.EMAIL:carol@example.com\r\nPHOTO;VALUE=URI:cid:carol-photo\r\nEND:VCARD\r\n"
+                + "--c1\r\nContent-Type: image/jpeg\r\nContent-ID: <carol-photo>\r\nContent-Transfer-Encoding: base64\r\n\r\n"
+                + photo.Substring(0, 76) + "\r\n" + photo.Substring(76) + "\r\n--c1--\r\n");
+            new KerioFindUsersAndDomains(new List<string>()).SyncOperation();
+            var client = new IwImapClient(IwImapClient.ETargetType.Kerio, "127.0.0.1", m_source.KerioImapPort, false, false)
+            {
+                AuthType = IwImapClient.AuthenticationType.MasterAuth,
+                Password = "secret"
+            };
+            Assert.True(client.Connect() && client.Login());
+            using (var service = new ImapService(client))
+            {
+                service.Impersonate(ConnectingIdType.SmtpAddress, "alice@example.com");
+                ImapFolder contacts = service.GetFolder("Contacts");
+                string carol = contacts.SyncItems(null).Select(change => (ImapGroupwareItem)change.Item).Single(item => item.Subject == "Carol").GetVersit();
+                Assert.Contains("PHOTO;ENCODING=B;TYPE=image/jpeg:" + photo + "\r\n", carol.Replace("\r\n ", ""));
+                Assert.Contains("item1.EMAIL:carol@example.com", carol);
+            }
+        }
+
+        [Fact]
+        public void ArchiveKeepsMessagesOfTheSameTime()
+        {
+            m_target = StandIns.Start("zaltavex-target", m_folder);
+            WriteSettings(m_target.ZaltaVexImapPort, m_target.HttpPort);
+            new Zaltavex.ExchangeMigratorLib.Com.Access.ZaltaVexTestAsync(false).SyncOperation(); // the server's version and archive path
+            var archive = new Zaltavex.ExchangeMigratorLib.ZaltaVex.ArchiveFolder(MigratorSettings.Instance.ZaltavexServerArchivePath + "/example.com/alice/INBOX");
+            var created = new DateTime(2025, 1, 9, 8, 0, 0);
+            Assert.True(archive.AppendMessage(System.Text.Encoding.ASCII.GetBytes("Subject: one\r\n\r\none\r\n"), out _, out _, new List<string>(), created));
+            Assert.True(archive.AppendMessage(System.Text.Encoding.ASCII.GetBytes("Subject: two\r\n\r\ntwo\r\n"), out _, out _, new List<string>(), created));
+            Assert.Equal(2, Directory.GetFiles(m_target.DataDir, "*.imap", SearchOption.AllDirectories).Length);
         }
 
         [Fact]

@@ -44,7 +44,14 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
                 error = "Failed to init RCP client";
                 return false;
             }
-            var tgtpath = RcpUtils.SlashTarget(TargetPath + "/" + fileCreated.ToString("yyyyMMddHHmmssffff") + "-00000002.imap");
+            string tgtpath;
+            string existing = null;
+            do // a file of the same time is another message: take the next free time
+            {
+                tgtpath = RcpUtils.SlashTarget(TargetPath + "/" + fileCreated.ToString("yyyyMMddHHmmssffff") + "-00000002.imap");
+                fileCreated = fileCreated.AddTicks(1000);
+            }
+            while (m_rcpClient.Instance.ReadFileContent(tgtpath, ref existing));
             m_log.WriteLog(LogLevel.DEBUG, string.Format("Going to save {0}B to archive file {1} ...", content.Length, tgtpath));
             string base64Content = Convert.ToBase64String(content);
             var success = m_rcpClient.Instance.WriteBinaryFileContent(tgtpath, base64Content);

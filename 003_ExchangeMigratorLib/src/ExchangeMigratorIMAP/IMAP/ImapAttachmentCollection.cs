@@ -8,7 +8,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
 
     public class ImapAttachmentCollection : IAttachmentCollection
     {
-        private List<ImapAttachment> m_attachmentList;
+        private List<ImapAttachment> m_attachmentList = new List<ImapAttachment>();
 
         public ImapAttachmentCollection(Attachment[] attachmentList)
         {
@@ -16,7 +16,6 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             {
                 return;
             }
-            m_attachmentList = new List<ImapAttachment>();
             foreach (Attachment attachment in attachmentList)
             {
                 m_attachmentList.Add(new ImapAttachment(attachment));

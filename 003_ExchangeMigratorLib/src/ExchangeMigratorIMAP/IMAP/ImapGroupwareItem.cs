@@ -212,7 +212,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         {
             foreach (ImapX.MessageContent content in msg.BodyParts)
             {
-                if (content.ContentId.Equals(cid))
+                if (cid.Equals(content.ContentId))
                 {
                     switch (content.ContentTransferEncoding)
                     {
@@ -221,7 +221,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                             return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(content.ContentStream));
                         case ContentTransferEncoding.Base64:
                             contentType = content.ContentType.MediaType;
-                            return content.ContentStream;
+                            return content.ContentStream.Replace("\r", "").Replace("\n", ""); // one vCard line
                         default:
                             m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.ERROR, "Unsupported contact photo attachment format");
                             break;
@@ -246,11 +246,11 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             foreach (string vcardLine in vcardLines)
             {
                 var line = VObject.ParseLine(vcardLine);
-                if (line.name.Equals("FN", System.StringComparison.OrdinalIgnoreCase))
+                if (line != null && line.name.Equals("FN", System.StringComparison.OrdinalIgnoreCase))
                 {
                     fullName = line.value;
                 }
-                if (line.name.Equals("PHOTO", System.StringComparison.OrdinalIgnoreCase))
+                if (line != null && line.name.Equals("PHOTO", System.StringComparison.OrdinalIgnoreCase))
                 {
                     for (int i = 0; i < line.paramNames.Count; i++)
                     {

@@ -119,7 +119,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             try
             {
                 m_folder.Name = newName;
-                Id = GetFolderId(m_folder.Path, m_service.ImpersonatedUser, string.Empty);
+                Id = GetFolderId(m_folder, m_service);
 
                 m_log.WriteLog(LogLevel.WARNING, $"Renamed folder {oldPath} to {newName}");
                 return true;

@@ -74,12 +74,12 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         public long TotalSize {
             get
             {
-                long totalSize = 0; // BodySize (RFC822.SIZE) already holds the body parts counted here
+                long totalSize = 0; // BodySize (RFC822.SIZE) holds the whole message, the body parts counted here too
                 foreach (var part in m_message.BodyParts)
                 {
                     totalSize += part.Size;
                 }
-                return totalSize;
+                return Math.Max(totalSize, BodySize);
             }
         }
  

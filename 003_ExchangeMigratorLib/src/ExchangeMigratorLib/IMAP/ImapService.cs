@@ -53,7 +53,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             m_log = new Logger.Helper("ImapService-" + imapClient.Host);
 
             m_imapClient = imapClient;
-            m_archiveFolderTree = null;
+            m_archiveFolderTree = new Dictionary<string, ITargetFolder>();
 
             if (m_imapClient.Capabilities.Kerio)
             {
@@ -83,7 +83,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         {
             m_log.WriteLog(LogLevel.Verbose, "Requested bind to folder " + folderId);
 
-            string username = folderId.Substring(0, folderId.IndexOf(ImapPathDelimiter));
+            string username = folderId.Substring(0, Math.Max(0, folderId.IndexOf(ImapPathDelimiter)));
             if (String.IsNullOrEmpty(username))
             {
                 throw new ArgumentException("Cannot bind to folder. Missing userId in " + folderId);

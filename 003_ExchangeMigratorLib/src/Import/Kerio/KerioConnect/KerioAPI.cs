@@ -374,6 +374,7 @@ namespace Zaltavex.ExchangeMigratorLib.KerioConnect
 		{
 			var oldHttpClient = m_httpClient;
 			m_httpClient = new HttpClient() { BaseAddress = oldHttpClient.BaseAddress };
+			oldHttpClient.Dispose();
 
 			var request = new KerioAPI.RequestWithParams<KerioAPI.LoginParams>(
 				this,
