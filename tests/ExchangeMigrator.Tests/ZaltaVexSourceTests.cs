@@ -15,6 +15,7 @@ using Zaltavex.ExchangeMigratorLib.Com;
 using Zaltavex.ExchangeMigratorLib.Com.Access;
 using Zaltavex.ExchangeMigratorLib.Items.Objects;
 using Zaltavex.ExchangeMigratorLib.Items.Objects.Base;
+using Zaltavex.ExchangeMigratorLib.ZaltaVex;
 
 namespace ExchangeMigrator.Tests
 {
@@ -45,6 +46,14 @@ namespace ExchangeMigrator.Tests
             test.SyncOperation();
             Assert.Empty(test.Errors);
             Assert.Equal("gwsuperuser", MigratorSettings.Instance.ZaltavexSourceGwSuperUser);
+
+            // a version of fewer than four parts is completed, and the properties after it are read
+            string server = Path.Combine(m_source.DataDir, "zaltavex-server", "server.txt");
+            File.WriteAllText(server, File.ReadAllText(server).Replace("c_version=13.0.0.0", "c_version=13.0.1"));
+            var retriever = new ZaltaVexRetrieveValueAsync(true);
+            retriever.SyncOperation();
+            Assert.True(retriever.Success);
+            Assert.Equal("13.0.1.0", retriever.Version);
 
             MigratorSettings.Instance.ZaltavexSourceAdminPassword = "";
             MigratorSettings.Instance.ZaltavexServerLocation = "";
@@ -77,6 +86,24 @@ namespace ExchangeMigrator.Tests
             var policy = ZaltaVexTarget.LoadProps(Path.Combine(m_source.DataDir, "zaltavex-server", "server.txt"));
             Assert.Equal("0", policy["c_accounts_policies_pass_denyexport"]);
             Assert.Equal("1", policy["c_accounts_policies_pass_allowadminpass"]);
+        }
+
+        [Fact]
+        public void DocumentWhoseInfoFailedHasASizeAndASyncState()
+        {
+            new ZaltaVexTestAsync(true).SyncOperation(); // as the start does: it reads the groupware superuser
+            using (var gw = new ZaltaVexGroupware(MigratorSettings.Instance.GetZaltaVexSourceLoginCredentials()))
+            {
+                Assert.True(gw.LoginAsSuperuser("alice@example.com"));
+                string gid = gw.OpenGroup("");
+                string fid = gw.OpenFolder(gid, "Documents");
+                // an item listed but gone when its info is asked for
+                var document = new ZaltaVexDocument(null, null, gw, gid, fid, new Dictionary<string, string> { ["EVN_ID"] = "4d2b" });
+                document.DownloadInfo();
+                Assert.False(document.HasRevisions);
+                Assert.Equal(0, document.TotalSize);
+                Assert.NotEmpty(document.GetSyncState());
+            }
         }
 
         [Fact]

@@ -41,7 +41,11 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             }
         
             public ulong ContentSize {
-                get { return Convert.ToUInt64(m_revision.Value[FILE_SIZE_PROP]); }
+                get {
+                    // minus one: the groupware reported no size
+                    long size = Convert.ToInt64(m_revision.Value[FILE_SIZE_PROP]);
+                    return (size < 0) ? 0 : (ulong)size;
+                }
             }
         
             public string Base64EncodedContent {
@@ -152,9 +156,12 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
                     size = 0;
                 }
                 // Revisions
-                foreach (IDownloadedDocumentVersion rev in m_itemRevisionList)
+                if (m_itemRevisionList != null)
                 {
-                    size += (long)rev.ContentSize;
+                    foreach (IDownloadedDocumentVersion rev in m_itemRevisionList)
+                    {
+                        size += (long)rev.ContentSize;
+                    }
                 }
                 return size;
             }
@@ -208,7 +215,8 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
                     if (revision.Properties.ContainsKey("RevHash") && m_revHashToRevId.ContainsKey(revision.Properties["RevHash"])) {
                         // If we already downloaded this version (new version/change in EDS, but not text), just reuse the existing content
                         m_log.WriteLog(LogLevel.TRACE, "Skipping revision revId=" + revision.RevID + " download. Same content was already downloaded for revision " + m_revHashToRevId[revision.Properties["RevHash"]]);
-                        revision.Properties.Add(CONTENT_PROP, m_revHashToRevId[revision.Properties["RevHash"]]);
+                        string revId = m_revHashToRevId[revision.Properties["RevHash"]];
+                        AddProperty(revision.Properties, CONTENT_PROP, ((DocumentRevision)m_itemRevisionList.Find(rev => rev.RevID.Equals(revId))).Base64EncodedContent);
                     }
                     else {
                         if (DownloadFile(revision.Properties)) {
@@ -264,9 +272,11 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             foreach (var v in m_propertyList) {
                 syncState += v.Value;
             }
-            foreach (DocumentRevision revision in m_itemRevisionList) {
-                foreach (var v in revision.Properties) {
-                    syncState += v.Value;
+            if (m_itemRevisionList != null) {
+                foreach (DocumentRevision revision in m_itemRevisionList) {
+                    foreach (var v in revision.Properties) {
+                        syncState += v.Value;
+                    }
                 }
             }
             SHA256 sha256Hash = SHA256.Create();
@@ -316,7 +326,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
 
         private void DownloadFileUsingGwApi(Dictionary<string, string> filePropertyList) {
             string content = m_gw.GetAttachment(m_gid, filePropertyList[FILE_NAME_PROP], filePropertyList.ContainsKey("RevID") ? filePropertyList["RevID"] : "", "");
-            CheckSize(filePropertyList, () => content.Length, "GroupWare API");
+            CheckSize(filePropertyList, () => Encoding.UTF8.GetByteCount(content), "GroupWare API");
             m_log.WriteLog(LogLevel.DEBUG, $"Downloaded file with size={content.Length}B");
             AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(Encoding.UTF8.GetBytes(content)));
         }
@@ -346,7 +356,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             if (content == null) {
                 throw new Exception("RCP client returned success status, but didn't provide file content");
             }
-            CheckSize(filePropertyList, () => content.Length, "RCP");
+            CheckSize(filePropertyList, () => Encoding.UTF8.GetByteCount(content), "RCP");
             m_log.WriteLog(LogLevel.TRACE, $"File with size {content.Length} downloaded using RCP");
             AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(Encoding.UTF8.GetBytes(content)));
         }
@@ -382,10 +392,10 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             FileStream file = File.Open(dstPath, FileMode.Open);
             try
             {
-                StreamReader sr = new StreamReader(file);
-                string content = sr.ReadToEnd();
+                BinaryReader br = new BinaryReader(file);
+                byte[] content = br.ReadBytes((int)file.Length);
                 m_log.WriteLog(LogLevel.TRACE, $"File with size {content.Length} downloaded using SCP");
-                AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(Encoding.UTF8.GetBytes(content)));
+                AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(content));
             }
             finally
             {

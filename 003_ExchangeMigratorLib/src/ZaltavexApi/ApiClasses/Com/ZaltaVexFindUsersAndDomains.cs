@@ -66,28 +66,33 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 api.SetProperty("C_Accounts_Policies_Pass_DenyExport", MigratorSettings.Instance.ExportUserPasswords ? "0" : "1");
                 api.SetProperty("C_Accounts_Policies_Pass_AllowAdminPass", MigratorSettings.Instance.ExportAdminPasswords ? "1" : "0");
 
-                List<string> domainList = m_requestedDomainsAndItemsList == null ? api.GetDomainList() : new List<string>();
-
-                if (m_requestedDomainsAndItemsList != null)
+                try
                 {
-                    foreach (var domainName in m_requestedDomainsAndItemsList)
+                    List<string> domainList = m_requestedDomainsAndItemsList == null ? api.GetDomainList() : new List<string>();
+
+                    if (m_requestedDomainsAndItemsList != null)
                     {
-                        domainList.Add(domainName.Key);
+                        foreach (var domainName in m_requestedDomainsAndItemsList)
+                        {
+                            domainList.Add(domainName.Key);
+                        }
+                    }
+                    else
+                    {
+                        m_log.WriteLog(LogLevel.Info, $"There are {domainList.Count} domains in ZaltaVex Server");
+                    }
+
+                    foreach (var domain in domainList)
+                    {
+                        ProcessDomain(domain, credentials);
                     }
                 }
-                else
+                finally
                 {
-                    m_log.WriteLog(LogLevel.Info, $"There are {domainList.Count} domains in ZaltaVex Server");
+                    // the export policies were changed for the passwords read above: the source gets its own back
+                    api.SetProperty("C_Accounts_Policies_Pass_DenyExport", MigratorSettings.Instance.ExportUserPasswordOrig);
+                    api.SetProperty("C_Accounts_Policies_Pass_AllowAdminPass", MigratorSettings.Instance.ExportAdminPasswordOrig);
                 }
-
-                foreach (var domain in domainList)
-                {
-                    ProcessDomain(domain, credentials);
-                }
-
-                // the export policies were changed for the passwords read above: the source gets its own back
-                api.SetProperty("C_Accounts_Policies_Pass_DenyExport", MigratorSettings.Instance.ExportUserPasswordOrig);
-                api.SetProperty("C_Accounts_Policies_Pass_AllowAdminPass", MigratorSettings.Instance.ExportAdminPasswordOrig);
             }
             catch (Exception ex)
             {
@@ -200,9 +205,9 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                     totalCount += api.GetTotalAccounts(filter.Key);
                 }
 
-                if (m_requestedDomainsAndItemsList == null ? requestedCount < totalCount : requestedCount < m_requestedDomainsAndItemsList.Count)
+                if (m_requestedDomainsAndItemsList == null ? requestedCount < totalCount : requestedCount < m_requestedDomainsAndItemsList[domain].Count)
                 {
-                    int count = m_requestedDomainsAndItemsList == null ? totalCount : m_requestedDomainsAndItemsList.Count;
+                    int count = m_requestedDomainsAndItemsList == null ? totalCount : m_requestedDomainsAndItemsList[domain].Count;
 
                     m_log.WriteLog(LogLevel.Info, $"Some accounts were not provided. Received {requestedCount} from {count}. Now, we try to workaround it");
 

@@ -346,6 +346,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
             LastErrorMessage = lastError ?? string.Empty;
             if (string.IsNullOrEmpty(lastError))
             {
+                LastError = lastError == null ? -1 : 0; // an empty reply is no error; no reply leaves it unknown
                 return; // some method sometimes returns even when there is no error, and this seems not to be an error at all
             }
             int pos = lastError.IndexOf(':');

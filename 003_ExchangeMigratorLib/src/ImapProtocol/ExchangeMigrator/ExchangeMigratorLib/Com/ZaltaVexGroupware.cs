@@ -239,7 +239,10 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 m_connected = true;
             }
             else
+            {
                 m_log.WriteLog(LogLevel.INFORMATION, "Unable to login as " + user);
+                m_connected = false;
+            }
 
             return m_connected;
         }

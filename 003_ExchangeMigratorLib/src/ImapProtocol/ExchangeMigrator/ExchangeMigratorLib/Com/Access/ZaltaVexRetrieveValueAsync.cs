@@ -72,7 +72,7 @@ namespace Zaltavex.ExchangeMigratorLib.Com.Access
                     var splittedVersion = version.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                     var iwVersion = splittedVersion.Length == 0 ? new System.Version() : new System.Version(splittedVersion[0]);
-                    Version = iwVersion.ToString(4);
+                    Version = new System.Version(iwVersion.Major, iwVersion.Minor, Math.Max(iwVersion.Build, 0), Math.Max(iwVersion.Revision, 0)).ToString();
 
                     if (iwVersion.Major < 12)
                         m_errors.Add("ZaltaVex Server is tool old");

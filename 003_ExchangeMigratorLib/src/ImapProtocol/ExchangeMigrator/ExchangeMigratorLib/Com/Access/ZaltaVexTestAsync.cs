@@ -138,9 +138,10 @@ namespace Zaltavex.ExchangeMigratorLib.Com.Access
 
         private void ImapTest(LoginCredentials credentials)
         {
+            IMAP.IwImapClient imap = null;
             try
             {
-                var imap = new IMAP.IwImapClient(IMAP.IwImapClient.ETargetType.ZaltaVex, credentials.Hostname, credentials.ImapPort, credentials.ImapUseTls, !credentials.ImapTrustCertificate)
+                imap = new IMAP.IwImapClient(IMAP.IwImapClient.ETargetType.ZaltaVex, credentials.Hostname, credentials.ImapPort, credentials.ImapUseTls, !credentials.ImapTrustCertificate)
                 {
                     AuthType = IMAP.IwImapClient.AuthenticationType.SaslPlain,
                     UserName = credentials.Username,
@@ -173,6 +174,10 @@ namespace Zaltavex.ExchangeMigratorLib.Com.Access
             catch (Exception e)
             {
                 m_errors.Add("Unable to read and write to the IMAP server. Error: " + e.Message);
+            }
+            finally
+            {
+                imap?.Disconnect();
             }
         }
     }

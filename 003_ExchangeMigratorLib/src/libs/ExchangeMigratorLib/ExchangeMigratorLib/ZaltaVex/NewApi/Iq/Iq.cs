@@ -1,5 +1,6 @@
 using Zaltavex.ZaltavexUtils.Log;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -22,9 +23,12 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
         [XmlAttribute(AttributeName = "type")]
         public string Type { get; set; }
 
+        // a serializer built with overrides generates and loads a new assembly: one per type is kept
+        private static readonly Dictionary<Type, XmlSerializer> s_serializers = new Dictionary<Type, XmlSerializer>();
+
         public static string Serialize<ChildType>(ChildType child)
         {
-            var serializer = new XmlSerializer(typeof(ChildType), GetOverrides(new QueryType()));
+            var serializer = GetSerializer(typeof(ChildType));
 
             var namespaces = new XmlSerializerNamespaces();
             namespaces.Add(String.Empty, String.Empty);
@@ -37,14 +41,29 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 
         public static ChildType Deserialize<ChildType>(string xmlStr) where ChildType : Iq<QueryType>
         {
-            var serializer = new XmlSerializer(typeof(ChildType), GetOverrides(new QueryType()));
+            var serializer = GetSerializer(typeof(ChildType));
             TextReader textReader = new StringReader(xmlStr);
             var reader = XmlReader.Create(textReader);
 
-            serializer.UnknownElement += new XmlElementEventHandler(LogUnknownElement);
-            serializer.UnknownAttribute += new XmlAttributeEventHandler(LogUnknownAttribute);
-            serializer.UnknownNode += new XmlNodeEventHandler(LogUnknownNode);
-            return (ChildType)serializer.Deserialize(reader);
+            var events = new XmlDeserializationEvents();
+            events.OnUnknownElement = new XmlElementEventHandler(LogUnknownElement);
+            events.OnUnknownAttribute = new XmlAttributeEventHandler(LogUnknownAttribute);
+            events.OnUnknownNode = new XmlNodeEventHandler(LogUnknownNode);
+            return (ChildType)serializer.Deserialize(reader, events);
+        }
+
+        private static XmlSerializer GetSerializer(Type type)
+        {
+            lock (s_serializers)
+            {
+                XmlSerializer serializer;
+                if (!s_serializers.TryGetValue(type, out serializer))
+                {
+                    serializer = new XmlSerializer(type, GetOverrides(new QueryType()));
+                    s_serializers.Add(type, serializer);
+                }
+                return serializer;
+            }
         }
 
         private static void LogUnknownElement(object sender, XmlElementEventArgs e)
