@@ -326,7 +326,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
 
         private void DownloadFileUsingGwApi(Dictionary<string, string> filePropertyList) {
             string content = m_gw.GetAttachment(m_gid, filePropertyList[FILE_NAME_PROP], filePropertyList.ContainsKey("RevID") ? filePropertyList["RevID"] : "", "");
-            CheckSize(filePropertyList, () => Encoding.UTF8.GetByteCount(content), "GroupWare API");
+            CheckSize(filePropertyList, () => content.Length, "GroupWare API");
             m_log.WriteLog(LogLevel.DEBUG, $"Downloaded file with size={content.Length}B");
             AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(Encoding.UTF8.GetBytes(content)));
         }
@@ -356,7 +356,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             if (content == null) {
                 throw new Exception("RCP client returned success status, but didn't provide file content");
             }
-            CheckSize(filePropertyList, () => Encoding.UTF8.GetByteCount(content), "RCP");
+            CheckSize(filePropertyList, () => content.Length, "RCP");
             m_log.WriteLog(LogLevel.TRACE, $"File with size {content.Length} downloaded using RCP");
             AddProperty(filePropertyList, CONTENT_PROP, Convert.ToBase64String(Encoding.UTF8.GetBytes(content)));
         }
