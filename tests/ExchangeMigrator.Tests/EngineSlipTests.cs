@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using StandInServer;
 using Xunit;
+using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorDefs.Items;
 using Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex;
 using Zaltavex.ExchangeMigratorDefs.Utils;
 using Zaltavex.ExchangeMigratorLib.Com;
+using Zaltavex.ExchangeMigratorLib.Items;
 using Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi;
 
 namespace ExchangeMigrator.Tests
@@ -47,6 +49,32 @@ namespace ExchangeMigrator.Tests
                 Assert.Contains(Directory.GetFiles(Path.Combine(m_target.DataDir, "zaltavex", "alice@example.com", "INBOX"), "*.eml"),
                     file => File.ReadAllText(file).Contains("Subject: Big"));
             }
+        }
+
+        [Fact]
+        public void IntentionallyFailedItemIsCountedAsFailed()
+        {
+            using (Server source = StandIns.Start("zaltavex-source", m_folder))
+            {
+                string contacts = Path.Combine(source.DataDir, "zaltavex", "alice@example.com", "Contacts");
+                File.WriteAllText(Path.Combine(contacts, "carol.eml"), File.ReadAllText(Path.Combine(contacts, "1.eml"))
+                    .Replace("Bob", "Carol").Replace("bob", "carol").Replace("END:VCARD", "NOTE:Migrator: Fail Me\r\nEND:VCARD"));
+                string settings = StandIns.WriteZaltaVexSettings(m_folder, source, m_target);
+
+                StartTests.RunProgram(Path.Combine(m_folder, "run"), settings + " alice@example.com", out string output);
+
+                Assert.Contains("alice@example.com: Successful, 7 items, 1 failed", output);
+            }
+        }
+
+        [Fact]
+        public void ChangeCollectionIsEnumeratedAgain()
+        {
+            var changes = new ItemChangeCollectionBase<IItem>();
+            changes.AddDeletedItem("1");
+
+            Assert.Single(changes);
+            Assert.Single(changes);
         }
 
         [Fact]

@@ -40,16 +40,18 @@ namespace Zaltavex.ExchangeMigratorDefs.Folders
 						return m_folderClass;
 					}
 					m_folderClass = DetectFolderClass();
-
-					return m_folderClass;
 				}
-				finally
+				catch (Exception e)
 				{
-					if (string.IsNullOrEmpty(m_folderClass))
-					{
-						throw new Exception("Folder class detector failed");
-					}
+					throw new Exception("Folder class detector failed", e);
 				}
+
+				if (string.IsNullOrEmpty(m_folderClass))
+				{
+					throw new Exception("Folder class detector failed");
+				}
+
+				return m_folderClass;
 			}
 		}
 

@@ -101,6 +101,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items
         /// </returns>
         public IEnumerator<IChangeType> GetEnumerator()
         {
+            Reset();
             return (this);
         }
         /// <summary>
@@ -129,6 +130,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items
         /// </returns>
         IEnumerator IEnumerable.GetEnumerator()
         {
+            Reset();
             return (this);
         }
     }

@@ -1043,6 +1043,10 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
             {
                 m_createQueue.Clear();
             }
+            lock (m_migrateQueue)
+            {
+                m_migrateQueue.Clear();
+            }
             lock (m_migratedDomains)
             {
                 m_migratedDomains.Clear();

@@ -104,7 +104,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 				if (itemBody.Contains("Migrator: Fail Me"))
 				{
 					m_log.WriteLog(LogLevel.ERROR, "Cannot save item. Intentionally failed");
-					Statistics.SetItemStatus(MasterObjectStatistics, groupwareFolder.Fid, m_item.Id, StatusType.PASS, "Intentionally failed");
+					Statistics.SetItemStatus(MasterObjectStatistics, groupwareFolder.Fid, m_item.Id, StatusType.FAIL, "Intentionally failed");
 					return false;
 				}
 

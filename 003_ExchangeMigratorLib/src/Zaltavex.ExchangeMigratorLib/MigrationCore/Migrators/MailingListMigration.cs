@@ -69,7 +69,7 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators
 				}
 				else
 				{
-					//error
+					ReportStatistics("Failed to save mailing list " + m_migratedMailingList.SourceAddress);
 				}
 
 			}

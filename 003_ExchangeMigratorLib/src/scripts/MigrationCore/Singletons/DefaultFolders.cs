@@ -50,8 +50,10 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
         public bool Initialize(MigrationContext context)
         {
             bool res = true;
+            bool saved;
             if (!IsInitialized)
             {
+                m_folders.Clear();
                 this.m_credentials = context.Credentials;
                 this.m_migrationContext = context;
                 IpfCalendarFolder calendarFolder = new IpfCalendarFolder(this, "DefaultCalendar")
@@ -68,8 +70,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
                 {
                     ParentObject = this
                 };
-                res &= SaveFolder(contactFolder);
-                if (res)
+                saved = SaveFolder(contactFolder);
+                res &= saved;
+                if (saved)
                 {
                     m_folders.Add(typeof(IpfContactsFolder), contactFolder);
                 }
@@ -78,8 +81,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
                 {
                     ParentObject = this
                 };
-                res &= SaveFolder(journalFolder);
-                if (res)
+                saved = SaveFolder(journalFolder);
+                res &= saved;
+                if (saved)
                 {
                     m_folders.Add(typeof(IpfJournalFolder), journalFolder);
                 }
@@ -88,8 +92,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
                 {
                     ParentObject = this
                 };
-                res &= SaveFolder(noteFolder);
-                if (res)
+                saved = SaveFolder(noteFolder);
+                res &= saved;
+                if (saved)
                 {
                     m_folders.Add(typeof(IpfNotesFolder), noteFolder);
                 }
@@ -98,8 +103,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
                 {
                     ParentObject = this
                 };
-                res &= SaveFolder(taskFolder);
-                if (res)
+                saved = SaveFolder(taskFolder);
+                res &= saved;
+                if (saved)
                 {
                     m_folders.Add(typeof(IpfTasksFolder), taskFolder);
                 }
@@ -108,10 +114,16 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
                 {
                     ParentObject = this
                 };
-                res &= SaveFolder(mailFolder);
-                if (res)
+                saved = SaveFolder(mailFolder);
+                res &= saved;
+                if (saved)
                 {
                     m_folders.Add(typeof(IpfMailFolder), mailFolder);
+                }
+
+                if (!res)
+                {
+                    this.m_credentials = null;
                 }
             }
 

@@ -166,9 +166,12 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
         {
             Interlocked.Increment(ref m_abort);
             m_migratedObject?.Abort();
-            foreach (IpfFolderBase folder in m_knownFolders.Values)
+            lock (m_knownFolders)
             {
-                folder.Abort();
+                foreach (IpfFolderBase folder in m_knownFolders.Values)
+                {
+                    folder.Abort();
+                }
             }
 
             m_log.WriteLog(LogLevel.Debug, "Aborting migration of user " + m_migratedObject?.TargetAddress + ".");
@@ -238,14 +241,20 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
                 {
                     if (false == action.Invoke(folder))
                     {
-                        m_knownFolders.Remove(folder.Fid);
+                        lock (m_knownFolders)
+                        {
+                            m_knownFolders.Remove(folder.Fid);
+                        }
                         continue;
                     }
                 }
                 catch (Exception ex)
                 {
                     Statistics.FolderStats[folder.Fid].StatusMsg = ex.Message;
-                    m_knownFolders.Remove(folder.Fid);
+                    lock (m_knownFolders)
+                    {
+                        m_knownFolders.Remove(folder.Fid);
+                    }
                     continue;
                 }
 
@@ -258,8 +267,11 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators.Base
             folderEntry.MasterObjectStatistics = Statistics;
             folderList.Add(folderEntry);
 
-            if (!m_knownFolders.ContainsKey(folderEntry.Fid))
-                m_knownFolders.Add(folderEntry.Fid, folderEntry);
+            lock (m_knownFolders)
+            {
+                if (!m_knownFolders.ContainsKey(folderEntry.Fid))
+                    m_knownFolders.Add(folderEntry.Fid, folderEntry);
+            }
 
             m_log.WriteLog(LogLevel.Trace, "Folder " + folderName + " enqueued for " + actionName);
         }

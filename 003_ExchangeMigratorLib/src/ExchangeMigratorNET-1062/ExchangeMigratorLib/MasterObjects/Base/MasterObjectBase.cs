@@ -96,6 +96,7 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects.Base
             bool serverOK = iwImapClient.Connect() && iwImapClient.Login();
             if (!serverOK)
             {
+                iwImapClient.Disconnect();
                 return false;
             }
 
@@ -110,6 +111,7 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects.Base
                 catch (System.Exception e)
                 {
                     m_log.WriteLog(LogLevel.ERROR, "Impersonification failed with error: " + e.Message);
+                    imapService.Dispose();
                     return false;
                 }
             }

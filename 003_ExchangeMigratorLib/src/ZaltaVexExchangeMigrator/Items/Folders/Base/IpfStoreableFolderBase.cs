@@ -534,39 +534,46 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                     while (myQueue.Count > 0)
                     {
                         KeyValuePair<IpmItemBase, bool> item = myQueue.Dequeue();
-                        if (!item.Value)
+                        try
                         {
-                            m_log.WriteLog(LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration failed.");
-                            JournalOperator.Instance.SetItem(m_migratedObjectAddress, Fid, item.Key.UniqueId, item.Key.Oid, ItemState.FAILED);
-                        }
-                        else
-                        {
-                            bool ok;
-                            bool socketError;
-                            lock (this)
+                            if (!item.Value)
                             {
-                                socketError = SocketError;
-                            }
-                            if (socketError)
-                            {
-                                ok = false;
-                                m_log.WriteLog(LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration skipped due to socket error.");
+                                m_log.WriteLog(LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration failed.");
+                                JournalOperator.Instance.SetItem(m_migratedObjectAddress, Fid, item.Key.UniqueId, item.Key.Oid, ItemState.FAILED);
                             }
                             else
                             {
-                                ok = item.Key.FlushItem();
-                                // Retry of flushing after "delta IMAP service reconnect"
-                                if (!ok && item.Key.SocketError && !MasterObject.InitTargetImapService())
+                                bool ok;
+                                bool socketError;
+                                lock (this)
                                 {
-                                    lock (this)
-                                    {
-                                        SocketError = item.Key.SocketError;
-                                    }
+                                    socketError = SocketError;
                                 }
+                                if (socketError)
+                                {
+                                    ok = false;
+                                    m_log.WriteLog(LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration skipped due to socket error.");
+                                }
+                                else
+                                {
+                                    ok = item.Key.FlushItem();
+                                    // Retry of flushing after "delta IMAP service reconnect"
+                                    if (!ok && item.Key.SocketError && !MasterObject.InitTargetImapService())
+                                    {
+                                        lock (this)
+                                        {
+                                            SocketError = item.Key.SocketError;
+                                        }
+                                    }
                                 
-                                m_log.WriteLog(ok ? LogLevel.DETAIL : LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration " + (ok ? "succeeded" : "failed") + ".");
+                                    m_log.WriteLog(ok ? LogLevel.DETAIL : LogLevel.ERROR, "Item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " migration " + (ok ? "succeeded" : "failed") + ".");
+                                }
+                                JournalOperator.Instance.SetItem(m_migratedObjectAddress, Fid, item.Key.UniqueId, item.Key.Oid, ok ? ItemState.SUCCEED : ItemState.FAILED);
                             }
-                            JournalOperator.Instance.SetItem(m_migratedObjectAddress, Fid, item.Key.UniqueId, item.Key.Oid, ok ? ItemState.SUCCEED : ItemState.FAILED);
+                        }
+                        catch (Exception e)
+                        {
+                            m_log.WriteLog(LogLevel.ERROR, "Flush of item ID=" + item.Key.UniqueId + " of " + m_migratedObjectAddress + " failed. Error: " + e.Message);
                         }
                     }
 
@@ -662,7 +669,6 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                     m_log.WriteLog(LogLevel.DEBUG, "Permissions already updated, skipping");
                     return true;
                 }
-                JournalOperator.Instance.FolderPermissionsUpdated(m_rawFolder.Id);
 
                 // Ensure that folder properties were loaded
                 m_rawFolder.LoadProperties();
@@ -737,10 +743,9 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                         }
                         else
                         {
-                            ok = !string.IsNullOrEmpty(user) && AddFolderRights(kv.Value, user);
-
-                            if (!ok)
+                            if (string.IsNullOrEmpty(user) || !AddFolderRights(kv.Value, user))
                             {
+                                ok = false;
                                 m_log.WriteLog(LogLevel.ERROR, "Saving ACL for " + user + " failed");
                             }
                         }
@@ -754,6 +759,10 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                 {
                     ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg =
                             "AddFolderRights() API call failed";
+                }
+                else
+                {
+                    JournalOperator.Instance.FolderPermissionsUpdated(m_rawFolder.Id);
                 }
 
                 return ok;

@@ -69,8 +69,6 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                 string folderId = m_rawFolderData.Id.UniqueId;
                 if (!JournalOperator.Instance.WereFolderPermissionsUpdated(folderId))
                 {
-                    JournalOperator.Instance.FolderPermissionsUpdated(folderId);
-
                     // make sure the just loaded folder has loaded all the properties
                     if (!m_isDefaultFolder)
                     {
@@ -101,10 +99,10 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                                 {
                                     switch (permission.UserId.StandardUser.Value)
                                     {
-                                        case StandardUser.Default:
+                                        case StandardUser.Anonymous:
                                             iwApi.SetAcl(GetUtfEncodedFolderFullName().Replace("&", "&amp;"), "anyone", ParentObject.Address, acldatPath, ImapRightsBuilder.ConstructImapRights(permission));
                                             break;
-                                        case StandardUser.Anonymous:
+                                        case StandardUser.Default:
                                             if (ParentObject != null && !String.IsNullOrEmpty(ParentObject.Domain))
                                             {
                                                 iwApi.SetAcl(GetUtfEncodedFolderFullName().Replace("&", "&amp;"), string.Format("[{0}]", ParentObject.Domain), ParentObject.Address, acldatPath, ImapRightsBuilder.ConstructImapRights(permission));
@@ -123,6 +121,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                             DoLog(LogLevel.Information, "Folder has ACLs identical with parent");
                         }
                     }
+                    JournalOperator.Instance.FolderPermissionsUpdated(folderId);
                     createPermissionsResult = true;
                 }
                 else

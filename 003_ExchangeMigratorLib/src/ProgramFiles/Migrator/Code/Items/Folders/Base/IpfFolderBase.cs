@@ -335,6 +335,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             if (!connected)
             {
                 m_log.WriteLog(LogLevel.Info, "Unable to connect to IMAP service on ZaltaVex Server " + iwCreds.Hostname);
+                zaltaVexImap.Disconnect();
                 return null;
             }
 
@@ -364,6 +365,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
                 if (parent.Permissions != null && dict != null)
                 {
+                    identical = parent.Permissions.Count == dict.Count;
                     foreach (KeyValuePair<string, IFolderPermission> inherited in dict)
                     {
                         m_log.WriteLog(LogLevel.Verbose, "Search string " + inherited.Key);
@@ -372,11 +374,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                         {
                             m_log.WriteLog(LogLevel.Verbose, "Image of " + inherited.Key + " found in parent");
 
-                            if (perm.Equals(inherited))
+                            if (perm.Equals(inherited.Value))
                             {
                                 continue;
                             }
 
+                            identical = false;
                             break;
                         }
 

@@ -115,6 +115,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Attempt to login to ZaltaVex groupware failed");
 				statusMsg = "Cannot login to ZaltaVex Groupware";
+				groupwareAccess.Dispose();
 				return m_groupwareAccess;
 			}
 
@@ -123,6 +124,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Attempt to open default group failed");
 				statusMsg = "Cannot open default group in ZaltaVex groupware";
+				groupwareAccess.Dispose();
 				return m_groupwareAccess;
 			}
 
@@ -140,6 +142,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Attempt to open groupware folder " + FullPath + " failed");
 				statusMsg = "Cannot open groupware folder";
+				groupwareAccess.Dispose();
 				return m_groupwareAccess;
 			}
 
@@ -292,9 +295,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			if (m_groupwareCom.LoginAsSuperuser(MasterObject.TargetAddress))
 			{
 				m_gid = m_groupwareCom.OpenGroup("*");
-				return !string.IsNullOrEmpty(m_gid);
+				if (!string.IsNullOrEmpty(m_gid))
+					return true;
 			}
 
+			m_groupwareCom.Dispose();
+			m_groupwareCom = null;
 			return false;
 		}
 
