@@ -92,16 +92,22 @@ namespace ExchangeMigrator.Tests
             Assert.Equal(new[] { "bob@example.com" }, MigratorSettings.Instance.FoundDomains["example.com"].Items.Select(item => item.SourceAddress));
         }
 
-        [Fact]
-        public void ImpersonationChecksTheDomainAndReadsPublicFoldersAsTheirAdmin()
+        private IwImapClient ConnectMaster()
         {
-            new KerioFindUsersAndDomains(new List<string>()).SyncOperation();
             var client = new IwImapClient(IwImapClient.ETargetType.Kerio, "127.0.0.1", m_source.KerioImapPort, false, false)
             {
                 AuthType = IwImapClient.AuthenticationType.MasterAuth,
                 Password = "secret"
             };
             Assert.True(client.Connect() && client.Login());
+            return client;
+        }
+
+        [Fact]
+        public void ImpersonationChecksTheDomainAndReadsPublicFoldersAsTheirAdmin()
+        {
+            new KerioFindUsersAndDomains(new List<string>()).SyncOperation();
+            IwImapClient client = ConnectMaster();
             using (var service = new ImapService(client))
             {
                 Assert.Throws<ArgumentException>(() => service.Impersonate(ConnectingIdType.SmtpAddress, "alice@unknown.example"));
@@ -127,12 +133,7 @@ namespace ExchangeMigrator.Tests
                 + "--c1\r\nContent-Type: image/jpeg\r\nContent-ID: <carol-photo>\r\nContent-Transfer-Encoding: base64\r\n\r\n"
                 + photo.Substring(0, 76) + "\r\n" + photo.Substring(76) + "\r\n--c1--\r\n");
             new KerioFindUsersAndDomains(new List<string>()).SyncOperation();
-            var client = new IwImapClient(IwImapClient.ETargetType.Kerio, "127.0.0.1", m_source.KerioImapPort, false, false)
-            {
-                AuthType = IwImapClient.AuthenticationType.MasterAuth,
-                Password = "secret"
-            };
-            Assert.True(client.Connect() && client.Login());
+            IwImapClient client = ConnectMaster();
             using (var service = new ImapService(client))
             {
                 service.Impersonate(ConnectingIdType.SmtpAddress, "alice@example.com");
