@@ -148,7 +148,7 @@ namespace ExchangeMigrator.Tests
                 "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Report\", \"DueDate\": \"2026-12-31T00:00:00Z\", \"Status\": \"InProgress\", \"Body\": \"write it\", "
                 + "\"Recurrence\": { \"Pattern\": \"Weekly\", \"Interval\": 2, \"DaysOfTheWeek\": [ \"Monday\", \"Friday\" ], \"StartDate\": \"2026-12-01T00:00:00Z\" } }");
             File.WriteAllText(Path.Combine(mailbox, "Tasks", "wait.json"),
-                "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Call Bob, Ann; later\", \"Status\": \"WaitingOnOthers\", \"PercentComplete\": 50, \"Body\": \"" + new string('x', 100) + "\" }");
+                "{ \"ItemClass\": \"IPM.Task\", \"Subject\": \"Call Bob, Ann; later\", \"Status\": \"WaitingOnOthers\", \"PercentComplete\": 50, \"Body\": \"" + new string('x', 100) + "\\nnext\" }");
             File.WriteAllText(Path.Combine(mailbox, "Calendar", "meet.ics"),
                 "BEGIN:VCALENDAR\r\nBEGIN:VEVENT\r\nSUMMARY:Meet\r\nDTSTART:20261201T090000Z\r\nRRULE:FREQ=WEEKLY;BYDAY=TU\r\n"
                 + "ORGANIZER:MAILTO:IMCEAEX-_o=org@example.com\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n");
@@ -180,6 +180,7 @@ namespace ExchangeMigrator.Tests
             Assert.Contains("STATUS:IN-PROCESS\r\n", waiting);
             Assert.Contains("PERCENT-COMPLETE:50\r\n", waiting);
             Assert.Contains("SUMMARY:Call Bob\\, Ann\\; later\r\n", waiting);
+            Assert.Contains("\\nnext\r\n", waiting.Replace("\r\n ", ""));
             Assert.All(waiting.Split(new[] { "\r\n" }, StringSplitOptions.None), l => Assert.True(l.Length <= 75));
 
             string versit = new ExVersitItem(Item.Bind(service, new ItemId("alice@example.com/Calendar/meet"))).GetVersit();

@@ -67,7 +67,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                     return body;
                 }
 
-                body = body.Replace("\r\n", "\\n")
+                body = body.Replace("\\", "\\\\").Replace("\r\n", "\\n")
+                    .Replace("\n", "\\n")
                     .Replace(";", "\\;")
                     .Replace(",", "\\,");
                 return MigratorSettings.Instance.ExchangeServerVersion < ExchangeVersion.Exchange2013 ? 
