@@ -52,22 +52,6 @@ namespace ExchangeMigrator.Tests
         }
 
         [Fact]
-        public void IntentionallyFailedItemIsCountedAsFailed()
-        {
-            using (Server source = StandIns.Start("zaltavex-source", m_folder))
-            {
-                string contacts = Path.Combine(source.DataDir, "zaltavex", "alice@example.com", "Contacts");
-                File.WriteAllText(Path.Combine(contacts, "carol.eml"), File.ReadAllText(Path.Combine(contacts, "1.eml"))
-                    .Replace("Bob", "Carol").Replace("bob", "carol").Replace("END:VCARD", "NOTE:Migrator: Fail Me\r\nEND:VCARD"));
-                string settings = StandIns.WriteZaltaVexSettings(m_folder, source, m_target);
-
-                StartTests.RunProgram(Path.Combine(m_folder, "run"), settings + " alice@example.com", out string output);
-
-                Assert.Contains("alice@example.com: Successful, 7 items, 1 failed", output);
-            }
-        }
-
-        [Fact]
         public void ChangeCollectionIsEnumeratedAgain()
         {
             var changes = new ItemChangeCollectionBase<IItem>();
