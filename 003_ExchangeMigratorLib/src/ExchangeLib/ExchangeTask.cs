@@ -3,6 +3,7 @@ using Microsoft.Exchange.WebServices.Data;
 
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 using Zaltavex.ExchangeMigratorJournal.Settings;
+using Zaltavex.ExchangeMigratorLib.Utils;
 
 namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 {
@@ -67,10 +68,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                     return body;
                 }
 
-                body = body.Replace("\\", "\\\\").Replace("\r\n", "\\n")
-                    .Replace("\n", "\\n")
-                    .Replace(";", "\\;")
-                    .Replace(",", "\\,");
+                body = VObject.EscapeText(body);
                 return MigratorSettings.Instance.ExchangeServerVersion < ExchangeVersion.Exchange2013 ? 
                     "<html><body>" + body.Replace("\\n", "<br>") + "</body></html>" :
                     body;
