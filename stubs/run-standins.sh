@@ -1,7 +1,7 @@
 #!/bin/sh
 # Starts and stops the two stand-in server instances of a ZaltaVex-to-ZaltaVex run: the source (sample
 # stubs/StandInServer/Sample/zaltavex-source, also the Kerio IMAP port) and the target (Sample/zaltavex-target),
-# on 127.0.0.1 with the ports of 001_ExchangeMigratorConsole/settings.example.xml. Builds nothing: expects
+# on 127.0.0.1 with the ports of ExchangeMigratorConsole/settings.example.xml. Builds nothing: expects
 # stubs/StandInServer/bin/Debug/net48/StandInServer.exe (dotnet build) and mono.
 #   sh stubs/run-standins.sh start [WORKDIR]   fresh copies in WORKDIR/zaltavex-source and WORKDIR/zaltavex-target
 #   sh stubs/run-standins.sh stop [WORKDIR]    (WORKDIR default /tmp/exchange-migrator)
@@ -11,7 +11,7 @@ set -e
 here=$(cd "$(dirname "$0")" && pwd)
 work=${2:-/tmp/exchange-migrator}
 exe=$here/StandInServer/bin/Debug/net48/StandInServer.exe
-settings=$here/../001_ExchangeMigratorConsole/settings.example.xml
+settings=$here/../ExchangeMigratorConsole/settings.example.xml
 
 port() { sed -n "s:.*<$1>\([0-9]*\)</$1>.*:\1:p" "$settings"; }
 
