@@ -229,7 +229,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
 
                 ConfigureRemoteAddressForUser(masterObject as MigratedUser);
 
-                ReportMessage("Creating " + (masterObject as MigratedItem).SourceAddress);
+                ReportMessage("Creating " + masterObject.SourceAddress);
                 if (!CreateItem(zaltavexAccountCom, masterObject))
                     return;
 
@@ -342,11 +342,11 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
                                 connection.Impersonate(MigratorSettings.Instance.ExchangeServerImpersonificationType, masterObject.Id(MigratorSettings.Instance.ExchangeServerImpersonificationType));
                                 UserMigration newUserMigrator = new UserMigration(connection, masterObject as MigratedUser, zaltavexAccountCom, newApiClient);
                                 InitMigrator(statistic, newUserMigrator);
-                                Zaltavex.ExchangeMigratorLib.MasterObjects.User userMigrator = m_migrator.CreateItem() as Zaltavex.ExchangeMigratorLib.MasterObjects.User;
+                                Zaltavex.ExchangeMigratorLib.MasterObjects.User user = m_migrator.CreateItem() as Zaltavex.ExchangeMigratorLib.MasterObjects.User;
 
-                                if (userMigrator != null && (userMigrator as Zaltavex.ExchangeMigratorLib.MasterObjects.User).MailboxIsAssociated == true)
+                                if (user != null && user.MailboxIsAssociated == true)
                                 {
-                                    userMigrator.SetVCard();
+                                    user.SetVCard();
                                 }
                                 else
                                 {
@@ -551,7 +551,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
         {
             m_log.WriteLog(LogLevel.Debug, string.Format("Processing queue in {0}", GetHashCode()));       // DEBUG
             ReportMessage("Processing creational tasks");
-            bool success = true;
+            bool mustReportEnd = true;
             try
             {
             do
@@ -573,7 +573,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
                             RestorePasswordPolicy();
 
                         ReportMessage("All creational tasks done. Starting migration");
-                        success = false;
+                        mustReportEnd = false;
                         ProcessMigrationQueue();
                         break;
                     }
@@ -589,7 +589,7 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
             }
             finally
             {
-                if (success == true)
+                if (mustReportEnd == true)
     {
        ReportMessage("Migration core ended");
        MigrationFinished(true);
@@ -657,8 +657,8 @@ namespace Zaltavex.ExchangeMigratorEngine.MigrationCore
                 {
                     // This is needed for open-sourced installation with domains has extensions,
                     // transform path to format folder can understood...
-                    var t1 = NormalizeSubscribedFolderName(target);
-                    if (!gw.Unsubscribe(gid, t1))
+                    var path = NormalizeSubscribedFolderName(target);
+                    if (!gw.Unsubscribe(gid, path))
                     {
                         m_log.WriteLog(LogLevel.Error, "Failed to unsubscribe folder " + target + " for user " + username);
                     }
