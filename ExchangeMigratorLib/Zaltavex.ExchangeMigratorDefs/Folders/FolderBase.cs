@@ -143,34 +143,34 @@ namespace Zaltavex.ExchangeMigratorDefs.Folders
 				}
 
 				// detect added or modified items
-				foreach (var i in m_serverState.Where(i => downloadedList.Contains(GetItemId(i.Value))))
+				foreach (var serverItem in m_serverState.Where(serverItem => downloadedList.Contains(GetItemId(serverItem.Value))))
 				{
 					ChangeType changeType = ChangeType.Update;
 
 					try
 					{
-						var processFailedItemAgain = m_failedItemList != null && m_failedItemList.ContainsKey(i.Key);
-						var itemWasPreviouslyFailed = !previousSyncState.ContainsKey(i.Key) ||
+						var processFailedItemAgain = m_failedItemList != null && m_failedItemList.ContainsKey(serverItem.Key);
+						var itemWasPreviouslyFailed = !previousSyncState.ContainsKey(serverItem.Key) ||
 													  (processFailedItemAgain &&
-													   String.IsNullOrEmpty(m_failedItemList[i.Key]));
+													   String.IsNullOrEmpty(m_failedItemList[serverItem.Key]));
 
 						changeType = itemWasPreviouslyFailed ? ChangeType.Create : ChangeType.Update;
 
-						if (SkipMessage(changeType, i.Value))
+						if (SkipMessage(changeType, serverItem.Value))
 						{
 							continue;
 						}
 
-						var item = CreateItemWrapper(i.Value, out var itemHash);
+						var item = CreateItemWrapper(serverItem.Value, out var itemHash);
 
 						if (itemWasPreviouslyFailed)
 						{
-							if (newSyncState.ContainsKey(i.Key))
+							if (newSyncState.ContainsKey(serverItem.Key))
 							{
 								if (!processFailedItemAgain)
 								{
 									m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error,
-										"New sync state already contain item with ID=" + i.Key +
+										"New sync state already contain item with ID=" + serverItem.Key +
 										". Duplicity skipped");
 									continue;
 								}
@@ -179,56 +179,56 @@ namespace Zaltavex.ExchangeMigratorDefs.Folders
 							}
 							else
 							{
-								newSyncState.Add(i.Key, itemHash);
+								newSyncState.Add(serverItem.Key, itemHash);
 							}
 
 							m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Normal,
-								"New item ID=" + i.Key + " added to change list");
+								"New item ID=" + serverItem.Key + " added to change list");
 							itemChangeCollection.AddNewItem(item);
 							continue;
 						}
 
 						// detect modified items
-						var itemIsModified = !previousSyncState[i.Key].Equals(itemHash) ||
+						var itemIsModified = !previousSyncState[serverItem.Key].Equals(itemHash) ||
 											 (processFailedItemAgain &&
-											  !String.IsNullOrEmpty(m_failedItemList[i.Key]));
+											  !String.IsNullOrEmpty(m_failedItemList[serverItem.Key]));
 
 
 						if (itemIsModified)
 						{
 							m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Normal,
-								"Modified item ID=" + i.Key + " " +
+								"Modified item ID=" + serverItem.Key + " " +
 								(IsGroupwareFolder() ? "" : "NOT ") +
 								"added to change list");
 							if (IsGroupwareFolder())
 							{
-								var itemSize = CheckSizeLimit(i.Value);
+								var withinSizeLimit = CheckSizeLimit(serverItem.Value);
 
-								if (itemSize)
+								if (withinSizeLimit)
 								{
 									itemChangeCollection.AddModifiedItem(item);
 								}
 							}
 
 							// Update sync state
-							newSyncState[i.Key] = itemHash;
+							newSyncState[serverItem.Key] = itemHash;
 
 							continue;
 						}
 
 						m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Debug,
-							"Item ID=" + i.Key + " skipped. It didn't change.")
+							"Item ID=" + serverItem.Key + " skipped. It didn't change.")
 							;
 					}
 					catch(AggregateException exc)
 					{
 						m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error,
-							"Item ID=" + i.Key + " NOT migrated due to one or more error: " + exc.ToString());
+							"Item ID=" + serverItem.Key + " NOT migrated due to one or more error: " + exc.ToString());
 					}
 					catch (Exception ex)
 					{
 						m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error,
-							"Item ID=" + i.Key + " NOT migrated due to error: " + ex.ToString());
+							"Item ID=" + serverItem.Key + " NOT migrated due to error: " + ex.ToString());
 					}
 				}
 			}
@@ -283,25 +283,25 @@ namespace Zaltavex.ExchangeMigratorDefs.Folders
 				return;
 			}
 			var tokens = syncState.Split('|');
-			foreach (var t in tokens)
+			foreach (var token in tokens)
 			{
-				if (!string.IsNullOrEmpty(t))
+				if (!string.IsNullOrEmpty(token))
 				{
-					var str = t.Split('-');
-					if (str.Length >= 1 && str.Length <= 2)
+					var idAndHash = token.Split('-');
+					if (idAndHash.Length >= 1 && idAndHash.Length <= 2)
 					{
-						if (previousSyncState.ContainsKey(str[0]))
+						if (previousSyncState.ContainsKey(idAndHash[0]))
 						{
-							m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error, "Previous sync state contains duplicit ID=" + str[0] + ". Skipping second");
+							m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error, "Previous sync state contains duplicit ID=" + idAndHash[0] + ". Skipping second");
 						}
 						else
 						{
-							previousSyncState.Add(str[0], (str.Length == 2 ? str[1] : String.Empty));
+							previousSyncState.Add(idAndHash[0], (idAndHash.Length == 2 ? idAndHash[1] : String.Empty));
 						}
 					}
 					else
 					{
-						m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error, "Invalid sync state: " + t);
+						m_log.WriteLog(Zaltavex.ZaltavexUtils.Log.LogLevel.Error, "Invalid sync state: " + token);
 					}
 				}
 			}
