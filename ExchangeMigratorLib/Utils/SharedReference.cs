@@ -35,14 +35,14 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
 			Instance = reference.Instance;
 			m_counter = reference.m_counter;
 			m_disposeAction = reference.m_disposeAction;
-			m_counter.I++;
+			m_counter.Count++;
 		}
 
 		public void Dispose()
 		{
-			m_counter.I--;
+			m_counter.Count--;
 
-			if (m_counter.I == 0)
+			if (m_counter.Count == 0)
 			{
 				m_disposeAction();
 			}
@@ -50,7 +50,7 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
 
 		private class Counter
 		{
-			public int I { get; set; } = 1;
+			public int Count { get; set; } = 1;
 		}
 		private Counter m_counter;
 		private Action m_disposeAction;

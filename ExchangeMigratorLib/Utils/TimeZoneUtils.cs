@@ -75,11 +75,10 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
         private static TimeSpan GetStandardBias(TimeZoneInfo.AdjustmentRule rule)
         {
             // The standard bias is the difference between the base UTC offset and the UTC offset of the rule.
-            var ret = rule != null && m_baseUtcOffsetDeltaInfo != null
+            return rule != null && m_baseUtcOffsetDeltaInfo != null
                 ? (TimeSpan)FormatterServices.GetObjectData(rule,
                     new MemberInfo[] { m_baseUtcOffsetDeltaInfo })[0]
                 : new TimeSpan(0);
-            return ret;
         }
 
         /// <summary>

@@ -43,17 +43,17 @@ namespace Zaltavex.ExchangeMigratorLib.Utils
         /// <param name="line">Line.</param>
         public static VObject.Line ParseLine(string line)
         {
-            var m = LineRegex.Match(line);
-            if (!m.Success)
+            var match = LineRegex.Match(line);
+            if (!match.Success)
             {
                 return null;
             }
-            VObject.Line l = new VObject.Line();
-            l.name = m.Groups[CName].Value;
-            l.value = m.Groups[CValue].Value;
-            l.paramNames = m.Groups[CParamName].Captures;
-            l.paramValues = m.Groups[CParamValue].Captures;
-            return l;
+            VObject.Line parsedLine = new VObject.Line();
+            parsedLine.name = match.Groups[CName].Value;
+            parsedLine.value = match.Groups[CValue].Value;
+            parsedLine.paramNames = match.Groups[CParamName].Captures;
+            parsedLine.paramValues = match.Groups[CParamValue].Captures;
+            return parsedLine;
         }
 
         /// <summary>
