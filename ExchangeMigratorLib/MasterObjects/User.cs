@@ -90,13 +90,13 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects
         {
             try
             {
-                IFolder result = m_service.Bind(folderName);
-                if (result == null || result.Id == null)
+                IFolder folder = m_service.Bind(folderName);
+                if (folder == null || folder.Id == null)
                 {
                     m_log.WriteLog(LogLevel.ERROR, string.Format("Failed to bind special folder {0}: folder not provided by service", folderName));
                     return false;
                 }
-                FolderTypeMap.Add(result.Id, WellKnownFolderNameToIwType(folderName));
+                FolderTypeMap.Add(folder.Id, WellKnownFolderNameToIwType(folderName));
                 return true;
             }
             catch (Exception ex)

@@ -149,14 +149,14 @@ namespace Zaltavex.ExchangeMigratorLib.MasterObjects.Base
             m_rootFolderBase?.Abort();
         }
 
-        private void DumpFolders(FolderCollection fc)
+        private void DumpFolders(FolderCollection folders)
         {
-            foreach (ImapX.Folder f in fc)
+            foreach (ImapX.Folder folder in folders)
             {
-                m_log.WriteLog(LogLevel.TRACE, f.Path);
-                if (f.SubFolders != null)
+                m_log.WriteLog(LogLevel.TRACE, folder.Path);
+                if (folder.SubFolders != null)
                 {
-                    DumpFolders(f.SubFolders);
+                    DumpFolders(folder.SubFolders);
                 }
             }
         }
