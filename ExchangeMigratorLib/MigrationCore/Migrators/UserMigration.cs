@@ -131,9 +131,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators
                              "&impersonate=" + WebUtility.UrlEncode(MigratorSettings.Instance.ZaltavexServerHttpPopulateSecret);
 
                 HttpClient httpClient = new HttpClient();
-                Task<HttpResponseMessage> response = httpClient.GetAsync(url, tokenSource.Token);
-                response.Wait();
-                HttpResponseMessage result = response.Result;
+                Task<HttpResponseMessage> responseTask = httpClient.GetAsync(url, tokenSource.Token);
+                responseTask.Wait();
+                HttpResponseMessage result = responseTask.Result;
 
                 if (result.IsSuccessStatusCode)
                 {
@@ -153,9 +153,9 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators
             }
             catch (AggregateException ex)
             {
-                ex.Handle((x) =>
+                ex.Handle((inner) =>
                 {
-                    if (x is TaskCanceledException)
+                    if (inner is TaskCanceledException)
                     {
                         m_log.WriteLog(LogLevel.Info,
                             "Populate for user " + user.TargetAddress +
@@ -164,7 +164,7 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Migrators
                     else
                     {
                         m_log.WriteLog(LogLevel.Error,
-                            "Populate call for user " + user.TargetAddress + " failed with exception: " + x.ToString());
+                            "Populate call for user " + user.TargetAddress + " failed with exception: " + inner.ToString());
                     }
 
                     return true;
