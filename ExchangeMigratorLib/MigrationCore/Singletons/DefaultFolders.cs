@@ -133,10 +133,10 @@ namespace Zaltavex.ExchangeMigratorLib.MigrationCore.Singletons
         private bool SaveFolder(IpfFolderBase folder)
         {
             bool result = false;
-            IStoreableObject robject;
-            if ((robject = folder as IStoreableObject) != null)
+            IStoreableObject storeableFolder;
+            if ((storeableFolder = folder as IStoreableObject) != null)
             {
-                result = robject.SaveItem(System.IO.Path.GetTempPath(), m_migrationContext);
+                result = storeableFolder.SaveItem(System.IO.Path.GetTempPath(), m_migrationContext);
             }
             return result;
         }
