@@ -109,7 +109,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
 
             Logger.Instance.WriteLog(LogLevel.DEBUG, "OneInOne, exploring public folders");
-            List<IFolder> iws_folders = new List<IFolder>();
+            List<IFolder> publicFolders = new List<IFolder>();
             try
             {
                 offset = 0;
@@ -127,7 +127,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                         foreach (Folder folder in folders)
                         {
                             Logger.Instance.WriteLog(LogLevel.DEBUG, $"OneInOne, found folder {folder.DisplayName}");
-                            iws_folders.Add(new ExFolder(folder));
+                            publicFolders.Add(new ExFolder(folder));
                         }
 
                         offset = folders.NextPageOffset.GetValueOrDefault();
@@ -142,7 +142,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 throw new ExchangeMigratorException("Unable to explore public folders, because " + e.Message, e);
             }
 
-            return iws_folders;
+            return publicFolders;
         }
 
         public string ResolveAddress(EmailAddress address)
@@ -307,16 +307,16 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                             new Dictionary<string, string>()));
                         break;
                     case PublicFoldersMigrationType.OneInOne:
-                        List<IFolder> iwf_exchangePublicFolders = ExplorePublicFolders();
-                        for (var i = 0; i < iwf_exchangePublicFolders.Count; i++)
+                        List<IFolder> exchangePublicFolders = ExplorePublicFolders();
+                        for (var i = 0; i < exchangePublicFolders.Count; i++)
                         {
-                            MigratedPublicFolder mf = new MigratedPublicFolder(string.Format("publicfolders{0}", (i + 1)),
+                            MigratedPublicFolder publicFolder = new MigratedPublicFolder(string.Format("publicfolders{0}", (i + 1)),
                                 MigratorSettings.Instance.PublicFoldersTargetDomain,
                                     MigratorSettings.Instance.ExchangeSourcePublicFoldersAddress,
-                                    iwf_exchangePublicFolders[i],
+                                    exchangePublicFolders[i],
                                     new Dictionary<string, string>());
-                            Logger.Instance.WriteLog(LogLevel.INFO, "Adding public folder " + iwf_exchangePublicFolders[i].DisplayName);
-                            selectedDomain.SelectedItems.Add(mf);
+                            Logger.Instance.WriteLog(LogLevel.INFO, "Adding public folder " + exchangePublicFolders[i].DisplayName);
+                            selectedDomain.SelectedItems.Add(publicFolder);
                         }
                         break;
                 }
@@ -484,8 +484,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
                 using (TextReader reader = new StringReader(xmlStr))
                 {
-                    XMLCategories descriptionDetail = (XMLCategories)serializer.Deserialize(reader);
-                    foreach (var category in descriptionDetail.Category)
+                    XMLCategories categoryList = (XMLCategories)serializer.Deserialize(reader);
+                    foreach (var category in categoryList.Category)
                     {
                         categories.Add(new Category(category.Name, System.Drawing.ColorTranslator.ToHtml(m_colorsMapping[category.Color])));
                     }
