@@ -52,27 +52,27 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         private void CopyPermissions()
         {
             Permissions.Clear();
-            foreach (FolderPermission f in m_folder.Permissions)
+            foreach (FolderPermission permission in m_folder.Permissions)
             {
-                if (!string.IsNullOrEmpty(f.UserId.PrimarySmtpAddress))
+                if (!string.IsNullOrEmpty(permission.UserId.PrimarySmtpAddress))
                 {
-                    m_log.WriteLog(LogLevel.DETAIL, $"Adding permission {f.UserId.PrimarySmtpAddress}, folder {m_folder.DisplayName}");
-                    Permissions.Add(f.UserId.PrimarySmtpAddress, new ExFolderPermission(f));
+                    m_log.WriteLog(LogLevel.DETAIL, $"Adding permission {permission.UserId.PrimarySmtpAddress}, folder {m_folder.DisplayName}");
+                    Permissions.Add(permission.UserId.PrimarySmtpAddress, new ExFolderPermission(permission));
                 }
-                else if (f.UserId.StandardUser != null)
+                else if (permission.UserId.StandardUser != null)
                 {
-                    switch (f.UserId.StandardUser.Value)
+                    switch (permission.UserId.StandardUser.Value)
                     {
                         case StandardUser.Anonymous:
                             {
                                 m_log.WriteLog(LogLevel.DETAIL, $"Adding permission Anonymous, folder {m_folder.DisplayName}");
-                                Permissions.Add("Anonymous", new ExFolderPermission(f));
+                                Permissions.Add("Anonymous", new ExFolderPermission(permission));
                                 break;
                             }
                         case StandardUser.Default:
                             {
                                 m_log.WriteLog(LogLevel.DETAIL, $"Adding permission Default, folder {m_folder.DisplayName}");
-                                Permissions.Add("Default", new ExFolderPermission(f));
+                                Permissions.Add("Default", new ExFolderPermission(permission));
                                 break;
                             }
                     }
@@ -273,17 +273,17 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
             IEnumerable<ItemChange> itemChangeCollection = null;
 
-            bool syncSt = false;
+            bool moreChangesAvailable = false;
 
             if (m_failedItemList != null)
             {
-                int ppiCount = Math.Min(SyncItemCount, m_failedItemList.Count);
+                int batchCount = Math.Min(SyncItemCount, m_failedItemList.Count);
 
-                itemChangeCollection = m_failedItemList.GetRange(0, ppiCount);
+                itemChangeCollection = m_failedItemList.GetRange(0, batchCount);
 
-                m_failedItemList.RemoveRange(0, ppiCount);
+                m_failedItemList.RemoveRange(0, batchCount);
 
-                syncSt = m_failedItemList.Count > 0;
+                moreChangesAvailable = m_failedItemList.Count > 0;
 
                 if(m_failedItemList.Count == 0)
                 {
@@ -295,21 +295,21 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
             List<ItemChange> changedMessages = new List<ItemChange>(allMessagesPropertiesLoaded ? itemChangeCollection.Where(change => SkipMessage(change, toSkip) == false) : itemChangeCollection);
 
-            ExChangeCollection<ExItemChange, ItemChange> eicc = new ExChangeCollection<ExItemChange, ItemChange>(syncSt, syncState, changedMessages, (iCh) => iCh.ItemId.UniqueId, allMessagesPropertiesLoaded);
+            ExChangeCollection<ExItemChange, ItemChange> changeCollection = new ExChangeCollection<ExItemChange, ItemChange>(moreChangesAvailable, syncState, changedMessages, (iCh) => iCh.ItemId.UniqueId, allMessagesPropertiesLoaded);
 
             if (m_toDelete != null)
             {
-                eicc.AddRangeDelete(m_toDelete);
+                changeCollection.AddRangeDelete(m_toDelete);
                 m_toDelete = null;
             }
 
             if (m_toModify != null)
             {
-                eicc.ToggleChangeTypeToModify(m_toModify);
+                changeCollection.ToggleChangeTypeToModify(m_toModify);
             }
             
 
-            return eicc;
+            return changeCollection;
         }
 
         /// <summary>
@@ -401,8 +401,8 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 return;
             }
 
-            string str1 = $"Removed following failed items from DB, because source folder {DisplayName} doesn't contain them: ";
-            string str2 = $"Following failed items scheduled for removal from target folder {DisplayName}. They were removed from source: ";
+            string removedFromDbMessage = $"Removed following failed items from DB, because source folder {DisplayName} doesn't contain them: ";
+            string scheduledForRemovalMessage = $"Following failed items scheduled for removal from target folder {DisplayName}. They were removed from source: ";
 
             foreach (KeyValuePair<string, ChangeType> kvp in failedIdList)
             {
@@ -413,24 +413,24 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                         ExItemChange exItemChange = new ExItemChange();
                         exItemChange.InitDelete(kvp.Key);
                         m_toDelete.Add(exItemChange);
-                        str2 += $"{kvp.Key} ";
+                        scheduledForRemovalMessage += $"{kvp.Key} ";
                     }
                     else
                     {
-                        str1 += $"{kvp.Key} ({kvp.Value}); ";
+                        removedFromDbMessage += $"{kvp.Key} ({kvp.Value}); ";
                         JournalOperator.Instance.DeleteItem(MasterObjectName, Id, kvp.Key);
                     }
                 }
             }
 
-            m_log.WriteLog(LogLevel.DETAIL, str1);
-            m_log.WriteLog(LogLevel.DETAIL, str2);
+            m_log.WriteLog(LogLevel.DETAIL, removedFromDbMessage);
+            m_log.WriteLog(LogLevel.DETAIL, scheduledForRemovalMessage);
         }
 
         bool LoadProperties(IEnumerable<ItemChange> itemChangeCollection, out Dictionary<ItemChange, string> toSkip)
         {
             HashSet<string> itemClasses = new HashSet<string>();
-            string writeStr = itemChangeCollection.Count() > 0 ? string.Empty : "NOT ";
+            string negation = itemChangeCollection.Count() > 0 ? string.Empty : "NOT ";
 
             toSkip = new Dictionary<ItemChange, string>();
             foreach (var itemChange in itemChangeCollection)
@@ -495,18 +495,18 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 {
                     if (LoadPropertiesOneByOne(itemChangeCollection, properties, itemChange.Item.ItemClass, toSkip))
                     {
-                        writeStr = string.Empty;
+                        negation = string.Empty;
                     }
                 }
                 else
                 {
-                    writeStr = string.Empty;
+                    negation = string.Empty;
                 }
             }
 
-            m_log.WriteLog(LogLevel.INFO, $"User {MasterObjectName} has {itemChangeCollection.Count()} items changed in {DisplayName} folder. Properties were {writeStr}loaded for all item changes");
+            m_log.WriteLog(LogLevel.INFO, $"User {MasterObjectName} has {itemChangeCollection.Count()} items changed in {DisplayName} folder. Properties were {negation}loaded for all item changes");
 
-            return string.IsNullOrEmpty(writeStr);
+            return string.IsNullOrEmpty(negation);
         }
 
         bool LoadAllPropertiesAtOnce(IEnumerable<ItemChange> itemChangeCollection, PropertySet properties, string itemClass)
@@ -520,7 +520,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
                 do
                 {
-                    IEnumerable<Item> selectedItems = Enumerable.Take(Enumerable.Skip(Enumerable.Select(Enumerable.Where(Enumerable.Cast<ItemChange>(itemChangeCollection), change => change.Item != null && ExItem.GetPropertyValue(() =>
+                    IEnumerable<Item> selectedItems = Enumerable.Take(Enumerable.Skip(Enumerable.Select(Enumerable.Where(itemChangeCollection, change => change.Item != null && ExItem.GetPropertyValue(() =>
                     {
                         return change.Item.Size;
                     }) < MigratorSettings.Instance.MessageSizeLimit * 1024 * 1024 &&
