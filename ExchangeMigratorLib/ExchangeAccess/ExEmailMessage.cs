@@ -21,12 +21,12 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         const int LogTypeId = 0x8700;
         const int LogDurationId = 0x8707;
 
-        public static ExtendedPropertyDefinition PidLidCommonStart = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), 34070, MapiPropertyType.SystemTime);
-        public static ExtendedPropertyDefinition PidLidCommonEnd = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), 34071, MapiPropertyType.SystemTime);
-        public static ExtendedPropertyDefinition PidLidCompanies = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), 0x8539, MapiPropertyType.StringArray);
+        public static ExtendedPropertyDefinition PidLidCommonStart = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), CommonStartId, MapiPropertyType.SystemTime);
+        public static ExtendedPropertyDefinition PidLidCommonEnd = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), CommonEndId, MapiPropertyType.SystemTime);
+        public static ExtendedPropertyDefinition PidLidCompanies = new ExtendedPropertyDefinition(new Guid("00062008-0000-0000-C000-000000000046"), CompaniesId, MapiPropertyType.StringArray);
 
-        public static ExtendedPropertyDefinition PidLidLogType = new ExtendedPropertyDefinition(new Guid("0006200A-0000-0000-C000-000000000046"), 0x8700, MapiPropertyType.String);
-        public static ExtendedPropertyDefinition PidLidLogDuration = new ExtendedPropertyDefinition(new Guid("0006200A-0000-0000-C000-000000000046"), 0x8707, MapiPropertyType.Integer);
+        public static ExtendedPropertyDefinition PidLidLogType = new ExtendedPropertyDefinition(new Guid("0006200A-0000-0000-C000-000000000046"), LogTypeId, MapiPropertyType.String);
+        public static ExtendedPropertyDefinition PidLidLogDuration = new ExtendedPropertyDefinition(new Guid("0006200A-0000-0000-C000-000000000046"), LogDurationId, MapiPropertyType.Integer);
 
         public ExEmailMessage(EmailMessage message) : base(message)
         {
@@ -105,17 +105,17 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
         {
             StringBuilder sb = new StringBuilder();
 
-            Byte[] b = Encoding.UTF8.GetBytes(flag);
-            foreach (byte r in b)
+            Byte[] flagBytes = Encoding.UTF8.GetBytes(flag);
+            foreach (byte octet in flagBytes)
             {
-                if ((r > 32) && (r < 128) && (r != '+') && (r != '\''))
-                    sb.Append(Convert.ToChar(r));
-                else if (r == 32)
+                if ((octet > 32) && (octet < 128) && (octet != '+') && (octet != '\''))
+                    sb.Append(Convert.ToChar(octet));
+                else if (octet == 32)
                     sb.Append("+");
                 else
                 {
                     sb.Append("'");
-                    sb.Append(r.ToString("X")); //convert byte to Hex
+                    sb.Append(octet.ToString("X")); //convert byte to Hex
                 }
             }
 
