@@ -30,9 +30,9 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                         if (extendedProperty.PropertyDefinition.Id.Value == 32852)
                         {
                             m_log.WriteLog(LogLevel.DEBUG, "Property is list of members");
-                            byte[][] objArray = (byte[][])extendedProperty.Value;
-                            m_log.WriteLog(LogLevel.DEBUG, string.Format("Number of members: {0}", objArray.Length));
-                            foreach (byte[] entryIdBytes in objArray)
+                            byte[][] memberEntryIds = (byte[][])extendedProperty.Value;
+                            m_log.WriteLog(LogLevel.DEBUG, string.Format("Number of members: {0}", memberEntryIds.Length));
+                            foreach (byte[] entryIdBytes in memberEntryIds)
                             {
                                 EntryId entryId = EntryId.Create(entryIdBytes);
                                 if (entryId is OneOffEntryId)

@@ -207,10 +207,10 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             }
 
             var users = new AttendeeInfo[] { new AttendeeInfo(service.ImpersonatedUserId.Id, MeetingAttendeeType.Required, true) };
-            var ret = service.GetUserAvailability(users, new TimeWindow(DateTime.Now, DateTime.Now.AddDays(1)), AvailabilityData.FreeBusy);
-            if (ret.AttendeesAvailability.Count == 1 && ret.AttendeesAvailability[0].WorkingHours != null)
+            var availability = service.GetUserAvailability(users, new TimeWindow(DateTime.Now, DateTime.Now.AddDays(1)), AvailabilityData.FreeBusy);
+            if (availability.AttendeesAvailability.Count == 1 && availability.AttendeesAvailability[0].WorkingHours != null)
             {
-                m_userTz = ret.AttendeesAvailability[0].WorkingHours.TimeZone;
+                m_userTz = availability.AttendeesAvailability[0].WorkingHours.TimeZone;
                 timeZoneCache.Add(service.ImpersonatedUserId.Id, m_userTz);
                 m_log.WriteLog(LogLevel.DEBUG, "User " + service.ImpersonatedUserId.Id + " have " + m_userTz.StandardName + " timezone");
             }

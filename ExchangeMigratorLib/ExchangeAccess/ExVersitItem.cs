@@ -31,11 +31,11 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
             foreach (var line in versitLines)
             {
-                var parseLine = ParseLine(line);
+                var parsedLine = ParseLine(line);
 
-                if (null != parseLine)
+                if (null != parsedLine)
                 {
-                    if (FixInvalidEmails(ref versitStr, parseLine))
+                    if (FixInvalidEmails(ref versitStr, parsedLine))
                     {
                         continue;
                     }

@@ -204,18 +204,18 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 wr.AddElementWithDefaultPrefix("TtyTddNumber", text);
             }
 
-            var dic = EmailAddresses;
-            if (dic.TryGetValue(EmailAddressKey.EmailAddress1, out EmailAddress email))
+            var emailAddresses = EmailAddresses;
+            if (emailAddresses.TryGetValue(EmailAddressKey.EmailAddress1, out EmailAddress email))
             {
                 wr.AddElementWithDefaultPrefix("Email1Address", ((ExService)Service).ResolveAddress(email));
             }
 
-            if (dic.TryGetValue(EmailAddressKey.EmailAddress2, out email))
+            if (emailAddresses.TryGetValue(EmailAddressKey.EmailAddress2, out email))
             {
                 wr.AddElementWithDefaultPrefix("Email2Address", ((ExService)Service).ResolveAddress(email));
             }
 
-            if (dic.TryGetValue(EmailAddressKey.EmailAddress3, out email))
+            if (emailAddresses.TryGetValue(EmailAddressKey.EmailAddress3, out email))
             {
                 wr.AddElementWithDefaultPrefix("Email3Address", ((ExService)Service).ResolveAddress(email));
             }
@@ -233,18 +233,18 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 wr.AddElementWithDefaultPrefix("Title", completeName.Title);
             }
 
-            var imDic = ImAddress;
-            if (imDic.TryGetValue(ImAddressKey.ImAddress1, out string imText))
+            var imAddresses = ImAddress;
+            if (imAddresses.TryGetValue(ImAddressKey.ImAddress1, out string imText))
             {
                 wr.AddElement("Contacts2", "IMAddress", imText);
             }
 
-            if (imDic.TryGetValue(ImAddressKey.ImAddress2, out imText))
+            if (imAddresses.TryGetValue(ImAddressKey.ImAddress2, out imText))
             {
                 wr.AddElement("Contacts2", "IMAddress2", imText);
             }
 
-            if (imDic.TryGetValue(ImAddressKey.ImAddress3, out imText))
+            if (imAddresses.TryGetValue(ImAddressKey.ImAddress3, out imText))
             {
                 wr.AddElement("Contacts2", "IMAddress3", imText);
             }
