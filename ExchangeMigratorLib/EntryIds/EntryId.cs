@@ -93,15 +93,15 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
         public static EntryId Create(byte[] input)
         {
             EntryId eID = null;
-            ByteBuffer temporary = new ByteBuffer(input);
+            ByteBuffer buffer = new ByteBuffer(input);
 
-            if (temporary.Has(4))
+            if (buffer.Has(4))
             {
-                if (BitConverter.ToInt32(temporary.Pop(4), 0) == 0)
+                if (BitConverter.ToInt32(buffer.Pop(4), 0) == 0)
                 {
-                    if (temporary.Has(16))
+                    if (buffer.Has(16))
                     {
-                        byte[] providerUID = temporary.Pop(16);
+                        byte[] providerUID = buffer.Pop(16);
                         long lowerBits = BitConverter.ToInt64(providerUID, 0);
                         long upperBits = BitConverter.ToInt64(providerUID, 8);
 
@@ -292,12 +292,11 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
         public static byte Reverse(byte inByte)
         {
             byte resultByte = 0;
-            byte tempByte = 0;
-            tempByte = 128;
-            for (; Convert.ToInt32(tempByte) > 0; tempByte = (byte)(tempByte >> 1))
+            byte mask = 128;
+            for (; mask > 0; mask = (byte)(mask >> 1))
             {
                 resultByte = (byte)(resultByte >> 1);
-                byte andByte = (byte)((byte)(inByte) & (byte)(tempByte));
+                byte andByte = (byte)(inByte & mask);
                 if (andByte != 0)
                 {
                     resultByte = (byte)(resultByte | 128);
@@ -315,7 +314,7 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
             bool result = false;
 
             byte[] currentValue;
-            List<byte> tempList = new List<byte>();
+            List<byte> valueBytes = new List<byte>();
             List<List<byte>> valueList = new List<List<byte>>();
             int step = U ? 2 : 1;
 
@@ -327,15 +326,15 @@ namespace Zaltavex.ExchangeMigratorLib.EntryIds
 
                 if ((step == 2 && BitConverter.ToInt16(currentValue, 0) == 0) || (step == 1 && currentValue[0] == 0))
                 {
-                    valueList.Add(tempList);
-                    tempList = new List<byte>();
+                    valueList.Add(valueBytes);
+                    valueBytes = new List<byte>();
                 }
                 else
                 {
-                    tempList.Add(currentValue[0]);
+                    valueBytes.Add(currentValue[0]);
                     if (step == 2)
                     {
-                        tempList.Add(currentValue[1]);
+                        valueBytes.Add(currentValue[1]);
                     }
                 }
             }
