@@ -55,8 +55,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess.Services
                 nextPageOffset = foundFoldersResults.NextPageOffset.HasValue ? foundFoldersResults.NextPageOffset.Value : 0;
                 moreAvailable = foundFoldersResults.MoreAvailable;
             }
-            SearchResult<ProxyFolder> searchResult = new SearchResult<ProxyFolder>(foundFolders) { MoreAvailable = moreAvailable, Offset = nextPageOffset };
-            return searchResult;
+            return new SearchResult<ProxyFolder>(foundFolders) { MoreAvailable = moreAvailable, Offset = nextPageOffset };
         }
 
         public override SearchResult<ProxyItem> FindItems(object folderId, object view, object filters)
@@ -79,8 +78,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess.Services
                 nextPageOffset = results.NextPageOffset.HasValue ? results.NextPageOffset.Value : 0;
                 moreAvailable = results.MoreAvailable;
             }
-            SearchResult<ProxyItem> searchResult = new SearchResult<ProxyItem>(foundItems) { MoreAvailable = moreAvailable, Offset = nextPageOffset };
-            return searchResult;
+            return new SearchResult<ProxyItem>(foundItems) { MoreAvailable = moreAvailable, Offset = nextPageOffset };
         }
     }
 }
