@@ -8,19 +8,19 @@ using System.Linq;
 
 namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 {
-    internal class ExChangeCollection<IChangeType, ChangeType> : IChangeCollection<IChangeType>
-        where IChangeType : IChange, new()
-        where ChangeType : Change
+    internal class ExChangeCollection<TChange, TExchangeChange> : IChangeCollection<TChange>
+        where TChange : IChange, new()
+        where TExchangeChange : Change
     {
-        private List<IChangeType> m_collection;
+        private List<TChange> m_collection;
         private int m_enumeratorKey;
         private Helper m_log = new Helper("ExChangeCollection");
-        private Func<ChangeType, string> m_getId;
-        public ExChangeCollection(bool moreChangesAvailable, string syncState, IEnumerable<ChangeType> collection, Func<ChangeType, string> getID, bool propertiesLoaded = false)
+        private Func<TExchangeChange, string> m_getId;
+        public ExChangeCollection(bool moreChangesAvailable, string syncState, IEnumerable<TExchangeChange> collection, Func<TExchangeChange, string> getID, bool propertiesLoaded = false)
         {
             MoreChangesAvailable = moreChangesAvailable;
             SyncState = syncState;
-            m_collection = new List<IChangeType>();
+            m_collection = new List<TChange>();
             m_getId = getID;
 
             if (null != collection)
@@ -31,7 +31,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             m_log.WriteLog(ZaltavexUtils.Log.LogLevel.fatal, $"ExChangeCollection initialized with {m_collection.Count} item changes from total {collection?.Count() ?? 0} changes");
         }
 
-        public IChangeType this[int key] => m_collection[key];
+        public TChange this[int key] => m_collection[key];
 
         public string SyncState { get; }
 
@@ -41,7 +41,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
         public bool PropertiesLoaded { get; }
 
-        public IChangeType Current => this[m_enumeratorKey];
+        public TChange Current => this[m_enumeratorKey];
 
         object IEnumerator.Current
         {
@@ -56,7 +56,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             // no-op
         }
 
-        public IEnumerator<IChangeType> GetEnumerator()
+        public IEnumerator<TChange> GetEnumerator()
         {
             Reset();
             return this;
@@ -74,7 +74,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             m_enumeratorKey = -1;
         }
 
-        public void AddRangeDelete(List<IChangeType> toDelete)
+        public void AddRangeDelete(List<TChange> toDelete)
         {
             m_collection.AddRange(toDelete);
         }
@@ -85,7 +85,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             {
                 if (toModify.Contains(m_collection[i].Id))
                 {
-                    IChangeType toAdd = new IChangeType();
+                    TChange toAdd = new TChange();
                     toAdd.InitUpdate(m_collection[i]);
                     m_collection[i] = toAdd;
                 }
@@ -98,9 +98,9 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             return this;
         }
 
-        private IChangeType BendChangeType(ChangeType exChange)
+        private TChange BendChangeType(TExchangeChange exChange)
         {
-            IChangeType toReturn = new IChangeType();
+            TChange toReturn = new TChange();
 
             switch (exChange.ChangeType)
             {
