@@ -78,13 +78,13 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         {
             m_log.WriteLog(LogLevel.INFOMSG, "Getting list of domains");
             List<MigratedDomain> domains = new List<MigratedDomain>();
-            Task getDomaisTask = GetAllDomainsAsync(new Func<Domain, bool>((Domain domain) => {
+            Task getDomainsTask = GetAllDomainsAsync((Domain domain) => {
                 m_log.WriteLog(LogLevel.INFO, "Domain " + domain.Id + " found");
                 domains.Add(new MigratedDomain(domain.Id, "", new Dictionary<string, string>()));
                 return true;
-            }));
-            getDomaisTask.Wait();
-            if (!getDomaisTask.IsCompleted)
+            });
+            getDomainsTask.Wait();
+            if (!getDomainsTask.IsCompleted)
             { 
                 throw new Exception("Failed to get domains list");
             }
@@ -94,8 +94,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
 
         public static void VerifyConnection(string clientId, string clientSecret, string tenant)
         {
-            GraphAccess GraphObject = new GraphAccess(clientId, clientSecret, tenant);
-            Task connectionTask = GraphObject.VerifyConnectionAsync();
+            GraphAccess graphAccess = new GraphAccess(clientId, clientSecret, tenant);
+            Task connectionTask = graphAccess.VerifyConnectionAsync();
             connectionTask.Wait();
             if(!connectionTask.IsCompleted)
             {
@@ -107,7 +107,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         {
             List<MigratedItem> accounts = new List<MigratedItem>();
 
-            Task getUsersTask = GetUsersAsync(new Func<User, bool>((User user) => {
+            Task getUsersTask = GetUsersAsync((User user) => {
                 if(string.IsNullOrEmpty(user.Mail))
                 {
                     m_log.WriteLog(LogLevel.INFOMSG, "Skipping entry " + user.Id + "(" + user.UserPrincipalName + ") it has no mail property");
@@ -133,7 +133,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                 accounts.Add(account);
 
                 return true; 
-            }), filter);
+            }, filter);
 
             getUsersTask.Wait();
 
@@ -149,7 +149,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         {
             List<MigratedItem> groups = new List<MigratedItem>();
 
-            Task getGroupTask = GetGroupsAsync(new Func<Group, bool>((Group group) =>
+            Task getGroupTask = GetGroupsAsync((Group group) =>
             {
                 if (group.MailEnabled.GetValueOrDefault())
                 {
@@ -160,7 +160,7 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                     }
                 }
                 return true;
-            }), filter);
+            }, filter);
 
             getGroupTask.Wait();
 

@@ -34,10 +34,10 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
             if (m_selectedItems != null)
             {
                 List<string> filtered = new List<string>();
-                m_selectedItems.ForEach(i => {
-                    if (i.EndsWith("@" + domain))
+                m_selectedItems.ForEach(address => {
+                    if (address.EndsWith("@" + domain))
                     {
-                        filtered.Add("mail eq '" + i.Replace("'", "''") + "'");
+                        filtered.Add("mail eq '" + address.Replace("'", "''") + "'");
                     }
                 });
                 if (filtered.Any())
@@ -97,11 +97,11 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         {
             try
             {
-                GraphAccess ga = new GraphAccess(m_authProvider);
+                GraphAccess graphAccess = new GraphAccess(m_authProvider);
 
                 m_log.WriteLog(LogLevel.INFOMSG, "Asynchronous Office365 search started");
   
-                List<MigratedDomain> domains = ga.GetDomains();
+                List<MigratedDomain> domains = graphAccess.GetDomains();
 
                 m_log.WriteLog(LogLevel.INFOMSG, "Domains search in Office365 ended");
 
@@ -118,8 +118,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
                     string filter = getFilter(domain.Name);
                     if (filter != null)
                     {
-                        AddAllItems("users", domain.Name, () => ga.GetUserAccounts(filter));
-                        AddAllItems("groups", domain.Name, () => ga.GetDistributionGroups(filter));
+                        AddAllItems("users", domain.Name, () => graphAccess.GetUserAccounts(filter));
+                        AddAllItems("groups", domain.Name, () => graphAccess.GetDistributionGroups(filter));
                     }
                 }
             }

@@ -9,8 +9,8 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
     {
         protected override void DoOperation()
         {
-            GraphAccess GraphObject = new GraphAccess(MigratorSettings.Instance.Office365ClientId, MigratorSettings.Instance.Office365ClientSecret, MigratorSettings.Instance.Office365Tenant);
-            List<MigratedDomain> domains = GraphObject.GetDomains();
+            GraphAccess graphAccess = new GraphAccess(MigratorSettings.Instance.Office365ClientId, MigratorSettings.Instance.Office365ClientSecret, MigratorSettings.Instance.Office365Tenant);
+            List<MigratedDomain> domains = graphAccess.GetDomains();
             if(domains.Count == 0)
             {
                 m_errors.Add("Domains not found!");

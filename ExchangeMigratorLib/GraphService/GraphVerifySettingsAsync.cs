@@ -9,10 +9,10 @@ namespace Zaltavex.ExchangeMigratorLib.GraphService
         private string m_clientSecret;
         private string m_tenant;
 
-        public GraphVerifySettingsAsync(string clientId, string clietnSecret, string tenant)
+        public GraphVerifySettingsAsync(string clientId, string clientSecret, string tenant)
         {
             m_clientId = clientId;
-            m_clientSecret = clietnSecret;
+            m_clientSecret = clientSecret;
             m_tenant = tenant;
         }
 
