@@ -180,8 +180,7 @@ namespace Zaltavex.ExchangeMigratorLib.DirectoryService
 		private IEnumerable GetAllDomains()
 		{
 			DirectoryEntry entry = new DirectoryEntry(m_url, m_username, m_password, m_types);
-			DirectorySearcher searcher = new DirectorySearcher(entry) { Filter = "(objectCategory=Domain)" };
-			using (var dirSearcher = searcher)
+			using (var dirSearcher = new DirectorySearcher(entry) { Filter = "(objectCategory=Domain)" })
 			{
 				m_log.WriteLog(LogLevel.NORMAL, "Getting all domains for: "+m_url + "-"+ m_username);
 				SearchResultCollection results = null;
@@ -287,16 +286,16 @@ namespace Zaltavex.ExchangeMigratorLib.DirectoryService
 
 		private string ReadSSIDProperty(PropertyCollection collection, string property)
 		{
-			return ReadProperty(collection, property, i =>
+			return ReadProperty(collection, property, values =>
 			{
-				var sid = new System.Security.Principal.SecurityIdentifier(i.Value as byte[], 0);
+				var sid = new System.Security.Principal.SecurityIdentifier(values.Value as byte[], 0);
 				return sid.ToString();
 			});
 		}
 
 		private string ReadProperty(PropertyCollection collection, string property)
 		{
-			return ReadProperty(collection, property, i => i.Value.ToString());
+			return ReadProperty(collection, property, values => values.Value.ToString());
 		}
 	}
 }
