@@ -153,10 +153,10 @@ namespace Zaltavex.ExchangeMigratorLib.Services
 					m_oauthCredentials = new OAuthCredentials(m_authProvider.GetAccessToken(m_authSafeRenewSpan, true));
 				}
 
-				m_authExchangeServices.RemoveAll((f) =>
+				m_authExchangeServices.RemoveAll((serviceReference) =>
 				{
 					ExchangeService service;
-					if (f.TryGetTarget(out service))
+					if (serviceReference.TryGetTarget(out service))
 					{
 						if (tokenSoonExpired)
 						{
