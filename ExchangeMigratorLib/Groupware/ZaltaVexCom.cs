@@ -176,12 +176,12 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 		/// <summary>
 		/// Invokes method on remembered connection
 		/// </summary>
-		/// <param name="FName">method name</param>
+		/// <param name="methodName">method name</param>
 		/// <param name="parameters">array of parameters</param>
 		/// <returns></returns>
-		protected string MethodInvoker(string FName, params string[] parameters)
+		protected string MethodInvoker(string methodName, params string[] parameters)
 		{
-			m_log.WriteLog(LogLevel.Info, "Invoking method " + FName);
+			m_log.WriteLog(LogLevel.Info, "Invoking method " + methodName);
 			LastError = 0; // clear error
 			LastErrorMessage = string.Empty;
 
@@ -191,7 +191,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 				return null;
 			}
 
-			var method = m_connection + "->" + FName;
+			var method = m_connection + "->" + methodName;
 			var ret = SendRpc(method, parameters);
 			var err = string.IsNullOrEmpty(ret) || ret.Equals("False", StringComparison.OrdinalIgnoreCase) || ret.Equals("0") || ret.Equals("MA=="); // in case of bool response false, 0 response or false (as base64 0)
 
@@ -217,37 +217,36 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 			}
 			m_log.WriteLog(LogLevel.Info, "Invoking method " + parameters[0]);
 
-			var p64 = new string[parameters.Length];
-			p64[0] = parameters[0];
+			var base64Parameters = new string[parameters.Length];
+			base64Parameters[0] = parameters[0];
 			for (var index = 1; index < parameters.Length; index++)
 			{
-				p64[index] = Convert.ToBase64String(Encoding.UTF8.GetBytes(parameters[index] ?? string.Empty));
+				base64Parameters[index] = Convert.ToBase64String(Encoding.UTF8.GetBytes(parameters[index] ?? string.Empty));
 			}
 
-			var t = MethodInvoker("FunctionCallBase64", p64);
+			var base64Result = MethodInvoker("FunctionCallBase64", base64Parameters);
 
-			string unknown;
+			string decodedResult;
 
-			if (!string.IsNullOrEmpty(t))
+			if (!string.IsNullOrEmpty(base64Result))
 			{
-				m_log.WriteLog(LogLevel.Info, t);
+				m_log.WriteLog(LogLevel.Info, base64Result);
 
 				try
 				{
-					var unknown2 = Encoding.UTF8.GetString(Convert.FromBase64String(t));
-					unknown = unknown2;
+					decodedResult = Encoding.UTF8.GetString(Convert.FromBase64String(base64Result));
 				}
 				catch (Exception ex)
 				{
-					m_log.WriteLog(LogLevel.Error, string.Format("Communication with server failed {0}, server returned {1}", ex.Message, t));
-					unknown = null;
+					m_log.WriteLog(LogLevel.Error, string.Format("Communication with server failed {0}, server returned {1}", ex.Message, base64Result));
+					decodedResult = null;
 				}
 			}
 			else
 			{
-				return t;
+				return base64Result;
 			}
-			return unknown;
+			return decodedResult;
 		}
 		#endregion
 
@@ -359,8 +358,7 @@ namespace Zaltavex.ExchangeMigratorLib.Groupware
 
 		public static bool BoolResult(string resultStr)
 		{
-			var res = !string.IsNullOrEmpty(resultStr) && (resultStr.Equals("True") || resultStr.Equals("1") || resultStr.Equals("MQ=="));
-			return res;
+			return !string.IsNullOrEmpty(resultStr) && (resultStr.Equals("True") || resultStr.Equals("1") || resultStr.Equals("MQ=="));
 		}
 		#endregion
 	}
