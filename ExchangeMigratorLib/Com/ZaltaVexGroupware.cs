@@ -204,9 +204,7 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// <returns></returns>
         public string GetItemObject(string fid, string iid, string paramsStr = "")
         {
-            var result = MethodInvoker("FunctionCall", "getitemobject", fid, iid, paramsStr, "");
-
-            return result;
+            return MethodInvoker("FunctionCall", "getitemobject", fid, iid, paramsStr, "");
         }
 
         /// <summary>
@@ -278,7 +276,7 @@ namespace Zaltavex.ExchangeMigratorLib.Com
 		{
 			var lines = new List<string>(System.Web.HttpUtility.HtmlDecode(System.Web.HttpUtility.UrlDecode(GetFolderList(gid), System.Text.Encoding.UTF8)).Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));
 
-			HashSet<string> retSet = new HashSet<string>();
+			HashSet<string> folderNames = new HashSet<string>();
 
 			foreach (var row in lines)
 			{
@@ -291,10 +289,10 @@ namespace Zaltavex.ExchangeMigratorLib.Com
 				}
 
 				if (fdrType.Equals(match.Groups[2].Value, StringComparison.OrdinalIgnoreCase))
-					retSet.Add(match.Groups[1].Value);
+					folderNames.Add(match.Groups[1].Value);
 			}
 
-			return retSet;
+			return folderNames;
 		}
 
         /// <summary>
@@ -429,22 +427,22 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// <returns></returns>
         public bool LoginAsSuperuser(string substitutedUser)
         {
-            bool succ = true;
+            bool substituted = true;
 
-            bool retVal = false;
+            bool loggedIn = false;
 
             if (!string.IsNullOrEmpty(m_credentials.GwUser) && !string.IsNullOrEmpty(m_credentials.GwPass) && LoginUser(m_credentials.GwUser, m_credentials.GwPass))
             {
                 if (!string.IsNullOrEmpty(substitutedUser))
-                    succ = retVal = BoolResult(SubstituteUser(substitutedUser));
+                    substituted = loggedIn = BoolResult(SubstituteUser(substitutedUser));
                 else
-                    retVal = true;
+                    loggedIn = true;
             }
 
-            if (!succ)
+            if (!substituted)
                 m_log.WriteLog(LogLevel.ERROR, string.Format("Unable to substitute user, last error: {0}", LastError));
 
-            return retVal;
+            return loggedIn;
         }
 
         private List<Dictionary<string, string>> ParseItemList(string itemListStr)
