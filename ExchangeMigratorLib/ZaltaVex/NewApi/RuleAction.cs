@@ -55,7 +55,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 
 		public RuleAction() : base($"{RuleActionClass.TRuleMessageActionAction}")
 		{
-			ActionType = 25;
+			ActionType = (int)RuleActionClass.TRuleMessageActionAction;
 		}
 	}
 }

@@ -354,7 +354,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
             {
                 rule.Actions.ItemList.Add(new RuleAction(RuleActionClass.TRuleMessageActionAction)
                 {
-                    MessageAction = 1,
+                    MessageAction = (int)RuleAction.MessageActionType.Delete,
                 });
             }
 
@@ -505,7 +505,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
                 var priorityParsed = int.TryParse(oldApiCondition.Contain, out int priority);
                 if (!priorityParsed)
                 {
-                    priority = 3;
+                    priority = (int)PriorityLevel.Normal;
                     m_log.WriteLog(LogLevel.Error, $"Priority={oldApiCondition.Contain} not parsed. Defaulting to Normal");
                 }
 
