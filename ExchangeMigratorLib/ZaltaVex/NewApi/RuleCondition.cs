@@ -57,7 +57,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 			on,
 		}
 
-		public RuleCondition(RuleConditionType conditionType) : base(string.Format($"{GetConditionTypeClass(conditionType)}"))
+		public RuleCondition(RuleConditionType conditionType) : base($"{GetConditionTypeClass(conditionType)}")
 		{
 			ConditionType = (int)conditionType;
 		}
