@@ -202,10 +202,10 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             m_propertyList = propertyList;
             Service = service;
 
-            LoginCredentials li = MigratorSettings.Instance.GetZaltaVexSourceLoginCredentials();
-            string httpPort = (li.HttpPort == 443) ? "" : $":{li.HttpPort}";
-            string tls = li.HttpUseTls ? "s" : "";
-            m_httpClient = new HttpClient { BaseAddress = new Uri("http" + tls + "://" + li.Hostname + httpPort + "/") };
+            LoginCredentials credentials = MigratorSettings.Instance.GetZaltaVexSourceLoginCredentials();
+            string httpPort = (credentials.HttpPort == 443) ? "" : $":{credentials.HttpPort}";
+            string tls = credentials.HttpUseTls ? "s" : "";
+            m_httpClient = new HttpClient { BaseAddress = new Uri("http" + tls + "://" + credentials.Hostname + httpPort + "/") };
         }
 
         public void DownloadContents()
@@ -269,13 +269,13 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
 
         public string GetSyncState() {
             string syncState = string.Empty;
-            foreach (var v in m_propertyList) {
-                syncState += v.Value;
+            foreach (var property in m_propertyList) {
+                syncState += property.Value;
             }
             if (m_itemRevisionList != null) {
                 foreach (DocumentRevision revision in m_itemRevisionList) {
-                    foreach (var v in revision.Properties) {
-                        syncState += v.Value;
+                    foreach (var property in revision.Properties) {
+                        syncState += property.Value;
                     }
                 }
             }
