@@ -191,13 +191,13 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
             if (failedItemList == null) {
                 return;
             }
-            var tmp = new Dictionary<string, string>();
+            var remainingFailedItems = new Dictionary<string, string>();
             foreach (var item in failedItemList) {
                 if (!m_downloadedList.Contains(item.Key)) {
-                    tmp.Add(item.Key, item.Value);
+                    remainingFailedItems.Add(item.Key, item.Value);
                 }
             }
-            failedItemList = tmp;
+            failedItemList = remainingFailedItems;
         }
 
         protected override bool IsFolderSupported() {
@@ -231,8 +231,8 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
                 return;
             }
             m_log.WriteLog(LogLevel.Debug, "Downloading item list from GroupWare server for folder " + m_folder.DisplayName + "...");
-            var counts = m_gw.GetItemList(m_fid);
-            ProcessItemList(counts, ref m_itemList, "EVN_ID");
+            var itemList = m_gw.GetItemList(m_fid);
+            ProcessItemList(itemList, ref m_itemList, "EVN_ID");
             m_log.WriteLog(LogLevel.Debug, $"Downloaded item info list. Folder {m_folder.DisplayName} contains {m_itemList?.Count ?? 0} items");
         }
 
