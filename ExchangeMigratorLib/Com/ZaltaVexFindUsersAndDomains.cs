@@ -72,9 +72,9 @@ namespace Zaltavex.ExchangeMigratorLib.Com
 
                     if (m_requestedDomainsAndItemsList != null)
                     {
-                        foreach (var domainName in m_requestedDomainsAndItemsList)
+                        foreach (var requestedDomain in m_requestedDomainsAndItemsList)
                         {
-                            domainList.Add(domainName.Key);
+                            domainList.Add(requestedDomain.Key);
                         }
                     }
                     else
@@ -380,9 +380,9 @@ namespace Zaltavex.ExchangeMigratorLib.Com
                 return propertyList[name];
             }
 
-            var needToOpen = accountName.Equals(m_openedAccount) || m_accountApi.Open(accountName);
+            var accountOpen = accountName.Equals(m_openedAccount) || m_accountApi.Open(accountName);
 
-            if (needToOpen)
+            if (accountOpen)
             {
                 m_openedAccount = accountName;
                 return m_accountApi.GetProperty(name);
