@@ -256,8 +256,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         {
             IList<string> data = new List<string>();
             var iwConnector = new IwConnector();
-            bool success = m_imapClient.IsConnected && m_imapClient.IsAuthenticated && m_imapClient.SendAndReceive(IwConnector.GetCommand(), ref data, iwConnector) && iwConnector.Success;
-            return success;
+            return m_imapClient.IsConnected && m_imapClient.IsAuthenticated && m_imapClient.SendAndReceive(IwConnector.GetCommand(), ref data, iwConnector) && iwConnector.Success;
         }
 
 
@@ -304,7 +303,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
             catch (SocketException e)
             {
-                if (e.ErrorCode == 10057)
+                if (e.ErrorCode == (int)SocketError.NotConnected)
                 {
                     m_log.WriteLog(LogLevel.Verbose, $"Failed command NOOP because socket is not connected, adding client for removing from idle check");
                     s_toRemoveClients.Add(this);
