@@ -203,7 +203,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                                   || MigratorSettings.Instance.UseDateFrom 
                                   || MigratorSettings.Instance.UseDateTo) ? 1 : GetUidNext(failedItemList, previousSyncState);
             var limit = MigratorSettings.Instance.ItemQueueLength;
-            downloadedList = DownloadMessagesWithoutBody(ref serverState, (int)oldUidNext, limit);
+            downloadedList = DownloadMessagesWithoutBody(ref serverState, oldUidNext, limit);
             newSyncState = new Dictionary<string, string>(previousSyncState);
             m_newUidNext = oldUidNext + limit;
             SetUidNext(newSyncState, oldUidNext, ref m_newUidNext, downloadedList);
@@ -323,8 +323,8 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
 
         private string ItemClassFromFolderClass()
         {
-            string itemClass = FolderClass;
-            if (itemClass == "IPF.ShortcutFolder")
+            string folderClass = FolderClass;
+            if (folderClass == "IPF.ShortcutFolder")
             {
                 return "IPM.Document";
             }
