@@ -49,9 +49,9 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
 
             ProcessFolderCollection(m_imapFolderCollection, publicFolderLookup, existingFolderList);
 
-            foreach (var pair in m_imapFolderCollection.DocumentFolderList)
+            foreach (var documentFolder in m_imapFolderCollection.DocumentFolderList)
             {
-                ProcessFolder(pair, publicFolderLookup, existingFolderList, new ZaltaVexDocumentFolder(new ImapFolder(pair, m_service)));
+                ProcessFolder(documentFolder, publicFolderLookup, existingFolderList, new ZaltaVexDocumentFolder(new ImapFolder(documentFolder, m_service)));
             }
 
             // delete folders that weren't found on server
