@@ -12,11 +12,11 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
     public class RcpUtils {
         private static Helper m_log = new Helper("RcpUtils");
 
-        public static IRcpClientWrapper8 InitRcpClient(LoginCredentials credentials, string fooledVersion, ILogCallback logCb = null) {
+        public static IRcpClientWrapper8 InitRcpClient(LoginCredentials credentials, string serverVersion, ILogCallback logCb = null) {
             try {
                 var rcpClient = new RcpClientWrapper8();
                 rcpClient.SetLogCallback(logCb ?? new RcpLogCallback(credentials.Hostname));
-                if (!rcpClient.Connect(credentials.Hostname, (ushort)credentials.HttpPort, credentials.HttpUseTls, credentials.Username, credentials.Password, fooledVersion)) {
+                if (!rcpClient.Connect(credentials.Hostname, (ushort)credentials.HttpPort, credentials.HttpUseTls, credentials.Username, credentials.Password, serverVersion)) {
                     m_log.WriteLog(LogLevel.Error, $"Failed to initialize RCP connection to {credentials.Hostname}:{(ushort)credentials.HttpPort}");
                     return null;
                 }
@@ -52,8 +52,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
         }
 
         public static void ReadAccountConfigFile(string targetAddress, IRcpClientWrapper8 rcpClient, Action<string> setter, string filename) {
-            string getFiles = GetAccountFileTargetPath(targetAddress, filename);
-            ReadFileContent(rcpClient, getFiles, setter);
+            ReadFileContent(rcpClient, GetAccountFileTargetPath(targetAddress, filename), setter);
         }
 
         public static void WriteGlobalConfigFile(IRcpClientWrapper8 rcpClient, string content, string filename) {
@@ -102,12 +101,12 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
             return (osType == ZaltaVexServerOs.Linux) ? path?.Replace('\\', '/') : path?.Replace('/', '\\');
         }
 
-        private static string GetAccountFilePath(string m_mailPath, string address, string filename) {
+        private static string GetAccountFilePath(string mailPath, string address, string filename) {
             string[] parts = address.Split('@');
             if (parts.Length != 2) {
                 return null;
             }
-            return Path.Combine(m_mailPath, parts[1], parts[0], filename);
+            return Path.Combine(mailPath, parts[1], parts[0], filename);
         }
     }
 }
