@@ -106,13 +106,13 @@ namespace Zaltavex.ExchangeMigratorLib.Com.Access
                             return;
                         }
 
-                        var calendarFolderId = Items.Folders.Base.IpfGroupwareFolder.GetGroupwareFolderId("IPF.Appointment");
+                        var calendarFolderType = Items.Folders.Base.IpfGroupwareFolder.GetGroupwareFolderId("IPF.Appointment");
                         var folderName = "IW2IW Test Calendar";
 
                         // create test folder
-                        var fid = gw.CreateFolder(gid, folderName, calendarFolderId);
+                        var created = gw.CreateFolder(gid, folderName, calendarFolderType);
 
-                        if (string.IsNullOrEmpty(fid))
+                        if (string.IsNullOrEmpty(created))
                         {
                             m_errors.Add("Failed to create test calendar folder");
                             return;
