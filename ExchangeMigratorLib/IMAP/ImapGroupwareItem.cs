@@ -92,8 +92,8 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
 
             // the versit part itself is no attachment of the item: skip it by its index among the attachments
-            int versitAttachment = attachmentOffset != -1 ? msg.BodyParts.Take(attachmentOffset).Count(part => part.ContentDisposition?.DispositionType == @"attachment") : -1;
-            var attachments = msg.Attachments.Where((attachment, index) => index != versitAttachment).ToArray();
+            int versitAttachmentIndex = attachmentOffset != -1 ? msg.BodyParts.Take(attachmentOffset).Count(part => part.ContentDisposition?.DispositionType == @"attachment") : -1;
+            var attachments = msg.Attachments.Where((attachment, index) => index != versitAttachmentIndex).ToArray();
             m_attachments = attachments == null || attachments.Length == 0 ? null : new ImapAttachmentCollection(attachments);
 
             this.BendIfDistribList();
