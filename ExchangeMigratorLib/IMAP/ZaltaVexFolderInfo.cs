@@ -24,12 +24,12 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         public bool IsSharedFolder(string path, IEnumerable<string> folderFlags) => folderFlags.Contains(@"\Shared");
         public bool DetectFolderClass(string flag, ref string folderClass)
         {
-            var m = m_classRegex.Match(flag);
-            if (!m.Success)
+            var match = m_classRegex.Match(flag);
+            if (!match.Success)
             {
                 return false;
             }
-            switch (m.Groups[1].Value.ToLowerInvariant())
+            switch (match.Groups[1].Value.ToLowerInvariant())
             {
                 case "files":
                     folderClass = "IPF.ShortcutFolder";
