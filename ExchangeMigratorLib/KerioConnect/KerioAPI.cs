@@ -142,9 +142,9 @@ namespace Zaltavex.ExchangeMigratorLib.KerioConnect
 						"Users.get", 
 						new KerioAPI.GetItemsParams(domainId, 0, -1));
 					requestUsers.Params.Query.Combining = "Or"; 
-					foreach (string group in fieldValueList)
+					foreach (string fieldValue in fieldValueList)
 					{
-						requestUsers.Params.Query.Conditions.Add(new KerioAPI.QueryCondition { FieldName = fieldName, Value = group, Comparator = "Eq" });
+						requestUsers.Params.Query.Conditions.Add(new KerioAPI.QueryCondition { FieldName = fieldName, Value = fieldValue, Comparator = "Eq" });
 					}
 
 					return GetItems<KerioAPI.GetItemsParams, KerioAPI.GetResultsList<KerioAPI.UserResult>>(requestUsers);
