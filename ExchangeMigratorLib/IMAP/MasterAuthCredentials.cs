@@ -46,9 +46,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
                 .ToString(hash).Replace("-", "") + "\n";
             challenge = challenge.ToLower();
 
-            var result = System.Text.Encoding.ASCII.GetBytes(challenge);
-
-            return result;
+            return System.Text.Encoding.ASCII.GetBytes(challenge);
         }
     }
 }
