@@ -19,8 +19,8 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi {
                 Account = address,
                 PropertyList = new List<AccountProperty>()
             };
-            foreach (var p in propertyList) {
-                req.PropertyList.Add(AccountProperty.Create(p));
+            foreach (var propertyName in propertyList) {
+                req.PropertyList.Add(AccountProperty.Create(propertyName));
             }
             return req;
         }
