@@ -11,7 +11,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP {
             IsFolderOwner = id.Equals(owner, StringComparison.OrdinalIgnoreCase);
         }
 
-        public void AddPermissions(string add) { m_permissions += add; }
+        public void AddPermissions(string permissions) { m_permissions += permissions; }
 
         public bool IsFolderOwner { get; private set; }
 
