@@ -163,9 +163,9 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
 
             if (!string.IsNullOrEmpty(publicFolderName) && folderPath.StartsWith(publicFolderName)) {
                 var userParts = username.Split('@');
-                var i = folderPath.IndexOf('/');
-                var key = i < 0 ? string.Empty : folderPath.Substring(i);
-                return userParts[1] + @"/PublicFolders" + key;
+                var slashIndex = folderPath.IndexOf('/');
+                var subPath = slashIndex < 0 ? string.Empty : folderPath.Substring(slashIndex);
+                return userParts[1] + @"/PublicFolders" + subPath;
             }
             return username + @"/" + folderPath;
         }
