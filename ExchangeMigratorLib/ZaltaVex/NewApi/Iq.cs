@@ -68,35 +68,35 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 
         private static void LogUnknownElement(object sender, XmlElementEventArgs e)
         {
-            var thisClass = e.ObjectBeingDeserialized as Iq<QueryType>;
-            if (thisClass == null)
+            var iq = e.ObjectBeingDeserialized as Iq<QueryType>;
+            if (iq == null)
             {
                 return;
             }
 
-            thisClass.m_log.WriteLog(LogLevel.Error, "Cannot deserialize '" + e.Element.OuterXml + "' element. Expected are: " + e.ExpectedElements);
+            iq.m_log.WriteLog(LogLevel.Error, "Cannot deserialize '" + e.Element.OuterXml + "' element. Expected are: " + e.ExpectedElements);
         }
 
         private static void LogUnknownAttribute(object sender, XmlAttributeEventArgs e)
         {
-            var thisClass = e.ObjectBeingDeserialized as Iq<QueryType>;
-            if (thisClass == null)
+            var iq = e.ObjectBeingDeserialized as Iq<QueryType>;
+            if (iq == null)
             {
                 return;
             }
 
-            thisClass.m_log.WriteLog(LogLevel.Error, "Cannot deserialize '" + e.Attr.OuterXml + "' attribute. Expected are: " + e.ExpectedAttributes);
+            iq.m_log.WriteLog(LogLevel.Error, "Cannot deserialize '" + e.Attr.OuterXml + "' attribute. Expected are: " + e.ExpectedAttributes);
         }
 
         private static void LogUnknownNode(object sender, XmlNodeEventArgs e)
         {
-            var thisClass = e.ObjectBeingDeserialized as Iq<QueryType>;
-            if (thisClass == null)
+            var iq = e.ObjectBeingDeserialized as Iq<QueryType>;
+            if (iq == null)
             {
                 return;
             }
 
-            thisClass.m_log.WriteLog(LogLevel.Error, $"Cannot deserialize '{e.NamespaceURI}:{e.Name}' node of type {e.NodeType} with text {e.Text}.");
+            iq.m_log.WriteLog(LogLevel.Error, $"Cannot deserialize '{e.NamespaceURI}:{e.Name}' node of type {e.NodeType} with text {e.Text}.");
         }
 
         private static XmlAttributeOverrides GetOverrides(QueryType query)
