@@ -516,8 +516,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
             imapPath = String.Join(string.Format("{0}", m_imapClient.ImapPathDelimiter), pathList);
 
-            ImapFolder folder = GetFolder(imapPath);
-            return folder;
+            return GetFolder(imapPath);
         }
 
         public ImapFolder GetFolder(string path)
