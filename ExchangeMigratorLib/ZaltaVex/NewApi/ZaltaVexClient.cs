@@ -585,7 +585,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 
         private IqRequest<AdminQuery<RequestType>> InitAdminIq<RequestType>(string commandName, string type, RequestType request)
         {
-            var iq = new IqRequest<AdminQuery<RequestType>>
+            return new IqRequest<AdminQuery<RequestType>>
             {
                 Uid = "1",
                 Sid = m_sid,
@@ -597,8 +597,6 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
                 Format = "text/xml",
                 Type = type,
             };
-
-            return iq;
         }
 
         private bool ConnectToHttpServer(ref HttpClient client, string uri, string clientName)
