@@ -299,14 +299,13 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
         private void ReportFolderState(string id, IFolder folder, MigrationAction action, StatusType status, string msg, MigrationState state = MigrationState.Queued)
         {
             var folderPath = folder == null ? "" : SkippedFolderPath(folder);
-            var folderId = id;
             var stats = new FolderStats(folderPath, folder == null ? "" : folder.RawFolderClass, id, action, takeStackTrace)
             {
                 State = state,
                 Status = status,
                 StatusMsg = msg
             };
-            AddToFolderStats(folderId, stats);
+            AddToFolderStats(id, stats);
         }
 
         private Dictionary<WellKnownFolderName, IFolder> GetStandardFolderList(IService service)
@@ -361,12 +360,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             if (ParentFolder != null && ParentFolder.m_rawFolder != null && m_rawFolder != null)
             {
                 var parent = ParentFolder.m_rawFolder;
-                var dict = m_rawFolder.Permissions;
+                var permissions = m_rawFolder.Permissions;
 
-                if (parent.Permissions != null && dict != null)
+                if (parent.Permissions != null && permissions != null)
                 {
-                    identical = parent.Permissions.Count == dict.Count;
-                    foreach (KeyValuePair<string, IFolderPermission> inherited in dict)
+                    identical = parent.Permissions.Count == permissions.Count;
+                    foreach (KeyValuePair<string, IFolderPermission> inherited in permissions)
                     {
                         m_log.WriteLog(LogLevel.Verbose, "Search string " + inherited.Key);
 
