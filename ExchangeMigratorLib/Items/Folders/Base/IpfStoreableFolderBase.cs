@@ -23,7 +23,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
         private List<IItem> m_newItemsList = new List<IItem>();
         private List<string> m_deletedItemsList = new List<string>();
         private List<IItem> m_modifiedItemsList = new List<IItem>();
-        private Queue<KeyValuePair<IpmItemBase, bool>> m_itemDictionary = new Queue<KeyValuePair<IpmItemBase, bool>>();
+        private Queue<KeyValuePair<IpmItemBase, bool>> m_flushQueue = new Queue<KeyValuePair<IpmItemBase, bool>>();
         private AutoResetEvent m_itemAdded = new AutoResetEvent(false);
         private AutoResetEvent m_queueEmpty = new AutoResetEvent(false);
 
@@ -117,7 +117,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
             string flusherName = string.Format("{0}-{1}Flusher", System.Threading.Thread.CurrentThread.Name, this.Name);
 
-            lock (m_itemDictionary)
+            lock (m_flushQueue)
             {
                 m_stopFlusher = false;
             }
@@ -139,7 +139,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             //stop flusher
             if (m_flusherThread != null)
             {
-                lock (m_itemDictionary)
+                lock (m_flushQueue)
                 {
                     m_stopFlusher = true;
                 }
@@ -577,22 +577,22 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                         }
                     }
 
-                    int c = 0;
-                    lock (m_itemDictionary)
+                    int queuedCount = 0;
+                    lock (m_flushQueue)
                     {
-                        c = m_itemDictionary.Count;
+                        queuedCount = m_flushQueue.Count;
                         stop = m_stopFlusher;
                     }
-                    if (c == 0 && !stop)
+                    if (queuedCount == 0 && !stop)
                     {
                         m_log.WriteLog(LogLevel.DEBUG, "Waiting for items ...");
                         m_itemAdded.WaitOne();
                     }
 
-                    lock (m_itemDictionary)
+                    lock (m_flushQueue)
                     {
-                        myQueue = new Queue<KeyValuePair<IpmItemBase, bool>>(m_itemDictionary);
-                        m_itemDictionary.Clear();
+                        myQueue = new Queue<KeyValuePair<IpmItemBase, bool>>(m_flushQueue);
+                        m_flushQueue.Clear();
                     }
                     m_log.WriteLog(LogLevel.DEBUG, "Flusher's queue is empty ...");
                     m_queueEmpty.Set();
@@ -872,22 +872,22 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
                     bool ok = ipmItem.SaveItem(ctx);
                     bool enqueueResult = false;
-                    lock (m_itemDictionary)
+                    lock (m_flushQueue)
                     {
-                        if (m_itemDictionary.Count < MigratorSettings.Instance.ItemQueueLength)
+                        if (m_flushQueue.Count < MigratorSettings.Instance.ItemQueueLength)
                         {
                             enqueueResult = true;
-                            m_itemDictionary.Enqueue(new KeyValuePair<IpmItemBase, bool>(ipmItem, ok));
+                            m_flushQueue.Enqueue(new KeyValuePair<IpmItemBase, bool>(ipmItem, ok));
                         }
                     }
 
                     if (!enqueueResult)
                     {
-                        m_log.WriteLog(LogLevel.DEBUG, $"Flusher thread item queue is too long ({m_itemDictionary.Count}). Waiting till empty ...");
+                        m_log.WriteLog(LogLevel.DEBUG, $"Flusher thread item queue is too long ({m_flushQueue.Count}). Waiting till empty ...");
                         m_queueEmpty.WaitOne();
-                        lock (m_itemDictionary)
+                        lock (m_flushQueue)
                         {
-                            m_itemDictionary.Enqueue(new KeyValuePair<IpmItemBase, bool>(ipmItem, ok));
+                            m_flushQueue.Enqueue(new KeyValuePair<IpmItemBase, bool>(ipmItem, ok));
                         }
                     }
 
