@@ -183,8 +183,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 				return BasePropertySet.FirstClassProperties;
 			}
 
-			string due = item.ItemClass;
-			string ipmClass = GetClass(due);
+			string itemClass = item.ItemClass;
+			string ipmClass = GetClass(itemClass);
 
 			if (!ipmClass.Equals("IPM"))
 			{
@@ -192,7 +192,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 			}
 
 			{
-				ipmClass = GetClass(RemoveFirstClass(due));
+				ipmClass = GetClass(RemoveFirstClass(itemClass));
 
 				switch (ipmClass)
 				{
@@ -206,7 +206,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 						return TaskWrapper.GetPropertySet();
 
 					case "Outlook":
-						switch (GetClass(RemoveFirstClass(RemoveFirstClass(due))))
+						switch (GetClass(RemoveFirstClass(RemoveFirstClass(itemClass))))
 						{
 							case "Recall":
 								return ItemWrapper.GetPropertySet();
@@ -237,8 +237,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 		/// <param name="statistics">Migration satatistics for this item</param>
 		public static IpmItemBase Create(IItem item, Statistics.MasterObjectStats statistics, IpfStoreableFolderBase parentFolder = null, string oid = "")
 		{
-			string due = item.ItemClass;
-			string ipmClass = GetClass(due);
+			string itemClass = item.ItemClass;
+			string ipmClass = GetClass(itemClass);
 
 			if (!ipmClass.Equals("IPM"))
 			{
@@ -246,7 +246,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 			}
 
 			{
-				ipmClass = GetClass(RemoveFirstClass(due));
+				ipmClass = GetClass(RemoveFirstClass(itemClass));
 
 				switch (ipmClass)
 				{
@@ -274,7 +274,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 						return new IpmStickyNote(parentFolder, item, oid) { MasterObjectStatistics = statistics };
 
 					case "Outlook":
-						switch (GetClass(RemoveFirstClass(RemoveFirstClass(due))))
+						switch (GetClass(RemoveFirstClass(RemoveFirstClass(itemClass))))
 						{
 							case "HomePage":
 								// known feature: won't migrate folder RSS Feeds -> Microsoft Outlook newsfeeds
@@ -336,11 +336,11 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 					return false;
 				}
 
-				var folderPath = groupware.OpenGroup("*");
+				var gid = groupware.OpenGroup("*");
 
 				try
 				{
-					var result = !string.IsNullOrEmpty(groupware.DeleteItem(folderPath, m_oid));
+					var result = !string.IsNullOrEmpty(groupware.DeleteItem(gid, m_oid));
 					if (!result)
 					{
 						Statistics.SetItemStatus(MasterObjectStatistics, ParentFolder.Fid, m_item.Id, StatusType.FAIL, "DeleteItem() API call failed");
@@ -384,8 +384,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 					throw new InvalidOperationException("ItemWrapper is not loaded");
 				}
 
-				var s = m_itemWrapper.GetItemBody();
-				var byteArray = Encoding.UTF8.GetBytes(s);
+				var body = m_itemWrapper.GetItemBody();
+				var byteArray = Encoding.UTF8.GetBytes(body);
 				return Convert.ToBase64String(byteArray);
 			}
 		}
@@ -401,8 +401,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 			where WrapType : IItem
 			where WrapperType : ItemWrapper
 		{
-			IItem item = this.m_item;
-			if (item is WrapType castedItem)
+			if (this.m_item is WrapType castedItem)
 			{
 				this.m_itemWrapper = wrapperConstructor(castedItem);
 				if (load)
@@ -442,8 +441,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 			{
 				if (groupware.LoginAsSuperuser(ParentFolder.MasterObject.TargetAddress))
 				{
-					var groupPath = groupware.OpenGroup("*");
-					versit = versitGetter(groupware, groupPath, m_oid);
+					var gid = groupware.OpenGroup("*");
+					versit = versitGetter(groupware, gid, m_oid);
 					groupware.LogoutUser();
 				}
 			}
