@@ -26,7 +26,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         /// <param name="load">if set to <c>true</c> [load].</param>
         public override void Load(bool load)
         {
-            DoLoad<IVersitItem, ItemWrapper>(load, (wrapperType) => new ItemWrapper(wrapperType, "AppointmentWrapper"));
+            DoLoad<IVersitItem, ItemWrapper>(load, (item) => new ItemWrapper(item, "AppointmentWrapper"));
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         /// <returns></returns>
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) => iwGroupware.GetVCalendarVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) => iwGroupware.GetVCalendarVersit(gid, oid));
         }
 
         /// <summary>
@@ -45,9 +45,9 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         /// <returns></returns>
         public override bool SaveItem(MigrationContext context)
         {
-            return DoSaveItem<ItemWrapper>(context, (ZaltaVexGroupware groupwareCom, string item, string fid) =>
+            return DoSaveItem<ItemWrapper>(context, (ZaltaVexGroupware groupwareCom, string itemBody, string fid) =>
             {
-                m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, false);
+                m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, false);
                 return;
             }, "appointment.ics", null);
         }

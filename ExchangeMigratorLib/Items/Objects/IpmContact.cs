@@ -49,11 +49,11 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         {
             if (m_item is IOldContact)
             {
-                DoLoad<IOldContact, ContactWrapper>(load, (wrapperType) => new ContactWrapper(wrapperType));
+                DoLoad<IOldContact, ContactWrapper>(load, (item) => new ContactWrapper(item));
             }
             else
             {
-                DoLoad<IVersitItem, ContactWrapper>(load, (wrapperType) => new ContactWrapper(wrapperType));
+                DoLoad<IVersitItem, ContactWrapper>(load, (item) => new ContactWrapper(item));
             }
         }
 
@@ -63,16 +63,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCardVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) 
+                => iwGroupware.GetVCardVersit(gid, oid));
         }
 
         public override bool SaveItem(MigrationContext context)
         {
             return DoSaveItem<ContactWrapper>(context
-                     , (groupwareCom, item, fid) =>
+                     , (groupwareCom, itemBody, fid) =>
                      {
-                         m_oid = groupwareCom.AddVCard(fid, item, m_oid
+                         m_oid = groupwareCom.AddVCard(fid, itemBody, m_oid
                              , !(m_item is IVersitItem));
                      }
                      , "contact.ics"

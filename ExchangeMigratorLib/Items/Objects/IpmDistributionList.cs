@@ -19,7 +19,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override void Load(bool load)
         {
-            DoLoad<IContactGroup, ContactGroupWrapper>(load, (wrapperType) => new ContactGroupWrapper(wrapperType));
+            DoLoad<IContactGroup, ContactGroupWrapper>(load, (item) => new ContactGroupWrapper(item));
         }
 
         #endregion
@@ -28,16 +28,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCardVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) 
+                => iwGroupware.GetVCardVersit(gid, oid));
         }
 
         public override bool SaveItem(MigrationContext context)
         {
             return DoSaveItem<ContactGroupWrapper>(context
-                     , (groupwareCom, item, fid) =>
+                     , (groupwareCom, itemBody, fid) =>
                      {
-                         m_oid = groupwareCom.AddVCard(fid, item, m_oid
+                         m_oid = groupwareCom.AddVCard(fid, itemBody, m_oid
                              , false);
                      }
             );

@@ -31,7 +31,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         /// <param name="load">if set to <c>true</c> [load].</param>
         public override void Load(bool load)
         {
-            DoLoad<IDocument, DocumentWrapper>(load, (wrapperType) => new DocumentWrapper(wrapperType));
+            DoLoad<IDocument, DocumentWrapper>(load, (item) => new DocumentWrapper(item));
         }
 
         /// <summary>
@@ -180,10 +180,10 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
             }
 
             //Set actual version data
-            return DoSaveItem<DocumentWrapper>(context, (ZaltaVexGroupware groupwareCom, string item, string fid) =>
+            return DoSaveItem<DocumentWrapper>(context, (ZaltaVexGroupware groupwareCom, string itemBody, string fid) =>
             {
                 string ex = ";EvnLocation=" + ((IDownloadedDocumentVersion)doc).FileName;
-                m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, ex);
+                m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, ex);
                 return;
             }, "document.ics", null);
         }

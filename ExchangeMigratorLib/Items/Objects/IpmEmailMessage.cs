@@ -127,9 +127,9 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override void Load(bool load)
         {
-            DoLoad<IEmailMessage, EmailMessageWrapper>(load, (srcType) =>
+            DoLoad<IEmailMessage, EmailMessageWrapper>(load, (item) =>
             {
-                return new EmailMessageWrapper(srcType);
+                return new EmailMessageWrapper(item);
             });
         }
 

@@ -15,7 +15,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override void Load(bool load)
         {
-            DoLoad<IEmailMessage, JournalWrapper>(load, (wrapperType) => new JournalWrapper(wrapperType));
+            DoLoad<IEmailMessage, JournalWrapper>(load, (item) => new JournalWrapper(item));
         }
 
         #endregion
@@ -23,16 +23,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         #region IpmGroupwareItemBase members
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCalendarVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) 
+                => iwGroupware.GetVCalendarVersit(gid, oid));
         }
 
         public override bool SaveItem(MigrationContext context)
         {
             return DoSaveItem<JournalWrapper>(context
-                , (groupwareCom, item, fid) =>
+                , (groupwareCom, itemBody, fid) =>
                 {
-                    m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, !(m_item is IVersitItem));
+                    m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, !(m_item is IVersitItem));
                 }
                 , "journal.ics");
         }

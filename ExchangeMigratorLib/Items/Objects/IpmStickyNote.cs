@@ -20,7 +20,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override void Load(bool load)
         {
-            DoLoad<IVersitItem, ItemWrapper>(load, (wrapperType) => new ItemWrapper(wrapperType, "StickyNoteWrapper"));
+            DoLoad<IVersitItem, ItemWrapper>(load, (item) => new ItemWrapper(item, "StickyNoteWrapper"));
         }
 
         #endregion
@@ -29,16 +29,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCalendarVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) 
+                => iwGroupware.GetVCalendarVersit(gid, oid));
         }
 
         public override bool SaveItem(MigrationContext context)
         {
             return DoSaveItem<ItemWrapper>(context
-                , (groupwareCom, item, fid) =>
+                , (groupwareCom, itemBody, fid) =>
                 {
-                    m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, false);
+                    m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, false);
                 }
                 , "note.ics");
         }

@@ -28,11 +28,11 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
             if (MigratorSettings.Instance.MigrationSource == MigrationSourceType.Internal ||
                 MigratorSettings.Instance.MigrationSource == MigrationSourceType.Notes || m_item is ITask)
             {
-                DoLoad<ITask, TaskWrapper>(load, (ewsType) => new TaskWrapper(ewsType));
+                DoLoad<ITask, TaskWrapper>(load, (item) => new TaskWrapper(item));
             }
             else
             {
-                DoLoad<IVersitItem, ItemWrapper>(load, (ewsType) => new ItemWrapper(ewsType, "TaskWrapper"));
+                DoLoad<IVersitItem, ItemWrapper>(load, (item) => new ItemWrapper(item, "TaskWrapper"));
             }
         }
         #endregion
@@ -41,16 +41,16 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
 
         public override string GetVersit()
         {
-            return DoGetVersit((iwGroupware, gid, m_oid) 
-                => iwGroupware.GetVCalendarVersit(gid, m_oid));
+            return DoGetVersit((iwGroupware, gid, oid) 
+                => iwGroupware.GetVCalendarVersit(gid, oid));
         }
 
         public override bool SaveItem(MigrationContext context)
         {
             return DoSaveItem<ItemWrapper>(context
-                     , (groupwareCom, item, fid) =>
+                     , (groupwareCom, itemBody, fid) =>
                      {
-                         m_oid = groupwareCom.AddVCalendar(fid, item, m_oid, false);
+                         m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, false);
                      }
                      );
         }
