@@ -136,8 +136,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
                     if (!currentVersionPreserved)
                     {
                         //Create new current revision
-                        string revisionId = "RevComment=Document version preserved as this revision by "+ ProductUtils.GetProductName() + "&RevEmail=" + folder.MasterObject.TargetAddress;
-                        if (string.IsNullOrEmpty(iwGroupware.CreateRevision(folder.GwFid, m_oid, revisionId)))
+                        string revisionParams = "RevComment=Document version preserved as this revision by "+ ProductUtils.GetProductName() + "&RevEmail=" + folder.MasterObject.TargetAddress;
+                        if (string.IsNullOrEmpty(iwGroupware.CreateRevision(folder.GwFid, m_oid, revisionParams)))
                         {
                             m_log.WriteLog(LogLevel.error, "Failed to create revision of curent document version on target system. In order to prevent loose of user's data skipping the rest of document migration");
                             MasterObjectStatistics.SetItemStatus(ParentFolder.Fid, m_item.Id, Statistics.StatusType.Failed, "Failed to create revision for actual document version");
@@ -182,8 +182,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
             //Set actual version data
             return DoSaveItem<DocumentWrapper>(context, (ZaltaVexGroupware groupwareCom, string itemBody, string fid) =>
             {
-                string ex = ";EvnLocation=" + ((IDownloadedDocumentVersion)doc).FileName;
-                m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, ex);
+                string paramList = ";EvnLocation=" + doc.FileName;
+                m_oid = groupwareCom.AddVCalendar(fid, itemBody, m_oid, paramList);
                 return;
             }, "document.ics", null);
         }
