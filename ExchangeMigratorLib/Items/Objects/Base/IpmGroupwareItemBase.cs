@@ -78,17 +78,17 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Base
 				return false;
 			}
 
-			string openGroupOnFailure;
-			var groupware = groupwareFolder.GetGroupwareAccess(context, out openGroupOnFailure);
+			string statusMsg;
+			var groupware = groupwareFolder.GetGroupwareAccess(context, out statusMsg);
 			if (groupware == null)
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Cannot save item. Failed to gain access to groupware folder " + groupwareFolder.Name + " in target system");
-				Statistics.SetItemStatus(MasterObjectStatistics, groupwareFolder.Fid, m_item.Id, StatusType.FAIL, openGroupOnFailure);
+				Statistics.SetItemStatus(MasterObjectStatistics, groupwareFolder.Fid, m_item.Id, StatusType.FAIL, statusMsg);
 				return false;
 			}
 			else
 			{
-				(groupware as ZaltaVexGroupware).IpmItem = this;
+				groupware.IpmItem = this;
 			}
 
 			try
