@@ -49,14 +49,14 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
         {
             EmailMessageWrapper wrapper = (EmailMessageWrapper)m_itemWrapper;
 
-            int rval = 0;
+            int flags = 0;
 
-            if (m_item.IsDraft) rval |= (int)MessageFlags.Draft;
-            if (wrapper.IsRead) rval |= (int)MessageFlags.Read;
+            if (m_item.IsDraft) flags |= (int)MessageFlags.Draft;
+            if (wrapper.IsRead) flags |= (int)MessageFlags.Read;
 
-            if (m_item.IsResend) rval |= (int)MessageFlags.Recent;
+            if (m_item.IsResend) flags |= (int)MessageFlags.Recent;
 
-            return rval;
+            return flags;
         }
 
         private void AnalyzeMessage()
@@ -107,8 +107,8 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects
                 TimeSpan tz = TimeZoneInfo.Local.GetUtcOffset(m_fileCreated);
                 if (MigratorSettings.Instance.TargetTzShift != 0 && MigratorSettings.Instance.TargetTzShift != tz.TotalSeconds)
                 {
-                    TimeSpan tz2 = new TimeSpan(0, 0, MigratorSettings.Instance.TargetTzShift);
-                    tz = tz2 - tz;
+                    TimeSpan targetTzShift = new TimeSpan(0, 0, MigratorSettings.Instance.TargetTzShift);
+                    tz = targetTzShift - tz;
                     m_fileCreated = m_fileCreated.AddHours(tz.TotalHours);
                 }
             }
