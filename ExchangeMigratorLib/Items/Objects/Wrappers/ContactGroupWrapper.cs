@@ -26,12 +26,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
       l_vcard.AppendLine("PRODID:-//ZaltaVex//Exchange Migrator//EN");
       l_vcard.AppendLine("KIND:group");
 
-      if (!string.IsNullOrEmpty(((IItem)m_contactGroup).Subject))
+      if (!string.IsNullOrEmpty(m_contactGroup.Subject))
       {
-        l_vcard.AppendLine("FN:" + ((IItem)m_contactGroup).Subject);
+        l_vcard.AppendLine("FN:" + m_contactGroup.Subject);
       }
 
-      if (((IItem)m_contactGroup).DateTimeCreated.HasValue)
+      if (m_contactGroup.DateTimeCreated.HasValue)
       {
         l_vcard.AppendLine("CREATED:" + ProtocolUtils.GetVersitDateZulu(m_item.DateTimeCreated.Value));
       }
