@@ -43,8 +43,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 		public override string GetItemBody()
 		{
 			// Check if conversion is possible
-			IItem i = m_item;
-			var task = i as ITask;
+			var task = m_item as ITask;
 			if (task == null)
 			{
 				throw new Exception($"Invalid item type. Required is {nameof(ITask)} item");
@@ -354,8 +353,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 		private string GetRRule(IRecurrence recurrence)
 		{
-			var ret = "FREQ=" + GetFreq(recurrence.RecurrenceType) + GetIntervalRulePart(recurrence) + GetByRulePart(recurrence) + GetUntilRulePart(recurrence);
-			return ret;
+			return "FREQ=" + GetFreq(recurrence.RecurrenceType) + GetIntervalRulePart(recurrence) + GetByRulePart(recurrence) + GetUntilRulePart(recurrence);
 		}
 
 		private string GetVAlarm(DateTime reminder)
