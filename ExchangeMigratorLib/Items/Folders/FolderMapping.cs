@@ -69,8 +69,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders
 				return;
 			}
 
-			var hex = Encoding.ASCII.GetString(Encoding.UTF7.GetBytes(folderName));
-			m_mapping[folderType] = hex;
+			m_mapping[folderType] = Encoding.ASCII.GetString(Encoding.UTF7.GetBytes(folderName));
 
 			m_log.WriteLog(LogLevel.DEBUG, string.Format("Added folder mapping for special folder {0} named {1}", folderType, folderName));
 		}
@@ -107,12 +106,12 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders
 					{
 						return string.Empty;
 					}
-					var folder = sourceFolderName;
+					var folderName = sourceFolderName;
 					foreach (var fileNameChar in Path.GetInvalidFileNameChars())
 					{
-						folder = folder.Replace(fileNameChar, '_');
+						folderName = folderName.Replace(fileNameChar, '_');
 					}
-					return folder;
+					return folderName;
 			}
 		}
 	}
