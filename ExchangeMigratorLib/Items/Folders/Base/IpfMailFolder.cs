@@ -75,13 +75,13 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
 		protected override bool AddFolderRights(IFolderPermission permission, string userName)
 		{
-			string[] targetAddress = MasterObject.TargetAddress.Split('@');
-			if (m_api == null || targetAddress.Length < 2)
+			string[] targetAddressParts = MasterObject.TargetAddress.Split('@');
+			if (m_api == null || targetAddressParts.Length < 2)
 			{
 				throw new InvalidOperationException("Cannot add folder rights to ZaltaVex mail folder for " + userName);
 			}
 			
-			var path = Path.Combine(MigratorSettings.Instance.ZaltavexServerMailPath, targetAddress[1], targetAddress[0], "acl.dat").ToLowerInvariant();
+			var path = Path.Combine(MigratorSettings.Instance.ZaltavexServerMailPath, targetAddressParts[1], targetAddressParts[0], "acl.dat").ToLowerInvariant();
 			if (MigratorSettings.Instance.ZaltavexServerOsType != ZaltaVexServerOs.Windows)
 			{
 				path = path.Replace('\\', '/');
