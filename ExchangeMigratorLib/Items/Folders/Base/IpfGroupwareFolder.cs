@@ -86,7 +86,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			if (!JournalOperator.Instance.FolderExists(migratedObject, Fid))
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Folder " + FullPath + " doesn't exist");
-				((Statistics.CommonStats) MasterObjectStatistics.FolderStats[Fid]).StatusMsg = "Folder doesn't exist in journal";
+				MasterObjectStatistics.FolderStats[Fid].StatusMsg = "Folder doesn't exist in journal";
 				return false;
 			}
 
@@ -156,7 +156,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 			if (!JournalOperator.Instance.FolderExists(user, Fid))
 			{
 				m_log.WriteLog(LogLevel.ERROR, "Cannot delete folder " + FullPath + ". It doesn't exist");
-				((Statistics.CommonStats) MasterObjectStatistics.FolderStats[Fid]).StatusMsg = "Folder doesn't exist";
+				MasterObjectStatistics.FolderStats[Fid].StatusMsg = "Folder doesn't exist";
 				return false;
 			}
 
@@ -203,13 +203,13 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 					var success = !String.IsNullOrEmpty(result) && System.Convert.ToBoolean(System.Convert.ToInt32(result));
 
 					if (!success)
-						((Statistics.CommonStats) MasterObjectStatistics.FolderStats[Fid]).StatusMsg = "DeleteFolder() API call failed";
+						MasterObjectStatistics.FolderStats[Fid].StatusMsg = "DeleteFolder() API call failed";
 
 					return success;
 				},
 				(ex) =>
 				{
-					((Statistics.CommonStats) MasterObjectStatistics.FolderStats[Fid]).StatusMsg = ex.Message;
+					MasterObjectStatistics.FolderStats[Fid].StatusMsg = ex.Message;
 					m_log.WriteLog(LogLevel.ERROR, "Deleting folder failed: " + ex.Message + ", " + ex.StackTrace);
 
 				});
@@ -315,7 +315,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 										  ", group " + m_gid + ", mailbox " + mailbox + " - result: " + result);
 			if (String.IsNullOrEmpty(result) || result.Equals("0"))
 			{
-				((Statistics.CommonStats) MasterObjectStatistics.FolderStats[Fid]).StatusMsg = "AddFolderRights() API call failed";
+				MasterObjectStatistics.FolderStats[Fid].StatusMsg = "AddFolderRights() API call failed";
 				return false;
 			}
 			

@@ -169,7 +169,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             if (m_sourceService == null)
             {
                 m_log.WriteLog(LogLevel.ERROR, "No Exchange connection. Cannot fetch items");
-                ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg =
+                MasterObjectStatistics.FolderStats[Fid].StatusMsg =
                         "Cannot fetch items. Exchange connection not established";
                 return false;
             }
@@ -199,7 +199,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
                 if (itemChangeCollection == null)
                 {
-                    ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg =
+                    MasterObjectStatistics.FolderStats[Fid].StatusMsg =
                             "null item collection returned";
                     return false;
                 }
@@ -208,7 +208,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             {
                 m_log.WriteLog(LogLevel.ERROR, "Failed to sync " + this.Name + " items for user " +
                        this.MasterObject.SourceAddress + ". Error: " + LogUtils.DumpException(e));
-                ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg = e.Message;
+                MasterObjectStatistics.FolderStats[Fid].StatusMsg = e.Message;
                 return false;
             }
 
@@ -757,7 +757,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                 }
                 if (!ok)
                 {
-                    ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg =
+                    MasterObjectStatistics.FolderStats[Fid].StatusMsg =
                             "AddFolderRights() API call failed";
                 }
                 else
@@ -769,7 +769,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             }
             catch (Exception e)
             {
-                ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg = e.Message;
+                MasterObjectStatistics.FolderStats[Fid].StatusMsg = e.Message;
                 m_log.WriteLog(LogLevel.ERROR, "Saving folder failed: " + e.ToString());
                 return false;
             }
@@ -962,7 +962,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             catch (Exception e)
             {
                 m_log.WriteLog(LogLevel.ERROR, "Saving folder " + FullPath + " failed: " + e.Message);
-                ((Statistics.CommonStats)MasterObjectStatistics.FolderStats[Fid]).StatusMsg = e.Message;
+                MasterObjectStatistics.FolderStats[Fid].StatusMsg = e.Message;
             }
 
             return false;
