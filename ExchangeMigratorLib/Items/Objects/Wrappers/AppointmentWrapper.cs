@@ -1128,9 +1128,9 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Objects.Wrappers
 
 			foreach (OccurrenceInfo exception in m_appointment.ModifiedOccurrences)
 			{
-				Appointment ex = Appointment.Bind(m_service, exception.ItemId);
-				ex.Load(m_propSetToLoad);
-				m_exceptions.Add(ex);
+				Appointment exceptionAppointment = Appointment.Bind(m_service, exception.ItemId);
+				exceptionAppointment.Load(m_propSetToLoad);
+				m_exceptions.Add(exceptionAppointment);
 			}
 		}
 
