@@ -53,7 +53,7 @@ namespace Zaltavex.ExchangeMigratorLib.Com
         /// <returns></returns>
         public bool AddFolder(string gid, string user, ZaltaVexClassTypes.FolderClass folderClass = ZaltaVexClassTypes.FolderClass.SharedFolderClass, string paramList = "")
         {
-            return BoolResult(MethodInvoker("FunctionCall", "addfolder", gid, user, string.Format("{0}", ZaltaVexClassTypes.BendFolderClassToTypeChar(folderClass)), paramList));
+            return BoolResult(MethodInvoker("FunctionCall", "addfolder", gid, user, string.Format("{0}", ZaltaVexClassTypes.ConvertFolderClassToTypeChar(folderClass)), paramList));
         }
 
         /// <summary>

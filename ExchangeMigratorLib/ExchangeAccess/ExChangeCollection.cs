@@ -24,7 +24,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             m_getId = getID;
 
             if (null != collection)
-                m_collection.AddRange(collection.Select((change) => { return BendChangeType(change); }));
+                m_collection.AddRange(collection.Select((change) => { return ConvertChangeType(change); }));
             PropertiesLoaded = propertiesLoaded;
             m_enumeratorKey = -1;
 
@@ -98,7 +98,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             return this;
         }
 
-        private TChange BendChangeType(TExchangeChange exChange)
+        private TChange ConvertChangeType(TExchangeChange exChange)
         {
             TChange toReturn = new TChange();
 

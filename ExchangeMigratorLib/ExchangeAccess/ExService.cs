@@ -378,7 +378,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                             var match = m_signatureFontRegex.Match(signaturePieces[i]);
                             if (match.Success)
                             {
-                                signaturePieces[i] = "<span style=\"" + BendFontToStyle(match.Groups[1].Captures, match.Groups[2].Captures) + "\">" +
+                                signaturePieces[i] = "<span style=\"" + ConvertFontToStyle(match.Groups[1].Captures, match.Groups[2].Captures) + "\">" +
                                                      match.Groups[3].Value;
                             }
                             else
@@ -595,7 +595,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
 
                 var rawMessages = reply.Message == null ? null : m_htmlTagRemover.Replace(reply.Message, "").Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 var cleanMessage = rawMessages == null ? string.Empty : string.Join("\n", rawMessages);
-                var mode = BendOofState(settings.State);
+                var mode = ConvertOofState(settings.State);
                 return new AutoResponderConfig(mode, 0, settings.State == OofState.Scheduled ? (DateTime?)settings.Duration.StartTime : null,
                     settings.State == OofState.Scheduled ? (DateTime?)settings.Duration.EndTime : null, false, string.Empty, cleanMessage, new List<string>()); // ForwardRecipList
             }
@@ -607,7 +607,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             return null;
         }
 
-        private static string BendSize(int size)
+        private static string ConvertSize(int size)
         {
             switch (size)
             {
@@ -622,7 +622,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             }
         }
 
-        private static string BendFontToStyle(CaptureCollection attrNameList, CaptureCollection attrValueList)
+        private static string ConvertFontToStyle(CaptureCollection attrNameList, CaptureCollection attrValueList)
         {
             var style = string.Empty;
             for (var i = 0; i < attrNameList.Count && i < attrValueList.Count; i++)
@@ -630,7 +630,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
                 if (attrNameList[i].Value.Equals("size"))
                 {
                     int fontSize;
-                    style += int.TryParse(attrValueList[i].Value, out fontSize) ? "font-size:" + BendSize(fontSize) + "; " : "font-size:" + attrValueList[i].Value + "; ";
+                    style += int.TryParse(attrValueList[i].Value, out fontSize) ? "font-size:" + ConvertSize(fontSize) + "; " : "font-size:" + attrValueList[i].Value + "; ";
                 }
                 else if (attrNameList[i].Value.Equals("face"))
                 {
@@ -644,7 +644,7 @@ namespace Zaltavex.ExchangeMigratorLib.ExchangeAccess
             return style;
         }
 
-        private static AutoResponderConfig.ResponderMode BendOofState(OofState state)
+        private static AutoResponderConfig.ResponderMode ConvertOofState(OofState state)
         {
             switch (state)
             {

@@ -96,13 +96,13 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             var attachments = msg.Attachments.Where((attachment, index) => index != versitAttachmentIndex).ToArray();
             m_attachments = attachments == null || attachments.Length == 0 ? null : new ImapAttachmentCollection(attachments);
 
-            this.BendIfDistribList();
+            this.ConvertIfDistribList();
             if (MigratorSettings.Instance.MigrationSource == Zaltavex.ExchangeMigratorDefs.Enums.MigrationSourceType.IMAPSourceOnly ||
                 MigratorSettings.Instance.MigrationSource == Zaltavex.ExchangeMigratorDefs.Enums.MigrationSourceType.Kerio)
             {
                 if (expectedVersitType == VersitType.Note)
                 {
-                    BendStickyNote();
+                    ConvertStickyNote();
                 }
                 if (expectedVersitType == VersitType.Contact && ItemClass.Equals("IPM.Contact"))
                 {
@@ -294,7 +294,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             }
         }
 
-        private void BendStickyNote()
+        private void ConvertStickyNote()
         {
             //Modify according to https://docs.microsoft.com/en-us/openspecs/exchange_server_protocols/ms-asairs/6313e54d-d0e1-42c7-8b37-61bd7023a7f5
             var vnoteLines = VObject.ParseLines(m_versit);
@@ -338,7 +338,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             m_versit = string.Join("\r\n", fixedVnoteLines);
         }
 
-        void BendIfDistribList()
+        void ConvertIfDistribList()
 	// Fix distribution list (DL) editation from (OL) Kerio groupware export to ZaltaVex
 	{
 		string[] vcLines = VObject.ParseLinesToArray(this.m_versit);

@@ -483,7 +483,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
             {
                 if (MigratorSettings.Instance.MigrationSource == MigrationSourceType.ImapServerZaltavex)
                 {
-                    if (!BendImapPathToRcpPath(pathList))
+                    if (!ConvertImapPathToRcpPath(pathList))
                     {
                         return null;
                     }
@@ -684,7 +684,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
         /// </summary>
         /// <param name="pathElements">Path elements of IMAP path to archive folder</param>
         /// <returns>True when pathElements were modified, false otherwise</returns>
-        private bool BendImapPathToRcpPath(List<string> pathElements)
+        private bool ConvertImapPathToRcpPath(List<string> pathElements)
         {
             if (String.IsNullOrEmpty(ImpersonatedUser))
             {
@@ -711,7 +711,7 @@ namespace Zaltavex.ExchangeMigratorLib.IMAP
 
         private bool CreateArchiveFolderTree(List<string> pathElements)
         {
-            if (!BendImapPathToRcpPath(pathElements))
+            if (!ConvertImapPathToRcpPath(pathElements))
             {
                 return false;
             }

@@ -11,10 +11,10 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex {
         }
 
         public void WriteLog(LogLevel level, String msg) {
-            m_log?.WriteLog(BendLogLevel(level), msg);
+            m_log?.WriteLog(ConvertLogLevel(level), msg);
         }
 
-        private ZaltavexUtils.Log.LogLevel BendLogLevel(LogLevel level) {
+        private ZaltavexUtils.Log.LogLevel ConvertLogLevel(LogLevel level) {
             switch(level) {
             case LogLevel.DebugPriority:
                 return ZaltavexUtils.Log.LogLevel.Debug;

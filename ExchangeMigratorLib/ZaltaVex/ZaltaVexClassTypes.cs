@@ -37,7 +37,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
         };
 
 
-        public static char BendFolderClassToTypeChar(FolderClass folderClass)
+        public static char ConvertFolderClassToTypeChar(FolderClass folderClass)
         {
             switch (folderClass)
             {
@@ -65,7 +65,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex
             }
         }
 
-        public static FolderClass BendFolderTypeCharToClass(char typeChar)
+        public static FolderClass ConvertFolderTypeCharToClass(char typeChar)
         {
             switch (typeChar)
             {

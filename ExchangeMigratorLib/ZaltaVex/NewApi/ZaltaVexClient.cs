@@ -274,7 +274,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 
             foreach (var filter in user.ContentFilter.FilterList)
             {
-                var rule = BendFilterToNewApiRule(filter, user.TargetAddress);
+                var rule = ConvertFilterToNewApiRule(filter, user.TargetAddress);
                 if (rule == null)
                 {
                     continue;
@@ -346,7 +346,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
             }
         }
 
-        private RuleSettings BendFilterToNewApiRule(ZaltaVexContentFilter.Filter filter, string userName)
+        private RuleSettings ConvertFilterToNewApiRule(ZaltaVexContentFilter.Filter filter, string userName)
         {
             var rule = new RuleSettings(0, filter.Active, filter.Title);
 
@@ -419,7 +419,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
             return rule;
         }
 
-        private int BendNot(ZaltaVexContentFilter.ContainType containType)
+        private int ConvertNot(ZaltaVexContentFilter.ContainType containType)
         {
             switch (containType)
             {
@@ -435,7 +435,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
             return 0;
         }
 
-        private RuleCondition.MatchFunctionType BendMatchFunction(ZaltaVexContentFilter.ContainType containType)
+        private RuleCondition.MatchFunctionType ConvertMatchFunction(ZaltaVexContentFilter.ContainType containType)
         {
             switch (containType)
             {
@@ -444,7 +444,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
                     return RuleCondition.MatchFunctionType.Equals;
 
                 case ZaltaVexContentFilter.ContainType.StartsWith:
-                case ZaltaVexContentFilter.ContainType.NotStartsWith: // the negation is in LogicalNot (BendNot)
+                case ZaltaVexContentFilter.ContainType.NotStartsWith: // the negation is in LogicalNot (ConvertNot)
                     return RuleCondition.MatchFunctionType.StartWith;
 
                 case ZaltaVexContentFilter.ContainType.EndsWith:
@@ -468,7 +468,7 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
             return RuleCondition.MatchFunctionType.Equals;
         }
 
-        private RuleConditionType BendHeaderType(ZaltaVexContentFilter.HeaderType headerType)
+        private RuleConditionType ConvertHeaderType(ZaltaVexContentFilter.HeaderType headerType)
         {
             switch (headerType)
             {
@@ -512,18 +512,18 @@ namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
                 return new RuleCondition(RuleConditionType.WhereMessagePriorityIs)
                 {
                     OperatorAnd = oldApiCondition.And,
-                    LogicalNot = BendNot((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
+                    LogicalNot = ConvertNot((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
                     Priority = priority,
                 };
             }
             else
             {
-                return new RuleCondition(BendHeaderType((ZaltaVexContentFilter.HeaderType)oldApiCondition.HeaderType))
+                return new RuleCondition(ConvertHeaderType((ZaltaVexContentFilter.HeaderType)oldApiCondition.HeaderType))
                 {
                     OperatorAnd = oldApiCondition.And,
-                    LogicalNot = BendNot((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
+                    LogicalNot = ConvertNot((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
                     MatchValue = oldApiCondition.Contain,
-                    MatchFunction = (int)BendMatchFunction((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
+                    MatchFunction = (int)ConvertMatchFunction((ZaltaVexContentFilter.ContainType)oldApiCondition.ContainType),
                 };
             }
         }

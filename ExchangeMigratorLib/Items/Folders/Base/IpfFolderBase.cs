@@ -275,7 +275,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             return false;
         }
         
-        private MigrationAction BendChangeType(ChangeType changeType)
+        private MigrationAction ConvertChangeType(ChangeType changeType)
         {
             switch (changeType)
             {
@@ -436,7 +436,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
                         continue;
                     }
                     var isAlreadyMigrated = alreadyMigratedFolders.Remove(change.Id);
-                    if (SkipFolder(change.Folder, BendChangeType(change.ChangeType), srcStandardFolders, folderStatsActions))
+                    if (SkipFolder(change.Folder, ConvertChangeType(change.ChangeType), srcStandardFolders, folderStatsActions))
                     {
                         if (!isAlreadyMigrated)
                         {

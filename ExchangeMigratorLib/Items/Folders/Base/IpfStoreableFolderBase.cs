@@ -776,7 +776,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
 
         }
 
-        private ZaltaVexFolderType BendFolderType(string folderClass)
+        private ZaltaVexFolderType ConvertFolderType(string folderClass)
         {
             switch (folderClass)
             {
@@ -936,7 +936,7 @@ namespace Zaltavex.ExchangeMigratorLib.Items.Folders.Base
             {
                 m_log.WriteLog(LogLevel.DEBUG, "Saving " + m_rawFolder.FolderClass + " folder " + FullPath);
                 List<String> pathElements = new List<String>();
-                ZaltaVexFolderType folderType = BendFolderType(m_rawFolder.FolderClass);
+                ZaltaVexFolderType folderType = ConvertFolderType(m_rawFolder.FolderClass);
 
                 // Hack
                 bool recreateFolder = false;
