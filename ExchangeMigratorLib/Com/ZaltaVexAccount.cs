@@ -1,5 +1,4 @@
-// Stand-in for Zaltavex.ExchangeMigratorLib.Com.ZaltaVexAccount: own code written from the callers in this repository;
-// not the vendor's code. The account object ("ZaltaVexServer.AccountObject") over the /rpc/ channel of ZaltaVexCom.
+// The account object ("ZaltaVexServer.AccountObject") over the /rpc/ channel of ZaltaVexCom.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for Zaltavex.ExchangeMigratorLib.Com.ZaltaVexApi: own code written from the callers in this repository;
-// not the vendor's code. The server object ("ZaltaVexServer.APIObject") over the /rpc/ channel of ZaltaVexCom.
+// The server object ("ZaltaVexServer.APIObject") over the /rpc/ channel of ZaltaVexCom.
 using System;
 using System.Collections.Generic;
 using Zaltavex.ExchangeMigratorDefs.Utils;

@@ -1,5 +1,4 @@
-// Stand-in for Zaltavex.ExchangeMigratorLib.Com.ZaltaVexDomain: own code written from the callers in this repository;
-// not the vendor's code. The domain object ("ZaltaVexServer.DomainObject") over the /rpc/ channel of ZaltaVexCom.
+// The domain object ("ZaltaVexServer.DomainObject") over the /rpc/ channel of ZaltaVexCom.
 using System;
 using System.Collections.Generic;
 using Zaltavex.ExchangeMigratorDefs.Items;

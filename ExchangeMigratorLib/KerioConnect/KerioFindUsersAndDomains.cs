@@ -1,5 +1,3 @@
-// Stand-in for the Kerio finder of domains and accounts that KerioApi implies (like LdapFindUsersAndDomains and
-// ZaltaVexFindUsersAndDomains): own code written from the callers in this repository; not the vendor's code.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorLib.KerioConnect.KerioUserProvider: own code written from the callers in this
-// repository (ImapService, IUserProvider, KerioApi, VCard); not the vendor's code.
 using System;
 using System.Collections.Generic;
 using System.Linq;

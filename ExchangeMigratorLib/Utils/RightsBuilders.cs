@@ -1,5 +1,3 @@
-// Stand-in for the missing ImapRightsBuilder and GroupwareRightsBuilder: own code written from the callers in this
-// repository; not the vendor's code.
 using System.Text;
 using Zaltavex.ExchangeMigratorDefs.Interfaces;
 

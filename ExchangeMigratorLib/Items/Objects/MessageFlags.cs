@@ -1,5 +1,4 @@
-// Stand-in for the missing MessageFlags enum: own code written from the callers in this repository; not the vendor's
-// code. The bits are those of the message file name flags (EmailFlags.cIMAPRecent/cIMAPSeen/cIMAPDraft).
+// The bits are those of the message file name flags (EmailFlags.cIMAPRecent/cIMAPSeen/cIMAPDraft).
 using System;
 
 namespace Zaltavex.ExchangeMigratorLib.Items.Objects

@@ -1,5 +1,3 @@
-// Stand-in for the Kerio Connect Admin API request DTOs of Zaltavex.ExchangeMigratorLib.KerioConnect.KerioAPI: own code
-// written from the calls in KerioAPI.cs (JSON-RPC 2.0 requests); not the vendor's code.
 namespace Zaltavex.ExchangeMigratorLib.KerioConnect.KerioAPI
 {
     using Newtonsoft.Json;

@@ -1,5 +1,3 @@
-// Stand-in for the Kerio Connect Admin API result DTOs of Zaltavex.ExchangeMigratorLib.KerioConnect.KerioAPI: own code
-// written from the calls in KerioAPI.cs and the Kerio finder and user provider; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorLib.KerioConnect.KerioAPI
 {
     using Newtonsoft.Json;

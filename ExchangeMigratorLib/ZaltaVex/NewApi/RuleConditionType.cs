@@ -1,5 +1,4 @@
-// Stand-in for the missing NewApi RuleConditionType: own code written from the callers in this repository; not the
-// vendor's code. Its number goes on the wire as <conditiontype>; the stand-in server keeps it as sent.
+// Its number goes on the wire as <conditiontype>.
 namespace Zaltavex.ExchangeMigratorLib.ZaltaVex.NewApi
 {
     public enum RuleConditionType

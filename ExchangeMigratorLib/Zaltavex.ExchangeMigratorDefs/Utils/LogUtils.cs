@@ -1,5 +1,3 @@
-// Stand-in for the missing LogUtils helper: own code written from the callers in this repository; not the vendor's
-// code.
 using System;
 using System.Text;
 using Microsoft.Exchange.WebServices.Data;

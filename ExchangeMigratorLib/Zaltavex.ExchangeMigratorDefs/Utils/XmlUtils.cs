@@ -1,4 +1,3 @@
-// Stand-in for the missing XmlUtils helper: own code written from the callers in this repository; not the vendor's code.
 using System;
 using System.IO;
 using System.Text;

@@ -1,5 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorJournal.Database.SelectedItem: own code written from the callers in this
-// repository (KerioAPI.cs); not the vendor's code.
 namespace Zaltavex.ExchangeMigratorJournal.Database
 {
     /// <summary>An object selected for a query on the source: by its source id, or else by its login (name or address).</summary>

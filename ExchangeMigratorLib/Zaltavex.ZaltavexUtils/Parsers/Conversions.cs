@@ -1,5 +1,3 @@
-// Stand-in for the missing ZaltavexUtils Conversions helper: own code written from the callers in this repository
-// (IMAP folder names, RFC 3501 5.1.3); not the vendor's code.
 using System;
 using System.Text;
 

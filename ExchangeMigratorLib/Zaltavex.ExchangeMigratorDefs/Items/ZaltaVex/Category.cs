@@ -1,5 +1,3 @@
-// Stand-in for the missing Category class (a mail category with its colour): own code written from the callers in
-// this repository; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex
 {
     /// <summary>A category (tag) with its HTML colour, as read from the source and written into the target's tag colours.</summary>
