@@ -1,5 +1,3 @@
-// Stand-in for the missing item enums of Zaltavex.ExchangeMigratorDefs.Enums (ZaltaVexFolderType, RecurrenceType,
-// PropertyType, ZaltaVexMessagePriority): own code written from the callers in this repository; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorDefs.Enums
 {
     /// <summary>

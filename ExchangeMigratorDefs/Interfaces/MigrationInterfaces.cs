@@ -1,4 +1,3 @@
-// Stand-in for the missing interfaces of Zaltavex.ExchangeMigratorDefs.Interfaces: own code written from the callers in this repository; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorDefs.Interfaces
 {
     /// <summary>

@@ -1,4 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Utils.ByteBuffer: own code written from the callers in this repository; not the vendor's code.
 using System;
 
 namespace Zaltavex.ExchangeMigratorDefs.Utils

@@ -1,4 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Utils.LoginCredentials: own code written from the callers in this repository; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorDefs.Utils
 {
     /// <summary>

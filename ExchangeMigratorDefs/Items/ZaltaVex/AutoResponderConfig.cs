@@ -1,5 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex.AutoResponderConfig: own code written from the callers in
-// this repository; not the vendor's code.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex.ZaltaVexContentFilter (and ZaltaVexRuleConditionType):
-// own code written from the callers in this repository; not the vendor's code.
 using System.Collections.Generic;
 
 namespace Zaltavex.ExchangeMigratorDefs.Items.ZaltaVex
