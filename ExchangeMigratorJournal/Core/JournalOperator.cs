@@ -1,4 +1,3 @@
-// Stand-in for Zaltavex.ExchangeMigratorJournal.Core.JournalOperator: own code written from the callers in this repository; not the vendor's code.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,3 @@
-// Stand-in for the missing enums of Zaltavex.ExchangeMigratorJournal.Enums: own code written from the callers in this repository; not the vendor's code.
 namespace Zaltavex.ExchangeMigratorJournal.Enums
 {
     /// <summary>

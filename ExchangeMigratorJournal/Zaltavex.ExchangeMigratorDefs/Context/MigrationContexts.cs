@@ -1,5 +1,4 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Context.GroupwareContext and Zaltavex.ExchangeMigratorDefs.Utils.MigrationContext:
-// own code written from the callers in this repository; not the vendor's code. They live in the journal assembly because they carry EWS types.
+// GroupwareContext and MigrationContext live in the journal assembly because they carry EWS types.
 using Microsoft.Exchange.WebServices.Data;
 
 namespace Zaltavex.ExchangeMigratorDefs.Context

@@ -1,6 +1,5 @@
-// Stand-in for the directory model of Zaltavex.ExchangeMigratorDefs.Items (MigratedItem, MigratedUser, MigratedDomain, ...):
-// own code written from the callers in this repository; not the vendor's code. MigratedItem is the newer name of ItemBase (002) and
-// derives from it; the model lives in the journal assembly because MigratedItem.Id takes the EWS ConnectingIdType.
+// MigratedItem is the newer name of ItemBase (ExchangeMigratorDefs) and derives from it; the model lives in the journal assembly because
+// MigratedItem.Id takes the EWS ConnectingIdType.
 using System.Collections.Generic;
 using Microsoft.Exchange.WebServices.Data;
 using Zaltavex.ExchangeMigratorDefs.Items.Enums;

@@ -1,5 +1,4 @@
-// Stand-in for Zaltavex.ExchangeMigratorDefs.Items.Stats.Statistics: own code written from the callers in this repository; not the vendor's code.
-// It lives in the journal assembly because items are counted by the EWS ChangeType.
+// Statistics lives in the journal assembly because items are counted by the EWS ChangeType.
 using System;
 using System.Collections.Generic;
 using Microsoft.Exchange.WebServices.Data;
