@@ -17,7 +17,7 @@ using Zaltavex.ExchangeMigratorLib.Utils;
 namespace ExchangeMigrator.Tests
 {
     /// <summary>
-    /// The item, folder and versit rules of part 003 that run without a server (the EWS stand-in serves the Exchange items).
+    /// The item, folder and versit rules of ExchangeMigratorLib that run without a server (the EWS stand-in serves the Exchange items).
     /// </summary>
     public class ItemRulesTests
     {
