@@ -50,7 +50,7 @@ namespace Zaltavex.ExchangeMigratorConsole
                 }
                 else
                 {
-                    // Step 2: the settings file, then the journal in the folder it names (relative to the settings file).
+                    // The settings file, then the journal in the folder it names (relative to the settings file).
                     MigratorSettings.Load(args[0]);
                     string journal = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(args[0])), MigratorSettings.Instance.JournalPath);
                     JournalOperator.Instance.Open(journal);
@@ -75,7 +75,7 @@ namespace Zaltavex.ExchangeMigratorConsole
         }
 
         /// <summary>
-        /// Steps 3-6: tests the source and the target, finds domains and accounts, selects them and migrates them
+        /// Tests the source and the target, finds domains and accounts, selects them and migrates them
         /// </summary>
         private static int Migrate(List<string> users)
         {
@@ -164,7 +164,7 @@ namespace Zaltavex.ExchangeMigratorConsole
         }
 
         /// <summary>
-        /// Step 5: per domain the users given, else the selection saved in the journal, else all found; the selection used is saved
+        /// Per domain the users given, else the selection saved in the journal, else all found; the selection used is saved
         /// </summary>
         private static void SelectItems(List<string> users)
         {
