@@ -38,12 +38,10 @@ namespace Zaltavex.ExchangeMigratorLib.Services
 
         public void WriteLog(string message)
         {
-            string tmpString = string.Format("[{0}][#{1}] {2}",
+            m_logFile.WriteLine(string.Format("[{0}][#{1}] {2}",
                               LogNamesRepository.GetTimeStamp(),
                               Thread.CurrentThread.Name,
-                              message);
-
-            m_logFile.WriteLine(tmpString);
+                              message));
             m_logFile.Flush();
             if ((Rotate && DateTime.Today != m_openedOn) || (RotateBySize > 0 && m_logFile.BaseStream.Length >= RotateBySize))
             {
