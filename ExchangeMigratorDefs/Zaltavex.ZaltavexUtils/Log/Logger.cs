@@ -121,19 +121,17 @@ namespace Zaltavex.ZaltavexUtils.Log
         }
 
 
-        public void WriteByteLog(string fileName, byte[] array)
+        public void WriteByteLog(string fileName, byte[] data)
         {
             if (m_fullPath == null)
             {
                 return;
             }
-            string path = Path.Combine(m_fullPath, fileName);
-
-            using (Stream stream = File.Create(path))
+            using (Stream stream = File.Create(Path.Combine(m_fullPath, fileName)))
             {
                 if (stream != null)
                 {
-                    stream.Write(array, 0, array.Length);
+                    stream.Write(data, 0, data.Length);
                     stream.Close();
                 }
             }
@@ -199,11 +197,11 @@ namespace Zaltavex.ZaltavexUtils.Log
                 Instance.WriteLog(LogLevel.DebugPriority, m_publisher, m_counter, message);
             }
 
-            public void WriteByteLog(string message, byte[] array)
+            public void WriteByteLog(string message, byte[] data)
             {
                 string name = Guid.NewGuid().ToString();
                 WriteLog(LogLevel.HighPriority, string.Format("{0}, saved to {1}", message, name));
-                Instance.WriteByteLog(name, array);
+                Instance.WriteByteLog(name, data);
             }
 
             public void Close()
