@@ -15,16 +15,16 @@ namespace Zaltavex.ExchangeMigratorDefs.Utils
             m_requestedDomainsAndItemsList = new Dictionary<string, List<string>>();
             foreach (string user in userList)
             {
-                string[] userParams = user.Split('@');
-                if (userParams.Length != 2)
+                string[] addressParts = user.Split('@');
+                if (addressParts.Length != 2)
                 {
                     m_log.WriteLog(LogLevel.WARNING, $"Invalid username {user}");
                     continue;
                 }
-                if (!m_requestedDomainsAndItemsList.ContainsKey(userParams[1]))
-                    m_requestedDomainsAndItemsList.Add(userParams[1], new List<string>());
-                m_requestedDomainsAndItemsList[userParams[1]].Add(userParams[0]);
-                m_log.WriteLog(LogLevel.DEBUG, $"Added user {userParams[0]} to domain {userParams[1]}");
+                if (!m_requestedDomainsAndItemsList.ContainsKey(addressParts[1]))
+                    m_requestedDomainsAndItemsList.Add(addressParts[1], new List<string>());
+                m_requestedDomainsAndItemsList[addressParts[1]].Add(addressParts[0]);
+                m_log.WriteLog(LogLevel.DEBUG, $"Added user {addressParts[0]} to domain {addressParts[1]}");
             }
         }
 
