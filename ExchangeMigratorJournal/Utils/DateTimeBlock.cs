@@ -47,9 +47,9 @@ namespace Zaltavex.ExchangeMigratorJournal.Utils
             {
                 if (startBlock.Year == 1900)
                 {
-                    int cYear = 2005;
-                    m_currentBlock = new Tuple<DateTime, DateTime>(startBlock, new DateTime(cYear, 12, 31, 23, 59, 59, 999));
-                    m_year = cYear;
+                    int firstBlockYear = 2005;
+                    m_currentBlock = new Tuple<DateTime, DateTime>(startBlock, new DateTime(firstBlockYear, 12, 31, 23, 59, 59, 999));
+                    m_year = firstBlockYear;
                 }
                 else
                 {
@@ -64,30 +64,30 @@ namespace Zaltavex.ExchangeMigratorJournal.Utils
 
         private Tuple<DateTime, DateTime> CreateNextBlock()
         {
-            Tuple<DateTime, DateTime> retVal;
+            Tuple<DateTime, DateTime> nextBlock;
             if (m_isLast)
             {
                 m_isFinished = true;
             }
             if (m_isLast && m_isFinished)
             {
-                retVal = m_currentBlock;
+                nextBlock = m_currentBlock;
             }
             else
             {
                 if (m_year == m_lastDateBlock.Year)
                 {
-                    retVal = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), m_lastDateBlock);
+                    nextBlock = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), m_lastDateBlock);
                     m_isLast = true;
                 }
                 else
                 {
-                    retVal = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), new DateTime(m_year, 12, 31, 23, 59, 59, 999));
+                    nextBlock = new Tuple<DateTime, DateTime>(new DateTime(m_year, 1, 1), new DateTime(m_year, 12, 31, 23, 59, 59, 999));
                     m_year++;
                 }
             }
 
-            return retVal;
+            return nextBlock;
         }
 
         public Tuple<DateTime, DateTime> GenerateNextBlock()
